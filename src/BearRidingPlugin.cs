@@ -55,7 +55,7 @@ public class BearRidingPlugin : BaseUnityPlugin
         // Scanning the whole assembly also picks up the nested patch classes, such as
         // IconPerQuality and TackTooltip.
         _harmony.PatchAll(typeof(BearRidingPlugin).Assembly);
-        Patches.PatchSoftDependencies(_harmony);
+        Gameplay.Patches.PatchSoftDependencies(_harmony);
         Dev.SelfTest.TryStart(gameObject);
     }
 

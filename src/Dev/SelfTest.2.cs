@@ -10,12 +10,8 @@ using HarmonyLib;
 using UnityEngine;
 using Logger = Jotunn.Logger;
 using static BearRiding.Gameplay.Keys;
-using BearRiding.Config;
 using BearRiding.Core;
 using BearRiding.Gameplay;
-using static BearRiding.Gameplay.Hud;
-using BearRiding.UI;
-using BearRiding.World;
 
 namespace BearRiding.Dev;
 

@@ -52,11 +52,11 @@ namespace BearRiding.Dev
             if (hit != null) Hits.Add((__instance, hit.GetAttacker(), hit.GetTotalDamage()));
         }
 
-        private static void Ride(Player p, Vector3 move, bool run = false, bool attack = false, bool secondary = false, bool jump = false)
+        private static void Ride(Player p, Vector3 move, bool run = false, bool attack = false, bool secondary = false, bool jump = false, bool trot = false)
         {
             // Each attack flag is passed twice, once as the press and once as the hold, so one
-            // call starts the attack.
-            p.SetControls(move, attack, attack, secondary, secondary, false, false, jump, false, run, false, false);
+            // call starts the attack. Trotting is the steady gait of the autorun slot.
+            p.SetControls(move, attack, attack, secondary, secondary, false, false, jump, false, run, trot, false);
         }
 
         // Stand the player 2.5 m to the left of the bear and use the saddle, as E does,

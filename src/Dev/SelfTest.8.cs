@@ -22,7 +22,7 @@ namespace BearRiding.Dev
 
         // Clears the beast's feeding state and feeds it until it is no longer
         // hungry; returns how many meals that took.
-        internal static int dn(BearGear g)
+        internal static int Fed(BearGear g)
         {
             // Zeroing the last feeding time and the stored meal makes the count start from an
             // unfed beast.
@@ -200,7 +200,7 @@ namespace BearRiding.Dev
         }
 
         // Each hit as it lands: who was struck, by whom, and for how much.
-        private static readonly List<(Character a, Character b, float v)> Hits = new List<(Character, Character, float)>();
+        private static readonly List<(Character victim, Character attacker, float amount)> Hits = new List<(Character, Character, float)>();
 
         internal static readonly List<string> Triggers = new List<string>();
 

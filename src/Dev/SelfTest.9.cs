@@ -251,4 +251,61 @@ public partial class SelfTest : MonoBehaviour
             return Character.GetAllCharacters().FirstOrDefault(c => !known.Contains(c));
         }
     }
+
+    /// <summary>
+    /// A tame Bearborn gains levels from experience and grows with them, then falls, sleeps off
+    /// its wounds instead of dying, and wakes.
+    /// </summary>
+    private IEnumerator BornScene()
+    {
+        var player = Player.m_localPlayer;
+        yield return StartCoroutine(Scene(player));
+        // Turned to face the player 15 m away, for the shot.
+        var bear = TameBear(_spot + new Vector3(0f, 0f, 6f), 180f, true);
+        yield return new WaitForSecondsRealtime(1.5f);
+        var born = bear.GetComponent<Bearborn>();
+        Check(born != null && born.IsBorn && born.Level == 1, $"a tame Bearborn starts at level 1 ({born?.Level})");
+        // Nothing below works without the component, so the scene ends here.
+        if (born == null) { Flush(); yield break; }
+        var size1 = bear.Size;
+        var max1 = bear.Character.GetMaxHealth();
+        // Healed first: its health was set before it was marked a Bearborn, whose bonus raised
+        // the maximum.
+        bear.Character.SetHealth(max1);
+
+        // The experience of level 4 at once: three levels up, and a second for the scale to
+        // follow.
+        born.AddXp(BornRules.XpFor(4));
+        yield return new WaitForSecondsRealtime(1f);
+        var grow = BornRules.Scale(4, Cfg.Born) / BornRules.Scale(1, Cfg.Born);
+        var max4 = bear.Character.GetMaxHealth();
+        _report.Add($"born: level {born.Level} at {born.Xp:0} XP, size {size1:0.00} → {bear.Size:0.00}, max health {max1:0} → {max4:0}");
+        Check(born.Level == 4, $"experience raises the Bearborn's level (must be 4) = {born.Level}");
+        Check(Mathf.Abs(bear.Size / size1 - grow) < 0.01f, $"it grows with its level (×{bear.Size / size1:0.000}, rule ×{grow:0.000})");
+        // Full health stays full under the new maximum.
+        Check(max4 > max1 && Mathf.Abs(bear.Character.GetHealth() - max4) < 1f,
+            $"and gains health at full health ({bear.Character.GetHealth():0}/{max4:0})");
+
+        // A blow far past its health from no player: it falls asleep instead of dying. The
+        // shortest sleep keeps the wait short; the old length is put back afterwards.
+        var seconds = Cfg.HibernationSeconds.Value;
+        Cfg.HibernationSeconds.Value = 5;
+        bear.Character.Damage(new HitData { m_point = bear.transform.position + Vector3.up, m_damage = { m_damage = 99999f } });
+        var until = Time.realtimeSinceStartup + 5f;
+        while (!born.Sleeping && Time.realtimeSinceStartup < until) yield return null;
+        Check(born.Sleeping && !bear.Character.IsDead() && bear.Character.GetHealth() >= 1f,
+            $"the fallen Bearborn sleeps instead of dying ({born.SleepLeft:0} s left, health {bear.Character.GetHealth():0})");
+        yield return StartCoroutine(MainShot("born_sleep", Look(bear.transform.position + Vector3.up * bear.Size, 180f, 7f * bear.Size, 1.5f)));
+
+        // Polled every frame, so the health is read in the frame it wakes, before any regen.
+        until = Time.realtimeSinceStartup + Cfg.HibernationSeconds.Value + 5f;
+        while (born.Sleeping && Time.realtimeSinceStartup < until) yield return null;
+        Cfg.HibernationSeconds.Value = seconds;
+        var share = bear.Character.GetHealth() / bear.Character.GetMaxHealth();
+        Check(!born.Sleeping && !bear.Character.IsDead(), "and wakes up again");
+        Check(Mathf.Abs(share - 0.3f) < 0.02f, $"with 30 % of its health ({share:P0})");
+        Check(born.Level == 4, $"still at level 4 ({born.Level})");
+        bear.NView.Destroy();
+        Flush();
+    }
 }

@@ -238,8 +238,8 @@ namespace BearRiding.Gameplay
         }
 
         /// <summary>
-        /// Returns hue, saturation and value offsets. The default covers pelt 0 and any other
-        /// value.
+        /// Returns hue, saturation and value offsets. The default covers pelt 2 (Honey) and any
+        /// other value.
         /// </summary>
         internal static (float, float, float) PeltShift(Pelt p)
         {

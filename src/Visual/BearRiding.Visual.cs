@@ -157,7 +157,7 @@ namespace BearRiding.Visual
             if (TackModel.IsHead(bone)) return false;            // the head keeps its face
 
             // Barding: a plate from the crest down over the point of the haunch.
-            if (TackRules.BardingOf(kind) != BardingKind.None
+            if (TackRules.BardingOf(kind) != Barding.None
                 && c.z > -1.95f && c.z < 1.2f && c.y > 1.3f)
                 return true;
 

@@ -1,0 +1,213 @@
+// Stand-in for the game's world and session types (EnvMan, ZoneSystem, WorldGenerator, Heightmap, Raven, FejdStartup,
+// ServerJoinData, PlayerProfile, FileHelpers, Game, World, SpawnSystem, LevelEffects). The world is flat meadow at
+// height 0 with no terrain, weather or sky to rebuild; profiles and worlds are small text files in the save folder.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using UnityEngine;
+
+// Time of day and weather; there is no sky, so the settings are only kept.
+public class EnvMan : MonoBehaviour
+{
+    public static EnvMan instance;
+    public bool m_debugTimeOfDay;
+    public float m_debugTime = 0.5f;
+    public string m_debugEnv = "";
+    void Awake() => instance = this;
+    void OnDestroy() { if (instance == this) instance = null; }
+}
+
+// The loaded zones: everything is loaded, and the ground is flat at height 0.
+public class ZoneSystem : MonoBehaviour
+{
+    public const float ZoneSize = 64f;
+    public static ZoneSystem instance;
+    public float m_waterLevel = -100f;
+    void Awake() => instance = this;
+    void OnDestroy() { if (instance == this) instance = null; }
+
+    public float GetGroundHeight(Vector3 p) => 0f;
+    public bool GetSolidHeight(Vector3 p, out float height) { height = 0f; return true; }
+    public bool IsZoneLoaded(Vector3 point) => true;
+    public static Vector2i GetZone(Vector3 p) => new Vector2i(Mathf.FloorToInt((p.x + ZoneSize / 2) / ZoneSize), Mathf.FloorToInt((p.z + ZoneSize / 2) / ZoneSize));
+}
+
+public class WorldGenerator
+{
+    public static WorldGenerator instance;
+    public World m_world;
+    public WorldGenerator(World world) { m_world = world; instance = this; }
+    public Heightmap.Biome GetBiome(Vector3 point) => Heightmap.Biome.Meadows;
+    public float GetHeight(float wx, float wy) => 0f;
+}
+
+public class Heightmap : MonoBehaviour
+{
+    public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512 }
+}
+
+// The tutorial raven; tutorials are only switched on or off.
+public class Raven : MonoBehaviour
+{
+    public static bool m_tutorialsEnabled = true;
+}
+
+public static class FileHelpers
+{
+    public enum FileSource { Auto, Local, Legacy, Cloud }
+}
+
+public class ServerJoinDataDedicated
+{
+    public string m_address;
+    public ServerJoinDataDedicated(string address) { m_address = address; }
+}
+
+public class ServerJoinData
+{
+    public ServerJoinDataDedicated m_dedicated;
+    public ServerJoinData(ServerJoinDataDedicated dedicated) { m_dedicated = dedicated; }
+}
+
+public class PlayerProfile
+{
+    public string m_filename;
+    public FileHelpers.FileSource m_fileSource;
+    public string m_playerName = "Stranger";
+    public bool m_firstSpawn = true;
+
+    public PlayerProfile(string filename = null, FileHelpers.FileSource fileSource = FileHelpers.FileSource.Auto)
+    {
+        m_filename = filename ?? "";
+        m_fileSource = fileSource;
+    }
+
+    public void SetName(string name) => m_playerName = name;
+    public string GetName() => m_playerName;
+    public string GetPath() => Path.Combine(Utils.GetSaveDataPath(m_fileSource), "characters", m_filename + ".fch");
+
+    public bool Save()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(GetPath()));
+        File.WriteAllLines(GetPath(), new[] { m_playerName, m_firstSpawn.ToString() });
+        return true;
+    }
+}
+
+public class World
+{
+    public string m_name = "";
+    public string m_seedName = "";
+    public int m_seed;
+    public FileHelpers.FileSource m_fileSource = FileHelpers.FileSource.Local;
+
+    public World(string name, string seed)
+    {
+        m_name = name;
+        m_seedName = seed;
+        m_seed = seed.GetStableHashCode();
+    }
+
+    public string GetMetaPath() => Path.Combine(Utils.GetSaveDataPath(m_fileSource), "worlds", m_name + ".fwl");
+
+    // Writes the world's name and seed; the terrain itself is not generated.
+    public void SaveWorldFWLData(DateTime now)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(GetMetaPath()));
+        File.WriteAllLines(GetMetaPath(), new[] { m_name, m_seedName, now.ToString("o") });
+    }
+}
+
+public class Game : MonoBehaviour
+{
+    public static Game instance;
+    public static int m_worldLevel;
+    public static string m_profileFilename;
+    public static FileHelpers.FileSource m_profileFileSource;
+    void Awake() => instance = this;
+    void OnDestroy() { if (instance == this) instance = null; }
+
+    public static void SetProfile(string filename, FileHelpers.FileSource fileSource)
+    {
+        m_profileFilename = filename;
+        m_profileFileSource = fileSource;
+    }
+}
+
+// The main menu. It stays for the whole session; starting a world loads the main scene once.
+public class FejdStartup : MonoBehaviour
+{
+    public static FejdStartup instance;
+    public World m_world;
+    public bool m_startingWorld;
+    public ServerJoinData m_joinServer;
+
+    void Awake() => instance = this;
+    void OnDestroy() { if (instance == this) instance = null; }
+
+    public void TransitionToMainScene()
+    {
+        if (m_world != null) new WorldGenerator(m_world);
+        if (UnityEngine.SceneManagement.SceneManager.GetActiveScene().name != "main") Boot.LoadMain();
+    }
+
+    public void SetServerToJoin(ServerJoinData server) => m_joinServer = server;
+
+    // There is no network to join: the game goes on in the local world.
+    public void JoinServer()
+    {
+        ZNet.SetServer(false, false, false, m_joinServer?.m_dedicated?.m_address ?? "", "", null);
+        TransitionToMainScene();
+    }
+}
+
+public class SpawnSystem : MonoBehaviour
+{
+    [Serializable]
+    public class SpawnData
+    {
+        public string m_name = "";
+        public bool m_enabled = true;
+        public GameObject m_prefab;
+        public Heightmap.Biome m_biome = Heightmap.Biome.Meadows;
+        public int m_biomeArea = 3;
+        public int m_maxSpawned = 1;
+        public float m_spawnInterval = 4f;
+        public float m_spawnChance = 100f;
+        public int m_groupSizeMin = 1;
+        public int m_groupSizeMax = 1;
+        public bool m_spawnAtNight = true;
+        public bool m_spawnAtDay = true;
+        public int m_minLevel = 1;
+        public int m_maxLevel = 1;
+        public string m_requiredGlobalKey = "";
+        public List<string> m_requiredEnvironments = new List<string>();
+        public bool m_inForest = true;
+        public bool m_outsideForest = true;
+        public float m_minAltitude = -1000f;
+        public float m_maxAltitude = 1000f;
+        public bool m_huntPlayer;
+    }
+}
+
+// The spawn tables of a world; nothing is spawned by them here.
+public class SpawnSystemList : MonoBehaviour
+{
+    public List<SpawnSystem.SpawnData> m_spawners = new List<SpawnSystem.SpawnData>();
+}
+
+// How a creature looks at each star level; kept as data (level looks are not drawn).
+public class LevelEffects : MonoBehaviour
+{
+    public List<LevelSetup> m_levelSetups = new List<LevelSetup>();
+
+    [Serializable]
+    public class LevelSetup
+    {
+        public float m_scale = 1f;
+        public float m_hue;
+        public float m_saturation;
+        public float m_value;
+        public GameObject m_enableObject;
+    }
+}

@@ -1,0 +1,91 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BearRiding.Gameplay;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+
+// The engine and the game are one static world: no two tests may step it at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BearRiding.Tests
+{
+    [CollectionDefinition("Game")]
+    public class GameCollection : ICollectionFixture<GameFixture> { }
+
+    /// <summary>
+    /// The game with the plugin, started once for the whole run by the example host in a fresh game folder, and a few
+    /// helpers the job tests share. Tests that change the world or a setting put it back.
+    /// </summary>
+    public sealed class GameFixture : IDisposable
+    {
+        public string GameDir { get; }
+        public string ConfigFile => Path.Combine(BepInEx.Paths.ConfigPath, BearRidingPlugin.PluginGuid + ".cfg");
+        public Player Player => Player.m_localPlayer;
+        /// <summary>What the player was told, newest last ("[Center] text").</summary>
+        public List<string> Messages => MessageHud.instance.m_messages;
+        /// <summary>The errors and warnings logged while the game started.</summary>
+        public List<string> StartProblems { get; }
+
+        public GameFixture()
+        {
+            GameDir = Path.Combine(Path.GetTempPath(), "BearRiding.Tests", Guid.NewGuid().ToString("N"));
+            Host.Start(new[] { "BearRiding.Tests" }, GameDir);
+            StartProblems = Host.Problems.ToList();
+        }
+
+        /// <summary>The run's game folder goes when the run is over.</summary>
+        public void Dispose()
+        {
+            try { Directory.Delete(GameDir, true); } catch (IOException) { }
+        }
+
+        public static void Frames(int count) { for (int i = 0; i < count; i++) Engine.Step(); }
+        public static void Run(float seconds) => Engine.Run(seconds);
+        public static bool RunUntil(Func<bool> done, float seconds) => Host.RunUntil(done, seconds);
+
+        /// <summary>A live copy of a registered prefab at a point on the ground, turned by yaw degrees.</summary>
+        public static GameObject Spawn(string prefab, Vector3 at, float yaw = 0f)
+        {
+            GameObject source = ZNetScene.instance.GetPrefab(prefab) ?? ObjectDB.instance.GetItemPrefab(prefab)
+                ?? throw new ArgumentException("no prefab " + prefab);
+            return Object.Instantiate(source, at, Quaternion.Euler(0f, yaw, 0f));
+        }
+
+        /// <summary>A tame bear, decided ordinary or Bearborn at once, standing still; its components have started.</summary>
+        public static BearGear TameBear(Vector3 at, float yaw = 0f, bool born = false, string prefab = "Bjorn")
+        {
+            GameObject bear = Spawn(prefab, at, yaw);
+            bear.GetComponent<ZNetView>().GetZDO().Set(Keys.Born, born ? 1 : -1, false);
+            bear.GetComponent<Tameable>().Tame();
+            bear.GetComponent<MonsterAI>().SetFollowTarget(null);
+            Frames(2);
+            return bear.GetComponent<BearGear>();
+        }
+
+        /// <summary>Puts an item into the player's inventory, crafted by the player at that quality.</summary>
+        public ItemDrop.ItemData Give(string prefab, int quality = 1, int amount = 1) =>
+            Player.GetInventory().AddItem(prefab, amount, quality, 0, Player.GetPlayerID(), Player.GetPlayerName());
+
+        /// <summary>Stands the player at a point, looking at another (as the player would turn to it).</summary>
+        public void Stand(Vector3 at, Vector3 lookAt)
+        {
+            Vector3 dir = lookAt - at;
+            dir.y = 0f;
+            Player.transform.position = at;
+            Player.transform.rotation = Quaternion.LookRotation(dir.normalized);
+            Player.SetLookDir(dir.normalized);
+        }
+
+        /// <summary>Removes what a test spawned, at once.</summary>
+        public static void Remove(Component c)
+        {
+            if (c == null) return;
+            ZNetView view = c.GetComponent<ZNetView>();
+            if (view != null && view.IsValid()) view.Destroy(); else Object.Destroy(c.gameObject);
+            Frames(1);
+        }
+    }
+}
