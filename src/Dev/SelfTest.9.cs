@@ -269,8 +269,7 @@ public partial class SelfTest : MonoBehaviour
         if (born == null) { Flush(); yield break; }
         var size1 = bear.Size;
         var max1 = bear.Character.GetMaxHealth();
-        // Healed first: its health was set before it was marked a Bearborn, whose bonus raised
-        // the maximum.
+        // Healed first, so the check below starts from full health.
         bear.Character.SetHealth(max1);
 
         // The experience of level 4 at once: three levels up, and a second for the scale to
