@@ -27,24 +27,19 @@ namespace BepInEx.Configuration
         public bool Equals(ConfigDefinition other) => other != null && Section == other.Section && Key == other.Key;
         public override bool Equals(object obj) => Equals(obj as ConfigDefinition);
         public override int GetHashCode() => (Section.GetHashCode() * 397) ^ Key.GetHashCode();
-        public static bool operator ==(ConfigDefinition a, ConfigDefinition b) => Equals(a, b);
-        public static bool operator !=(ConfigDefinition a, ConfigDefinition b) => !Equals(a, b);
         public override string ToString() => Section + "." + Key;
     }
 
     public class ConfigDescription
     {
-        public static ConfigDescription Empty { get; } = new ConfigDescription("");
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        /// <summary>Objects other plugins read, such as a configuration manager's attributes.</summary>
-        public object[] Tags { get; }
 
+        /// <summary>The tags (such as a configuration manager's attributes) are for other plugins; none reads them here.</summary>
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
         {
             Description = description ?? throw new ArgumentNullException(nameof(description));
             AcceptableValues = acceptableValues;
-            Tags = tags ?? new object[0];
         }
     }
 
@@ -53,7 +48,6 @@ namespace BepInEx.Configuration
         public Type ValueType { get; }
         protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         /// <summary>The comment line the .cfg shows for it.</summary>
         public abstract string ToDescriptionString();
     }
@@ -77,8 +71,6 @@ namespace BepInEx.Configuration
             if (MaxValue.CompareTo(value) < 0) return MaxValue;
             return value;
         }
-
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
 
         public override string ToDescriptionString() =>
             $"# Acceptable value range: From {TomlTypeConverter.ConvertToString(MinValue, typeof(T))} to {TomlTypeConverter.ConvertToString(MaxValue, typeof(T))}";
@@ -105,7 +97,7 @@ namespace BepInEx.Configuration
             ConfigFile = configFile ?? throw new ArgumentNullException(nameof(configFile));
             Definition = definition ?? throw new ArgumentNullException(nameof(definition));
             SettingType = settingType ?? throw new ArgumentNullException(nameof(settingType));
-            Description = description ?? ConfigDescription.Empty;
+            Description = description;
             if (Description.AcceptableValues != null && !SettingType.IsAssignableFrom(Description.AcceptableValues.ValueType))
                 throw new ArgumentException("The acceptable values are of another type than the setting.");
             DefaultValue = defaultValue;
@@ -132,7 +124,6 @@ namespace BepInEx.Configuration
             writer.WriteLine("# Setting type: " + SettingType.Name);
             writer.WriteLine("# Default value: " + TomlTypeConverter.ConvertToString(DefaultValue, SettingType));
             if (Description.AcceptableValues != null) writer.WriteLine(Description.AcceptableValues.ToDescriptionString());
-            else if (SettingType.IsEnum) writer.WriteLine("# Acceptable values: " + string.Join(", ", Enum.GetNames(SettingType)));
         }
     }
 
@@ -180,113 +171,86 @@ namespace BepInEx.Configuration
     {
         internal static readonly ManualLogSource Log = Logger.CreateLogSource("BepInEx");
 
-        readonly object _ioLock = new object();
         readonly Dictionary<ConfigDefinition, ConfigEntryBase> _entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
         /// <summary>Values read from the file whose settings are not bound (yet); written back as they are.</summary>
-        protected Dictionary<ConfigDefinition, string> OrphanedEntries { get; } = new Dictionary<ConfigDefinition, string>();
+        readonly Dictionary<ConfigDefinition, string> _orphaned = new Dictionary<ConfigDefinition, string>();
 
         public string ConfigFilePath { get; }
         public BepInPlugin OwnerMetadata { get; }
         public bool SaveOnConfigSet { get; set; } = true;
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
-        public event EventHandler ConfigReloaded;
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
-
-        public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
+        public ConfigFile(string configPath, BepInPlugin ownerMetadata)
         {
-            if (configPath == null) throw new ArgumentNullException(nameof(configPath));
             ConfigFilePath = Path.GetFullPath(configPath);
             OwnerMetadata = ownerMetadata;
-            if (File.Exists(ConfigFilePath)) Reload();
-            else if (saveOnInit) Save();
+            if (File.Exists(ConfigFilePath)) Load();
         }
 
-        public ICollection<ConfigDefinition> Keys { get { lock (_ioLock) return _entries.Keys.ToList(); } }
-        public int Count { get { lock (_ioLock) return _entries.Count; } }
-        public bool ContainsKey(ConfigDefinition key) { lock (_ioLock) return _entries.ContainsKey(key); }
-        public ConfigEntryBase this[ConfigDefinition key] { get { lock (_ioLock) return _entries[key]; } }
-        public ConfigEntryBase this[string section, string key] => this[new ConfigDefinition(section, key)];
+        public ICollection<ConfigDefinition> Keys => _entries.Keys.ToList();
+        public bool ContainsKey(ConfigDefinition key) => _entries.ContainsKey(key);
+        public ConfigEntryBase this[ConfigDefinition key] => _entries[key];
 
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null) =>
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription) =>
             Bind(new ConfigDefinition(section, key), defaultValue, configDescription);
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
 
-        public ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription configDescription = null)
+        ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription configDescription)
         {
-            if (!TomlTypeConverter.CanConvert(typeof(T)))
-                throw new ArgumentException($"Type {typeof(T)} is not supported by the config system.");
-            lock (_ioLock)
+            if (_entries.TryGetValue(configDefinition, out var existing))
+                return existing as ConfigEntry<T> ?? throw new InvalidOperationException($"{configDefinition} is already bound as {existing.SettingType.Name}.");
+            var entry = new ConfigEntry<T>(this, configDefinition, defaultValue, configDescription);
+            _entries[configDefinition] = entry;
+            // The value a player left in the file wins over the default.
+            if (_orphaned.TryGetValue(configDefinition, out var saved))
             {
-                if (_entries.TryGetValue(configDefinition, out var existing))
-                    return existing as ConfigEntry<T> ?? throw new InvalidOperationException($"{configDefinition} is already bound as {existing.SettingType.Name}.");
-                var entry = new ConfigEntry<T>(this, configDefinition, defaultValue, configDescription);
-                _entries[configDefinition] = entry;
-                // The value a player left in the file wins over the default.
-                if (OrphanedEntries.TryGetValue(configDefinition, out var saved))
-                {
-                    entry.SetSerializedValue(saved);
-                    OrphanedEntries.Remove(configDefinition);
-                }
-                if (SaveOnConfigSet) Save();
-                return entry;
+                entry.SetSerializedValue(saved);
+                _orphaned.Remove(configDefinition);
             }
+            if (SaveOnConfigSet) Save();
+            return entry;
         }
 
-        /// <summary>Reads the file again: bound settings take its values (raising SettingChanged where they change), the rest are kept for a later bind.</summary>
-        public void Reload()
+        /// <summary>Reads the file; its values are kept for the settings bound later.</summary>
+        void Load()
         {
-            lock (_ioLock)
+            string section = "";
+            foreach (var raw in File.ReadAllLines(ConfigFilePath))
             {
-                OrphanedEntries.Clear();
-                string section = "";
-                foreach (var raw in File.ReadAllLines(ConfigFilePath))
-                {
-                    var line = raw.Trim();
-                    if (line.Length == 0 || line.StartsWith("#")) continue;
-                    if (line.StartsWith("[") && line.EndsWith("]")) { section = line.Substring(1, line.Length - 2); continue; }
-                    int eq = line.IndexOf('=');
-                    if (eq <= 0 || section.Length == 0) continue;
-                    var definition = new ConfigDefinition(section, line.Substring(0, eq).Trim());
-                    var value = line.Substring(eq + 1).Trim();
-                    if (_entries.TryGetValue(definition, out var entry)) entry.SetSerializedValue(value);
-                    else OrphanedEntries[definition] = value;
-                }
+                var line = raw.Trim();
+                if (line.Length == 0 || line.StartsWith("#")) continue;
+                if (line.StartsWith("[") && line.EndsWith("]")) { section = line.Substring(1, line.Length - 2); continue; }
+                int eq = line.IndexOf('=');
+                if (eq <= 0 || section.Length == 0) continue;
+                _orphaned[new ConfigDefinition(section, line.Substring(0, eq).Trim())] = line.Substring(eq + 1).Trim();
             }
-            ConfigReloaded?.Invoke(this, EventArgs.Empty);
         }
 
         /// <summary>Writes every setting, grouped by section, with its description, type, default and range.</summary>
-        public void Save()
+        void Save()
         {
-            lock (_ioLock)
+            var dir = Path.GetDirectoryName(ConfigFilePath);
+            if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
+            var text = new StringWriter(CultureInfo.InvariantCulture) { NewLine = "\n" };
+            text.WriteLine($"## Settings file was created by plugin {OwnerMetadata.Name} v{OwnerMetadata.Version}");
+            text.WriteLine($"## Plugin GUID: {OwnerMetadata.GUID}");
+            text.WriteLine();
+            var all = _entries.Select(e => (e.Key, Entry: e.Value, Value: e.Value.GetSerializedValue()))
+                .Concat(_orphaned.Select(o => (o.Key, Entry: (ConfigEntryBase)null, o.Value)));
+            foreach (var group in all.GroupBy(e => e.Key.Section).OrderBy(g => g.Key, StringComparer.Ordinal))
             {
-                var dir = Path.GetDirectoryName(ConfigFilePath);
-                if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-                var text = new StringWriter(CultureInfo.InvariantCulture) { NewLine = "\n" };
-                if (OwnerMetadata != null)
+                text.WriteLine($"[{group.Key}]");
+                foreach (var (definition, entry, value) in group)
                 {
-                    text.WriteLine($"## Settings file was created by plugin {OwnerMetadata.Name} v{OwnerMetadata.Version}");
-                    text.WriteLine($"## Plugin GUID: {OwnerMetadata.GUID}");
                     text.WriteLine();
+                    entry?.WriteDescription(text);
+                    text.WriteLine($"{definition.Key} = {value}");
                 }
-                var all = _entries.Select(e => (e.Key, Entry: e.Value, Value: e.Value.GetSerializedValue()))
-                    .Concat(OrphanedEntries.Select(o => (o.Key, Entry: (ConfigEntryBase)null, o.Value)));
-                foreach (var group in all.GroupBy(e => e.Key.Section).OrderBy(g => g.Key, StringComparer.Ordinal))
-                {
-                    text.WriteLine($"[{group.Key}]");
-                    foreach (var (definition, entry, value) in group)
-                    {
-                        text.WriteLine();
-                        entry?.WriteDescription(text);
-                        text.WriteLine($"{definition.Key} = {value}");
-                    }
-                    text.WriteLine();
-                }
-                File.WriteAllText(ConfigFilePath, text.ToString(), new UTF8Encoding(false));
+                text.WriteLine();
             }
+            File.WriteAllText(ConfigFilePath, text.ToString(), new UTF8Encoding(false));
         }
 
         internal void OnSettingChanged(object sender, ConfigEntryBase changedEntry)
@@ -296,21 +260,16 @@ namespace BepInEx.Configuration
         }
     }
 
-    /// <summary>The text form of setting values in the .cfg, invariant culture; supports the plain types, enums and KeyboardShortcut.</summary>
+    /// <summary>The text form of setting values in the .cfg, invariant culture: strings, bools, numbers and KeyboardShortcut.</summary>
     public static class TomlTypeConverter
     {
-        public static bool CanConvert(Type type) =>
-            type == typeof(string) || type == typeof(KeyboardShortcut) || type.IsEnum || type.IsPrimitive || type == typeof(decimal);
-
         public static string ConvertToString(object value, Type valueType)
         {
             if (valueType == typeof(string)) return Escape((string)value ?? "");
             if (valueType == typeof(bool)) return (bool)value ? "true" : "false";
             if (valueType == typeof(KeyboardShortcut)) return ((KeyboardShortcut)value).Serialize();
             if (valueType == typeof(float)) return ((float)value).ToString("R", CultureInfo.InvariantCulture);
-            if (valueType == typeof(double)) return ((double)value).ToString("R", CultureInfo.InvariantCulture);
-            if (CanConvert(valueType)) return Convert.ToString(value, CultureInfo.InvariantCulture);
-            throw new InvalidOperationException("Cannot convert from type " + valueType);
+            return Convert.ToString(value, CultureInfo.InvariantCulture);
         }
 
         public static object ConvertToValue(string value, Type valueType)
@@ -318,9 +277,7 @@ namespace BepInEx.Configuration
             if (valueType == typeof(string)) return Unescape(value);
             if (valueType == typeof(bool)) return bool.Parse(value);
             if (valueType == typeof(KeyboardShortcut)) return KeyboardShortcut.Deserialize(value);
-            if (valueType.IsEnum) return Enum.Parse(valueType, value, true);
-            if (CanConvert(valueType)) return Convert.ChangeType(value, valueType, CultureInfo.InvariantCulture);
-            throw new InvalidOperationException("Cannot convert to type " + valueType);
+            return Convert.ChangeType(value, valueType, CultureInfo.InvariantCulture);
         }
 
         // A string value stays on one line: backslashes and line breaks are escaped.

@@ -23,9 +23,6 @@ namespace BepInEx.Configuration
         /// <summary>True in the frame the main key goes down while every modifier is held.</summary>
         public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && Modifiers.All(Input.GetKey);
 
-        /// <summary>True while the main key and every modifier are held.</summary>
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && Modifiers.All(Input.GetKey);
-
         /// <summary>"F", or "LeftShift + F" with a modifier: the modifiers first, the main key last.</summary>
         public string Serialize() => MainKey == KeyCode.None ? "None" : string.Join(" + ", Modifiers.Concat(new[] { MainKey }));
 

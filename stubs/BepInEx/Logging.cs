@@ -5,7 +5,7 @@ using System.Collections.Generic;
 namespace BepInEx.Logging
 {
     [Flags]
-    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
+    public enum LogLevel { Fatal = 1, Error = 2, Warning = 4, Info = 16 }
 
     public interface ILogListener
     {
@@ -16,20 +16,12 @@ namespace BepInEx.Logging
     {
         /// <summary>Where every source's lines go; the console is there from the start, a host may add its own.</summary>
         public static ICollection<ILogListener> Listeners { get; } = new List<ILogListener> { new ConsoleLogListener() };
-        public static ICollection<ManualLogSource> Sources { get; } = new List<ManualLogSource>();
 
-        public static ManualLogSource CreateLogSource(string sourceName)
-        {
-            var source = new ManualLogSource(sourceName);
-            lock (Sources) Sources.Add(source);
-            return source;
-        }
+        public static ManualLogSource CreateLogSource(string sourceName) => new ManualLogSource(sourceName);
 
         internal static void Dispatch(object sender, LogEventArgs e)
         {
-            ILogListener[] listeners;
-            lock (Listeners) listeners = new List<ILogListener>(Listeners).ToArray();
-            foreach (var l in listeners) l.LogEvent(sender, e);
+            foreach (var l in new List<ILogListener>(Listeners)) l.LogEvent(sender, e);
         }
     }
 
@@ -41,23 +33,14 @@ namespace BepInEx.Logging
     public class ManualLogSource
     {
         public string SourceName { get; }
-        public event EventHandler<LogEventArgs> LogEvent;
 
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
 
-        public void Log(LogLevel level, object data)
-        {
-            var e = new LogEventArgs(data, level, this);
-            LogEvent?.Invoke(this, e);
-            Logger.Dispatch(this, e);
-        }
+        public void Log(LogLevel level, object data) => Logger.Dispatch(this, new LogEventArgs(data, level, this));
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 
     public class LogEventArgs : EventArgs

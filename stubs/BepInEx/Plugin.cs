@@ -58,18 +58,14 @@ namespace BepInEx
     /// <summary>The loader's folders; the host sets them before it loads a plugin.</summary>
     public static class Paths
     {
-        public static string GameRootPath { get; set; } = "";
-        public static string BepInExRootPath { get; set; } = "BepInEx";
-        public static string ConfigPath { get; set; } = Path.Combine("BepInEx", "config");
+        public static string ConfigPath { get; private set; } = Path.Combine("BepInEx", "config");
         public static string PluginPath { get; set; } = Path.Combine("BepInEx", "plugins");
 
         /// <summary>Lays the loader's folders under a game root, as an installed BepInEx has them.</summary>
         public static void SetGameRoot(string root)
         {
-            GameRootPath = root;
-            BepInExRootPath = Path.Combine(root, "BepInEx");
-            ConfigPath = Path.Combine(BepInExRootPath, "config");
-            PluginPath = Path.Combine(BepInExRootPath, "plugins");
+            ConfigPath = Path.Combine(root, "BepInEx", "config");
+            PluginPath = Path.Combine(root, "BepInEx", "plugins");
             Directory.CreateDirectory(ConfigPath);
             Directory.CreateDirectory(PluginPath);
         }
@@ -97,7 +93,7 @@ namespace BepInEx
             }
             Info = info;
             Logger = BepInEx.Logging.Logger.CreateLogSource(metadata.Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false, metadata);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), metadata);
         }
     }
 }

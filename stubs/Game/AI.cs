@@ -8,14 +8,9 @@ using UnityEngine;
 public class BaseAI : MonoBehaviour
 {
     public float m_viewRange = 50f;
-    public float m_viewAngle = 90f;
-    public float m_hearRange = 9999f;
     public EffectList m_alertedEffects = new EffectList();
     public EffectList m_idleSound = new EffectList();
-    public float m_idleSoundInterval = 5f;
-    public float m_idleSoundChance = 0.5f;
     public string m_pathAgentType = "Humanoid";
-    public float m_moveMinAngle = 10f;
     public float m_jumpInterval;
     public float m_randomMoveInterval = 5f;
     public float m_randomMoveRange = 4f;
@@ -47,7 +42,6 @@ public class BaseAI : MonoBehaviour
     // played: there is no audio.)
     public virtual bool UpdateAI(float dt) => m_nview != null && m_nview.IsValid() && m_nview.IsOwner();
 
-    public Character GetCharacter() => m_character;
     public GameObject GetFollowTarget() => m_follow;
     public void SetFollowTarget(GameObject go) => m_follow = go;
 

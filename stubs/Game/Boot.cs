@@ -35,10 +35,8 @@ public static class Boot
     {
         if (ZNet.instance != null) return;
         SceneManager.LoadScene("main");
-        if (WorldGenerator.instance == null)
-            new WorldGenerator(FejdStartup.instance != null && FejdStartup.instance.m_world != null ? FejdStartup.instance.m_world : new World("Meadow", "BearRiding"));
+        if (WorldGenerator.instance == null) new WorldGenerator();
         new GameObject("ZNet").AddComponent<ZNet>();
-        new GameObject("_GameMain").AddComponent<Game>();
         new GameObject("ObjectDB").AddComponent<ObjectDB>();
         new GameObject("ZNetScene").AddComponent<ZNetScene>();
         var hud = new GameObject("Hud");

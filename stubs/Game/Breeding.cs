@@ -163,12 +163,10 @@ public class CharacterDrop : MonoBehaviour
         public int m_amountMin = 1;
         public int m_amountMax = 1;
         public float m_chance = 1f;
-        public bool m_onePerPlayer;
         public bool m_levelMultiplier = true;
     }
 
     public List<Drop> m_drops = new List<Drop>();
-    public bool m_dropsEnabled = true;
 
     public Character m_character;
 
@@ -181,7 +179,7 @@ public class CharacterDrop : MonoBehaviour
     void OnDeath()
     {
         ZNetView view = GetComponent<ZNetView>();
-        if (!m_dropsEnabled || (view != null && view.IsValid() && !view.IsOwner())) return;
+        if (view != null && view.IsValid() && !view.IsOwner()) return;
         Vector3 center = transform.position + Vector3.up * 0.75f;
         foreach (KeyValuePair<GameObject, int> drop in GenerateDropList())
             for (int i = 0; i < drop.Value; i++)
@@ -200,7 +198,7 @@ public class CharacterDrop : MonoBehaviour
         foreach (Drop d in m_drops)
         {
             if (d == null || d.m_prefab == null || UnityEngine.Random.value > d.m_chance) continue;
-            int amount = d.m_onePerPlayer ? Mathf.Max(1, Player.GetAllPlayers().Count) : UnityEngine.Random.Range(d.m_amountMin, d.m_amountMax + 1);
+            int amount = UnityEngine.Random.Range(d.m_amountMin, d.m_amountMax + 1);
             if (d.m_levelMultiplier) amount *= level;
             if (amount > 0) list.Add(new KeyValuePair<GameObject, int>(d.m_prefab, amount));
         }

@@ -9,8 +9,6 @@ public class GameCamera : MonoBehaviour
     public static GameCamera instance;
 
     public float m_distance = 4f;
-    public float m_minDistance = 1f;
-    public float m_maxDistance = 6f;
     public float m_smoothness = 0.1f;
     public bool m_cameraShakeEnabled = true;
     public float m_shakeIntensity;
@@ -67,6 +65,5 @@ public class ZSyncAnimation : MonoBehaviour
     public bool GetBool(int hash) => m_animator != null && m_animator.GetBool(hash);
     public bool GetBool(string name) => GetBool(GetHash(name));
     public void SetFloat(int hash, float value) { if (m_animator != null) m_animator.SetFloat(hash, value); }
-    public void SetFloat(string name, float value) => SetFloat(GetHash(name), value);
     public void SetTrigger(string name) { if (m_animator != null) m_animator.SetTrigger(GetHash(name)); }
 }

@@ -7,8 +7,8 @@ using UnityEngine;
 
 public class Character : MonoBehaviour
 {
-    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss, MistlandsMonsters, Dverger, PlayerSpawned, TrainingDummy }
-    public enum GroundTiltType { None, Pitch, Full, PitchRaycast, FullRaycast, Flying }
+    public enum Faction { Players, AnimalsVeg, ForestMonsters, PlainsMonsters }
+    public enum GroundTiltType { None, Pitch }
 
     static readonly List<Character> s_characters = new List<Character>();
 
@@ -17,7 +17,6 @@ public class Character : MonoBehaviour
     public Faction m_faction = Faction.AnimalsVeg;
     public bool m_boss;
     public Transform m_eye;
-    public float m_crouchSpeed = 2f;
     public float m_walkSpeed = 1.6f;
     public float m_speed = 4f;
     public float m_turnSpeed = 300f;
@@ -38,7 +37,6 @@ public class Character : MonoBehaviour
     public float m_health = 10f;
     public HitData.DamageModifiers m_damageModifiers;
     public GroundTiltType m_groundTilt;
-    public EffectList m_hitEffects = new EffectList();
     public EffectList m_deathEffects = new EffectList();
 
     // Runtime state.
@@ -47,7 +45,6 @@ public class Character : MonoBehaviour
     public Collider m_collider;
     public ZSyncAnimation m_zanim;
     public Animator m_animator;
-    public BaseAI m_baseAI;
     public SEMan m_seman;
     public Action m_onDeath;
     public Vector3 m_moveDir;
@@ -73,8 +70,7 @@ public class Character : MonoBehaviour
         m_collider = GetComponent<Collider>();
         m_zanim = GetComponent<ZSyncAnimation>();
         m_animator = GetComponentInChildren<Animator>();
-        m_baseAI = GetComponent<BaseAI>();
-        m_seman = new SEMan(this, m_nview);
+        m_seman = new SEMan(this);
         m_lookDir = transform.forward;
         m_lookYaw = Quaternion.LookRotation(Flat(transform.forward, Vector3.forward));
         if (m_eye == null) m_eye = transform.Find("EyePos");
@@ -163,7 +159,6 @@ public class Character : MonoBehaviour
     public void SetMoveDir(Vector3 dir) => m_moveDir = dir;
     public void SetRun(bool run) => m_run = run;
     public void SetWalk(bool walk) => m_walk = walk;
-    public bool IsRunning() => m_run && m_moveDir.sqrMagnitude > 0.01f;
 
     public void SetLookDir(Vector3 dir, float transitionTime = 0f)
     {
@@ -261,10 +256,7 @@ public class Character : MonoBehaviour
     public virtual bool InGodMode() => false;
     public object GetStandingOnShip() => null;
     public bool IsAttachedToShip() => false;
-    public BaseAI GetBaseAI() => m_baseAI;
-    public Faction GetFaction() => m_faction;
-    public string GetGroup() => m_group;
-    public SEMan GetSEMan() => m_seman ?? (m_seman = new SEMan(this, m_nview));
+    public SEMan GetSEMan() => m_seman ?? (m_seman = new SEMan(this));
     public string GetHoverName() => Localization.instance.Localize(m_name);
 
     // A creature has nobody to tell; Player shows it on the screen.
@@ -297,11 +289,7 @@ public class Character : MonoBehaviour
         if (IsDead() || m_nview == null || !m_nview.IsValid()) return;
         float damage = hit.GetTotalDamage();
         m_lastHit = hit;
-        if (damage > 0f)
-        {
-            m_nview.GetZDO().Set(ZDOVars.s_health, GetHealth() - damage);
-            if (triggerEffects) m_hitEffects?.Create(hit.m_point, Quaternion.identity, transform);
-        }
+        if (damage > 0f) m_nview.GetZDO().Set(ZDOVars.s_health, GetHealth() - damage);
         CheckDeath();
     }
 

@@ -7,107 +7,59 @@ using UnityEngine;
 
 public class HitData
 {
-    public enum DamageModifier { Normal, Resistant, Weak, Immune, Ignore, VeryResistant, VeryWeak, SlightlyResistant, SlightlyWeak }
-
-    [Flags]
-    public enum DamageType { Blunt = 1, Slash = 2, Pierce = 4, Chop = 8, Pickaxe = 16, Fire = 32, Frost = 64, Lightning = 128, Poison = 256, Spirit = 512 }
+    public enum DamageModifier { Normal, Resistant, Weak, Immune, VeryWeak }
 
     [Serializable]
     public struct DamageTypes
     {
-        public float m_damage, m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
-
-        public DamageTypes Clone() => this;
+        public float m_damage, m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_frost;
 
         public void Modify(float multiplier)
         {
             m_damage *= multiplier; m_blunt *= multiplier; m_slash *= multiplier; m_pierce *= multiplier;
-            m_chop *= multiplier; m_pickaxe *= multiplier; m_fire *= multiplier; m_frost *= multiplier;
-            m_lightning *= multiplier; m_poison *= multiplier; m_spirit *= multiplier;
+            m_chop *= multiplier; m_pickaxe *= multiplier; m_frost *= multiplier;
         }
 
         // What a creature takes: everything but the tool damages (chop, pickaxe).
-        public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
-
-        public override string ToString() =>
-            $"dmg {m_damage} blunt {m_blunt} slash {m_slash} pierce {m_pierce} chop {m_chop} pick {m_pickaxe} fire {m_fire} frost {m_frost} lightning {m_lightning} poison {m_poison} spirit {m_spirit}";
+        public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_frost;
     }
 
     [Serializable]
     public struct DamageModifiers
     {
-        public DamageModifier m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
-
-        public DamageModifier GetModifier(DamageType type)
-        {
-            switch (type)
-            {
-                case DamageType.Blunt: return m_blunt;
-                case DamageType.Slash: return m_slash;
-                case DamageType.Pierce: return m_pierce;
-                case DamageType.Chop: return m_chop;
-                case DamageType.Pickaxe: return m_pickaxe;
-                case DamageType.Fire: return m_fire;
-                case DamageType.Frost: return m_frost;
-                case DamageType.Lightning: return m_lightning;
-                case DamageType.Poison: return m_poison;
-                case DamageType.Spirit: return m_spirit;
-                default: return DamageModifier.Normal;
-            }
-        }
+        public DamageModifier m_blunt, m_slash, m_pierce, m_pickaxe, m_fire, m_frost, m_poison;
 
         public static float Factor(DamageModifier mod)
         {
             switch (mod)
             {
                 case DamageModifier.Resistant: return 0.5f;
-                case DamageModifier.VeryResistant: return 0.25f;
-                case DamageModifier.SlightlyResistant: return 0.75f;
                 case DamageModifier.Weak: return 1.5f;
                 case DamageModifier.VeryWeak: return 2f;
-                case DamageModifier.SlightlyWeak: return 1.25f;
-                case DamageModifier.Immune:
-                case DamageModifier.Ignore: return 0f;
+                case DamageModifier.Immune: return 0f;
                 default: return 1f;
             }
         }
     }
 
     public DamageTypes m_damage;
-    public bool m_dodgeable, m_blockable;
-    public float m_pushForce;
-    public float m_backstabBonus = 1f;
-    public float m_staggerMultiplier = 1f;
     public Vector3 m_point;
     public Vector3 m_dir;
-    public string m_statusEffect = "";
     public Collider m_hitCollider;
     public short m_toolTier;
-    public ZDOID m_attacker = ZDOID.None;
     public Character m_attackerCharacter;
 
     public HitData Clone() => (HitData)MemberwiseClone();
 
-    public void SetAttacker(Character attacker)
-    {
-        m_attackerCharacter = attacker;
-        ZDO zdo = attacker != null && attacker.m_nview != null ? attacker.m_nview.GetZDO() : null;
-        m_attacker = zdo != null ? zdo.m_uid : ZDOID.None;
-    }
+    public void SetAttacker(Character attacker) => m_attackerCharacter = attacker;
 
-    // The attacker while it lives, found by its network id.
-    public Character GetAttacker()
-    {
-        if (m_attackerCharacter != null) return m_attackerCharacter;
-        if (m_attacker.IsNone() || ZNetScene.instance == null) return null;
-        GameObject go = ZNetScene.instance.FindInstance(m_attacker);
-        return go != null ? go.GetComponent<Character>() : null;
-    }
+    // The attacker while it lives.
+    public Character GetAttacker() => m_attackerCharacter != null ? m_attackerCharacter : null;
 
     public float GetTotalDamage() => m_damage.GetTotalDamage();
-    public void ApplyModifier(float multiplier) => m_damage.Modify(multiplier);
 
-    // Each damage type is scaled by the target's modifier for it; the modifier of the largest type is reported.
+    // Each damage type is scaled by the target's modifier for it (chop by none); the modifier of the largest type is
+    // reported.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ApplyResistance(DamageModifiers modifiers, out DamageModifier significantModifier)
     {
@@ -116,13 +68,9 @@ public class HitData
         Scale(ref m_damage.m_blunt, modifiers.m_blunt, ref biggest, ref significantModifier);
         Scale(ref m_damage.m_slash, modifiers.m_slash, ref biggest, ref significantModifier);
         Scale(ref m_damage.m_pierce, modifiers.m_pierce, ref biggest, ref significantModifier);
-        Scale(ref m_damage.m_chop, modifiers.m_chop, ref biggest, ref significantModifier);
+        Scale(ref m_damage.m_chop, DamageModifier.Normal, ref biggest, ref significantModifier);
         Scale(ref m_damage.m_pickaxe, modifiers.m_pickaxe, ref biggest, ref significantModifier);
-        Scale(ref m_damage.m_fire, modifiers.m_fire, ref biggest, ref significantModifier);
         Scale(ref m_damage.m_frost, modifiers.m_frost, ref biggest, ref significantModifier);
-        Scale(ref m_damage.m_lightning, modifiers.m_lightning, ref biggest, ref significantModifier);
-        Scale(ref m_damage.m_poison, modifiers.m_poison, ref biggest, ref significantModifier);
-        Scale(ref m_damage.m_spirit, modifiers.m_spirit, ref biggest, ref significantModifier);
     }
 
     static void Scale(ref float damage, DamageModifier mod, ref float biggest, ref DamageModifier significant)
@@ -139,11 +87,7 @@ public class HitData
         m_damage.m_blunt = ApplyArmor(m_damage.m_blunt, ac);
         m_damage.m_slash = ApplyArmor(m_damage.m_slash, ac);
         m_damage.m_pierce = ApplyArmor(m_damage.m_pierce, ac);
-        m_damage.m_fire = ApplyArmor(m_damage.m_fire, ac);
         m_damage.m_frost = ApplyArmor(m_damage.m_frost, ac);
-        m_damage.m_lightning = ApplyArmor(m_damage.m_lightning, ac);
-        m_damage.m_poison = ApplyArmor(m_damage.m_poison, ac);
-        m_damage.m_spirit = ApplyArmor(m_damage.m_spirit, ac);
     }
 
     public static float ApplyArmor(float dmg, float ac)
@@ -158,21 +102,13 @@ public class StatusEffect : ScriptableObject
 {
     public string m_name = "";
     public string m_tooltip = "";
-    public Sprite m_icon;
     public float m_ttl;
-    public string m_startMessage = "";
-    public EffectList m_startEffects = new EffectList();
     public float m_time;
-    public Character m_character;
 
     public int NameHash() => name.GetStableHashCode();
-    public virtual void Setup(Character character) { m_character = character; m_time = 0f; }
-    public virtual void UpdateStatusEffect(float dt) => m_time += dt;
-    public virtual bool IsDone() => m_ttl > 0f && m_time > m_ttl;
+    public void UpdateStatusEffect(float dt) => m_time += dt;
+    public bool IsDone() => m_ttl > 0f && m_time > m_ttl;
     public void ResetTime() => m_time = 0f;
-    public float GetRemaningTime() => m_ttl - m_time;
-    public virtual void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir) { }
-    public virtual void Stop() { }
 }
 
 // The status effects on one character, ticked by the character's Update.
@@ -184,10 +120,9 @@ public class SEMan
     public static readonly int s_statusEffectSmoked = "Smoked".GetStableHashCode();
 
     public Character m_character;
-    public ZNetView m_nview;
     public List<StatusEffect> m_statusEffects = new List<StatusEffect>();
 
-    public SEMan(Character character, ZNetView nview) { m_character = character; m_nview = nview; }
+    public SEMan(Character character) => m_character = character;
 
     public StatusEffect AddStatusEffect(int nameHash, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f)
     {
@@ -204,7 +139,7 @@ public class SEMan
         if (have != null) { if (resetTime) have.ResetTime(); return have; }
         StatusEffect se = UnityEngine.Object.Instantiate(statusEffect);
         se.name = statusEffect.name;
-        se.Setup(m_character);
+        se.ResetTime();
         m_statusEffects.Add(se);
         return se;
     }
@@ -213,37 +148,32 @@ public class SEMan
     {
         StatusEffect se = GetStatusEffect(nameHash);
         if (se == null) return false;
-        se.Stop();
         m_statusEffects.Remove(se);
         return true;
     }
 
     public StatusEffect GetStatusEffect(int nameHash) => m_statusEffects.Find(s => s != null && s.NameHash() == nameHash);
     public bool HaveStatusEffect(int nameHash) => GetStatusEffect(nameHash) != null;
-    public List<StatusEffect> GetStatusEffects() => m_statusEffects;
 
     public void Update(float dt)
     {
         foreach (StatusEffect se in m_statusEffects.ToArray())
         {
             se.UpdateStatusEffect(dt);
-            if (se.IsDone()) { se.Stop(); m_statusEffects.Remove(se); }
+            if (se.IsDone()) m_statusEffects.Remove(se);
         }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ApplyStatusEffectSpeedMods(ref float speed, Vector3 dir)
-    {
-        float baseSpeed = speed;
-        foreach (StatusEffect se in m_statusEffects) se.ModifySpeed(baseSpeed, ref speed, m_character, dir);
-    }
+    // No status effect of this stand-in changes speed; the hook is where the plugin adds its own.
+    public void ApplyStatusEffectSpeedMods(ref float speed, Vector3 dir) { }
 }
 
 // A melee swing of a weapon: it lands (OnAttackTrigger) m_triggerTime after the start and ends after m_duration.
 [Serializable]
 public class Attack
 {
-    public enum AttackType { Horizontal, Vertical, Projectile, None, Area, TriggerProjectile }
+    public enum AttackType { Horizontal }
 
     public static readonly int m_attackMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "piece_nonsolid",
         "character", "hitbox", "character_noenv", "vehicle");
@@ -256,8 +186,6 @@ public class Attack
     public float m_attackStamina = 20f;
     public bool m_hitTerrain = true;
     public bool m_hitFriendly;
-    public float m_damageMultiplier = 1f;
-    public float m_forceMultiplier = 1f;
     public float m_attackRange = 1.5f;
     public float m_attackHeight = 0.6f;
     public float m_attackOffset;
@@ -268,22 +196,19 @@ public class Attack
     public float m_triggerTime = 0.3f;
     public float m_duration = 0.8f;
     public EffectList m_startEffect = new EffectList();
-    public EffectList m_hitEffect = new EffectList();
 
     // Runtime state of a started attack.
     public Humanoid m_character;
-    public Rigidbody m_body;
-    public ZSyncAnimation m_zanim;
     public ItemDrop.ItemData m_weapon;
     public float m_time;
     public bool m_triggered;
 
     public Attack Clone() => (Attack)MemberwiseClone();
 
-    public bool Start(Humanoid character, Rigidbody body, ZSyncAnimation zanim, ItemDrop.ItemData weapon)
+    public bool Start(Humanoid character, ZSyncAnimation zanim, ItemDrop.ItemData weapon)
     {
         if (character == null || weapon == null) return false;
-        m_character = character; m_body = body; m_zanim = zanim; m_weapon = weapon;
+        m_character = character; m_weapon = weapon;
         m_time = 0f; m_triggered = false;
         if (!string.IsNullOrEmpty(m_attackAnimation)) zanim?.SetTrigger(m_attackAnimation);
         m_startEffect?.Create(character.transform.position, character.transform.rotation, character.transform);
@@ -329,16 +254,13 @@ public class Attack
             {
                 m_damage = m_weapon.GetDamage(),
                 m_toolTier = (short)m_weapon.m_shared.m_toolTier,
-                m_pushForce = m_weapon.m_shared.m_attackForce * m_forceMultiplier,
                 m_dir = to.sqrMagnitude > 0.01f ? to.normalized : forward,
                 m_hitCollider = c.m_collider,
             };
-            hit.m_damage.Modify(m_damageMultiplier);
             hit.m_point = c.m_collider != null ? c.m_collider.ClosestPoint(origin.position + Vector3.up * m_attackHeight) : c.transform.position;
             hit.SetAttacker(m_character);
             c.Damage(hit);
             m_weapon.m_shared.m_hitEffect?.Create(hit.m_point, Quaternion.identity);
-            m_hitEffect?.Create(hit.m_point, Quaternion.identity);
         }
     }
 }

@@ -21,7 +21,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     void Awake()
     {
         m_nview = m_rootObjectOverride != null ? m_rootObjectOverride : GetComponent<ZNetView>();
-        m_inventory = new Inventory(m_name, m_bkg, m_width, m_height);
+        m_inventory = new Inventory(m_width, m_height);
         m_inventory.m_onChanged = OnContainerChanged;
         m_inUse = false;
         m_lastRevision = uint.MaxValue;

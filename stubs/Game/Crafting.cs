@@ -23,14 +23,9 @@ public class Recipe : ScriptableObject
     public int GetRequiredStationLevel(int quality) => Mathf.Max(1, m_minStationLevel) + quality - 1;
 }
 
-// A buildable piece; here it is mostly the holder of Requirement.
-public class Piece : MonoBehaviour
+// A buildable piece; here it is only the holder of Requirement.
+public class Piece
 {
-    public string m_name = "";
-    public string m_description = "";
-    public CraftingStation m_craftingStation;
-    public Requirement[] m_resources = new Requirement[0];
-
     [Serializable]
     public class Requirement
     {
@@ -47,17 +42,9 @@ public class Piece : MonoBehaviour
 
 public class CraftingStation : MonoBehaviour, Hoverable, Interactable
 {
-    public static readonly List<CraftingStation> m_allStations = new List<CraftingStation>();
     public string m_name = "";
-    public Sprite m_icon;
-    public float m_useDistance = 2f;
     public bool m_craftRequireRoof = true;
     public bool m_craftRequireFire = true;
-    public float m_rangeBuild = 20f;
-    public EffectList m_craftItemEffects = new EffectList();
-
-    void Awake() { if (!m_allStations.Contains(this)) m_allStations.Add(this); }
-    void OnDestroy() => m_allStations.Remove(this);
 
     // 1, plus one for each kind of extension of this station standing within its reach.
     public int GetLevel(bool checkExtensions = true)

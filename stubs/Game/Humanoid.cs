@@ -12,12 +12,11 @@ public class Humanoid : Character
     public Inventory m_inventory;
     public ItemDrop.ItemData m_rightItem;
     public Attack m_currentAttack;
-    public Attack m_previousAttack;
 
     public override void Awake()
     {
         base.Awake();
-        m_inventory = new Inventory("Inventory", null, m_inventoryWidth, m_inventoryHeight);
+        m_inventory = new Inventory(m_inventoryWidth, m_inventoryHeight);
         m_rightItem = null;
         m_currentAttack = null;
         GiveDefaultItems();
@@ -28,11 +27,7 @@ public class Humanoid : Character
         base.FixedUpdate();
         if (m_currentAttack == null) return;
         m_currentAttack.Update(Time.fixedDeltaTime);
-        if (m_currentAttack != null && m_currentAttack.IsDone())
-        {
-            m_previousAttack = m_currentAttack;
-            m_currentAttack = null;
-        }
+        if (m_currentAttack != null && m_currentAttack.IsDone()) m_currentAttack = null;
     }
 
     // Each default item goes into the inventory (plus one random weapon), and the first weapon is held.
@@ -46,11 +41,8 @@ public class Humanoid : Character
 
     public ItemDrop.ItemData GiveDefaultItem(GameObject prefab)
     {
-        ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
-        if (drop == null) return null;
-        ItemDrop.ItemData item = drop.m_itemData.Clone();
-        item.m_dropPrefab = prefab;
-        if (!m_inventory.AddItem(item)) return null;
+        ItemDrop.ItemData item = ItemDrop.CopyOf(prefab);
+        if (item == null || !m_inventory.AddItem(item)) return null;
         if (m_rightItem == null && item.IsWeapon()) EquipItem(item, false);
         return item;
     }
@@ -66,28 +58,19 @@ public class Humanoid : Character
         return true;
     }
 
-    public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
-    {
-        if (item == null || m_rightItem != item) return;
-        m_rightItem.m_equipped = false;
-        m_rightItem = null;
-    }
-
-    public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && m_rightItem == item;
-
     public ItemDrop.ItemData GetCurrentWeapon() =>
         m_rightItem ?? (m_unarmedWeapon != null ? m_unarmedWeapon.m_itemData : null);
 
-    // A copy of the weapon's attack (or its secondary one, if it has one) starts, unless an attack is still running.
+    // A copy of the weapon's attack starts, unless an attack is still running; no weapon here has a secondary attack.
     public bool StartAttack(Character target, bool secondaryAttack)
     {
-        if (InAttack() || IsDead() || IsStaggering()) return false;
+        if (secondaryAttack || InAttack() || IsDead() || IsStaggering()) return false;
         ItemDrop.ItemData weapon = GetCurrentWeapon();
         if (weapon == null) return false;
-        Attack template = secondaryAttack ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack;
-        if (template == null || (secondaryAttack && string.IsNullOrEmpty(template.m_attackAnimation))) return false;
+        Attack template = weapon.m_shared.m_attack;
+        if (template == null) return false;
         Attack attack = template.Clone();
-        if (!attack.Start(this, m_body, m_zanim, weapon)) return false;
+        if (!attack.Start(this, m_zanim, weapon)) return false;
         m_currentAttack = attack;
         return true;
     }

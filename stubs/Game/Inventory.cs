@@ -7,21 +7,17 @@ using UnityEngine;
 
 public class Inventory
 {
-    public string m_name;
-    public Sprite m_bkg;
     public int m_width;
     public int m_height;
     public List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     public Action m_onChanged;
 
-    public Inventory(string name, Sprite bkg, int w, int h) { m_name = name; m_bkg = bkg; m_width = w; m_height = h; }
+    public Inventory(int w, int h) { m_width = w; m_height = h; }
 
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public int NrOfItems() => m_inventory.Count;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
-    public string GetName() => m_name;
-    public float GetTotalWeight() => m_inventory.Sum(i => i.GetWeight());
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.Find(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
     public int GetEmptySlots() => Math.Max(0, m_width * m_height - m_inventory.Count(i => InGrid(i.m_gridPos)));
@@ -96,11 +92,8 @@ public class Inventory
     // A new stack of the named item prefab.
     ItemDrop.ItemData Create(string name, int stack, int quality, int variant, long crafterID, string crafterName)
     {
-        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
-        ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
-        if (drop == null) return null;
-        ItemDrop.ItemData item = drop.m_itemData.Clone();
-        item.m_dropPrefab = prefab;
+        ItemDrop.ItemData item = ItemDrop.CopyOf(ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null);
+        if (item == null) return null;
         item.m_stack = Math.Max(1, stack);
         item.m_quality = Math.Max(1, quality);
         item.m_variant = variant;
@@ -130,10 +123,8 @@ public class Inventory
 
     public ItemDrop.ItemData AddItem(GameObject prefab, int amount)
     {
-        ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
-        if (drop == null || amount <= 0) return null;
-        ItemDrop.ItemData item = drop.m_itemData.Clone();
-        item.m_dropPrefab = prefab;
+        ItemDrop.ItemData item = amount > 0 ? ItemDrop.CopyOf(prefab) : null;
+        if (item == null) return null;
         item.m_stack = amount;
         item.m_equipped = false;
         return Place(item, new Vector2i(-1, -1));
@@ -159,8 +150,6 @@ public class Inventory
         return true;
     }
 
-    public bool RemoveOneItem(ItemDrop.ItemData item) => RemoveItem(item, 1);
-
     // Takes that many of the named item, lowest quality first; itemQuality ≥ 0 takes only that quality.
     public void RemoveItem(string name, int amount, int itemQuality = -1, bool worldLevelBased = true)
     {
@@ -180,11 +169,6 @@ public class Inventory
 
     public int CountItems(string name, int quality = -1, bool matchWorldLevel = true) =>
         m_inventory.Where(i => (name == null || i.m_shared.m_name == name) && (quality < 0 || i.m_quality == quality)).Sum(i => i.m_stack);
-
-    public bool HaveItem(string name, bool matchWorldLevel = true) => m_inventory.Any(i => i.m_shared.m_name == name);
-
-    public ItemDrop.ItemData GetItem(string name, int quality = -1) =>
-        m_inventory.Find(i => i.m_shared.m_name == name && (quality < 0 || i.m_quality == quality));
 
     public void Save(ZPackage pkg)
     {

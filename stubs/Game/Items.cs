@@ -5,17 +5,10 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using UnityEngine;
 
-public struct Vector2i : IEquatable<Vector2i>
+public struct Vector2i
 {
-    public static readonly Vector2i zero = new Vector2i(0, 0);
     public int x, y;
     public Vector2i(int x, int y) { this.x = x; this.y = y; }
-    public bool Equals(Vector2i o) => x == o.x && y == o.y;
-    public override bool Equals(object o) => o is Vector2i v && Equals(v);
-    public override int GetHashCode() => x * 7919 + y;
-    public static bool operator ==(Vector2i a, Vector2i b) => a.Equals(b);
-    public static bool operator !=(Vector2i a, Vector2i b) => !a.Equals(b);
-    public override string ToString() => "(" + x + ", " + y + ")";
 }
 
 // The database of item prefabs, recipes and status effects.
@@ -37,18 +30,13 @@ public class ObjectDB : MonoBehaviour
     void OnDestroy() { if (instance == this) instance = null; }
 
     public GameObject GetItemPrefab(string name) => string.IsNullOrEmpty(name) ? null : m_items.Find(i => i != null && i.name == name);
-    public GameObject GetItemPrefab(int hash) => m_items.Find(i => i != null && i.name.GetStableHashCode() == hash);
     public StatusEffect GetStatusEffect(int nameHash) => m_StatusEffects.Find(s => s != null && s.NameHash() == nameHash);
-
-    public Recipe GetRecipe(ItemDrop.ItemData item) =>
-        item == null ? null : m_recipes.Find(r => r != null && r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
 }
 
 // An item lying in the world; what it is and how many are kept on its ZDO.
 public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 {
     public ItemData m_itemData = new ItemData();
-    public bool m_autoPickup = true;
     public ZNetView m_nview;
     public Rigidbody m_body;
 
@@ -111,6 +99,16 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         return drop;
     }
 
+    // A new copy of an item prefab's data, which knows its prefab; null when the object is no item.
+    public static ItemData CopyOf(GameObject prefab)
+    {
+        ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
+        if (drop == null) return null;
+        ItemData item = drop.m_itemData.Clone();
+        item.m_dropPrefab = prefab;
+        return item;
+    }
+
     public bool CanPickup() => m_nview != null && m_nview.IsValid();
 
     // Picking it up moves the item into the picker's inventory.
@@ -158,11 +156,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         }
 
         public HitData.DamageTypes GetDamage() => m_shared.m_damages;
-        public float GetWeight() => m_shared.m_weight * m_stack;
-        public bool IsEquipable() => m_shared.m_itemType != ItemType.Material && m_shared.m_itemType != ItemType.Consumable
-            && m_shared.m_itemType != ItemType.Trophy && m_shared.m_itemType != ItemType.Misc && m_shared.m_itemType != ItemType.None;
-        public bool IsWeapon() => m_shared.m_itemType == ItemType.OneHandedWeapon || m_shared.m_itemType == ItemType.TwoHandedWeapon
-            || m_shared.m_itemType == ItemType.TwoHandedWeaponLeft || m_shared.m_itemType == ItemType.Bow || m_shared.m_itemType == ItemType.Torch;
+        public bool IsWeapon() => m_shared.m_itemType == ItemType.OneHandedWeapon;
 
         // The game's own tooltip: the description, then quality, crafter, value and weight.
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -181,11 +175,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             return Localization.instance.Localize(sb.ToString());
         }
 
-        public enum ItemType
-        {
-            None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo, Customization, Legs, Hands, Trophy,
-            TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool, Attach_Atgeir, Fish, TwoHandedWeaponLeft, AmmoNonEquipable, Trinket
-        }
+        public enum ItemType { Material, Consumable, OneHandedWeapon, Trophy, Misc }
 
         // What every copy of one item has in common. Serializable: a cloned prefab gets its own copy, as in the engine.
         [Serializable]
@@ -202,7 +192,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public int m_value;
             public bool m_teleportable = true;
             public bool m_questItem;
-            public int m_variants;
             public string m_setName = "";
             public float m_movementModifier;
             public float m_armor;
@@ -211,22 +200,16 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
             public bool m_canBeReparied = true;
-            public float m_food;
-            public float m_foodStamina;
-            public float m_foodBurnTime;
             public int m_toolTier;
             public HitData.DamageTypes m_damages;
             public float m_attackForce = 30f;
             public Attack m_attack = new Attack();
-            public Attack m_secondaryAttack = new Attack();
             public float m_aiAttackRange = 2f;
             public float m_aiAttackRangeMin;
             public float m_aiAttackInterval = 2f;
             public float m_aiAttackMaxAngle = 5f;
             public EffectList m_hitEffect = new EffectList();
-            public EffectList m_hitTerrainEffect = new EffectList();
             public EffectList m_triggerEffect = new EffectList();
-            public StatusEffect m_consumeStatusEffect;
         }
     }
 }

@@ -8,17 +8,12 @@ using UnityEngine;
 
 public struct ZDOID : IEquatable<ZDOID>
 {
-    public static readonly ZDOID None = new ZDOID(0L, 0u);
     public long UserID;
     public uint ID;
     public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
-    public bool IsNone() => UserID == 0L && ID == 0u;
     public bool Equals(ZDOID o) => UserID == o.UserID && ID == o.ID;
     public override bool Equals(object o) => o is ZDOID z && Equals(z);
     public override int GetHashCode() => UserID.GetHashCode() ^ (int)ID;
-    public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
-    public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
-    public override string ToString() => UserID + ":" + ID;
 }
 
 // The hashes of the values the game keeps on its network objects.
@@ -36,9 +31,7 @@ public static class ZDOVars
     public static readonly int s_level = "level".GetStableHashCode();
     public static readonly int s_tamed = "tamed".GetStableHashCode();
     public static readonly int s_lovePoints = "lovePoints".GetStableHashCode();
-    public static readonly int s_inUse = "InUse".GetStableHashCode();
     public static readonly int s_stamina = "stamina".GetStableHashCode();
-    public static readonly int s_follow = "follow".GetStableHashCode();
     public static readonly int s_alert = "alert".GetStableHashCode();
     public static readonly int s_sleeping = "sleeping".GetStableHashCode();
     public static readonly int s_stack = "stack".GetStableHashCode();
@@ -57,38 +50,22 @@ public class ZPackage
     public BinaryReader m_reader;
 
     public ZPackage() { m_writer = new BinaryWriter(m_stream); m_reader = new BinaryReader(m_stream); }
-    public ZPackage(byte[] data) : this() { Load(data); }
+    public ZPackage(byte[] data) : this() { m_stream.Write(data, 0, data.Length); m_stream.Position = 0; }
 
-    public void Load(byte[] data) { Clear(); m_stream.Write(data, 0, data.Length); m_stream.Position = 0; }
-    public void Clear() { m_writer.Flush(); m_stream.SetLength(0); m_stream.Position = 0; }
     public byte[] GetArray() { m_writer.Flush(); return m_stream.ToArray(); }
-    public int Size() { m_writer.Flush(); return (int)m_stream.Length; }
-    public int GetPos() => (int)m_stream.Position;
     public void SetPos(int pos) { m_writer.Flush(); m_stream.Position = pos; }
 
     public void Write(int v) => m_writer.Write(v);
-    public void Write(uint v) => m_writer.Write(v);
     public void Write(long v) => m_writer.Write(v);
     public void Write(float v) => m_writer.Write(v);
     public void Write(bool v) => m_writer.Write(v);
     public void Write(string v) => m_writer.Write(v ?? "");
-    public void Write(byte[] v) { m_writer.Write(v.Length); m_writer.Write(v); }
-    public void Write(Vector3 v) { m_writer.Write(v.x); m_writer.Write(v.y); m_writer.Write(v.z); }
-    public void Write(Quaternion q) { m_writer.Write(q.x); m_writer.Write(q.y); m_writer.Write(q.z); m_writer.Write(q.w); }
-    public void Write(ZDOID id) { m_writer.Write(id.UserID); m_writer.Write(id.ID); }
-    public void Write(ZPackage pkg) => Write(pkg.GetArray());
 
     public int ReadInt() { m_writer.Flush(); return m_reader.ReadInt32(); }
-    public uint ReadUInt() { m_writer.Flush(); return m_reader.ReadUInt32(); }
     public long ReadLong() { m_writer.Flush(); return m_reader.ReadInt64(); }
     public float ReadSingle() { m_writer.Flush(); return m_reader.ReadSingle(); }
     public bool ReadBool() { m_writer.Flush(); return m_reader.ReadBoolean(); }
     public string ReadString() { m_writer.Flush(); return m_reader.ReadString(); }
-    public byte[] ReadByteArray() { m_writer.Flush(); return m_reader.ReadBytes(m_reader.ReadInt32()); }
-    public Vector3 ReadVector3() { m_writer.Flush(); return new Vector3(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle()); }
-    public Quaternion ReadQuaternion() { m_writer.Flush(); return new Quaternion(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle()); }
-    public ZDOID ReadZDOID() { m_writer.Flush(); return new ZDOID(m_reader.ReadInt64(), m_reader.ReadUInt32()); }
-    public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
 }
 
 // One network object's state: typed values by hash, an owner, and a revision that rises with every change.
@@ -96,41 +73,29 @@ public class ZDO
 {
     public ZDOID m_uid;
     public long m_owner;
-    public int m_prefab;
     public Vector3 m_position;
-    public Quaternion m_rotation = Quaternion.identity;
-    public bool m_persistent = true;
     public uint DataRevision;
-    public uint OwnerRevision;
     public readonly Dictionary<int, int> m_ints = new Dictionary<int, int>();
     public readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
     public readonly Dictionary<int, long> m_longs = new Dictionary<int, long>();
     public readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
     public readonly Dictionary<int, byte[]> m_byteArrays = new Dictionary<int, byte[]>();
-    public readonly Dictionary<int, Vector3> m_vecs = new Dictionary<int, Vector3>();
-    public readonly Dictionary<int, Quaternion> m_quats = new Dictionary<int, Quaternion>();
 
     public ZDO(ZDOID uid, Vector3 position) { m_uid = uid; m_position = position; }
 
     public int GetInt(int hash, int defaultValue = 0) => m_ints.TryGetValue(hash, out int v) ? v : defaultValue;
-    public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public float GetFloat(int hash, float defaultValue = 0f) => m_floats.TryGetValue(hash, out float v) ? v : defaultValue;
     public long GetLong(int hash, long defaultValue = 0L) => m_longs.TryGetValue(hash, out long v) ? v : defaultValue;
     public string GetString(int hash, string defaultValue = "") => m_strings.TryGetValue(hash, out string v) ? v : defaultValue;
     public bool GetBool(int hash, bool defaultValue = false) => m_ints.TryGetValue(hash, out int v) ? v != 0 : defaultValue;
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => m_byteArrays.TryGetValue(hash, out byte[] v) ? v : defaultValue;
-    public Vector3 GetVec3(int hash, Vector3 defaultValue) => m_vecs.TryGetValue(hash, out Vector3 v) ? v : defaultValue;
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => m_quats.TryGetValue(hash, out Quaternion v) ? v : defaultValue;
 
     public void Set(int hash, int value, bool okForNotOwner = false) => Put(m_ints, hash, value);
-    public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
     public void Set(int hash, long value) => Put(m_longs, hash, value);
     public void Set(int hash, float value) => Put(m_floats, hash, value);
     public void Set(int hash, bool value) => Put(m_ints, hash, value ? 1 : 0);
     public void Set(int hash, string value) => Put(m_strings, hash, value ?? "");
     public void Set(int hash, byte[] value) => Put(m_byteArrays, hash, value);
-    public void Set(int hash, Vector3 value) => Put(m_vecs, hash, value);
-    public void Set(int hash, Quaternion value) => Put(m_quats, hash, value);
 
     void Put<T>(Dictionary<int, T> map, int hash, T value)
     {
@@ -142,19 +107,12 @@ public class ZDO
     public long GetOwner() => m_owner;
     public bool HasOwner() => m_owner != 0L;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
-    public void SetOwner(long uid) { if (m_owner == uid) return; m_owner = uid; OwnerRevision++; }
-    public int GetPrefab() => m_prefab;
-    public Vector3 GetPosition() => m_position;
-    public void SetPosition(Vector3 pos) => m_position = pos;
-    public Quaternion GetRotation() => m_rotation;
-    public void SetRotation(Quaternion rot) => m_rotation = rot;
+    public void SetOwner(long uid) => m_owner = uid;
 }
 
 public class ZNetPeer
 {
     public long m_uid;
-    public string m_playerName = "";
-    public Vector3 m_refPos;
 }
 
 // Keeps every network object of this machine.
@@ -171,16 +129,14 @@ public class ZDOMan
 
     public static long GetSessionID() => SessionID;
 
-    public ZDO CreateNewZDO(Vector3 position, int prefabHash)
+    public ZDO CreateNewZDO(Vector3 position)
     {
-        var zdo = new ZDO(new ZDOID(SessionID, m_nextUid++), position) { m_prefab = prefabHash, m_owner = SessionID };
+        var zdo = new ZDO(new ZDOID(SessionID, m_nextUid++), position) { m_owner = SessionID };
         m_objectsByID[zdo.m_uid] = zdo;
         return zdo;
     }
 
-    public ZDO GetZDO(ZDOID id) => m_objectsByID.TryGetValue(id, out ZDO zdo) ? zdo : null;
     public void DestroyZDO(ZDO zdo) { if (zdo != null) m_objectsByID.Remove(zdo.m_uid); }
-    public int NrOfObjects() => m_objectsByID.Count;
 
     // There is no other peer to send to.
     public void ForceSendZDO(ZDOID id) { }
@@ -191,12 +147,12 @@ public class ZDOMan
         if (m_releaseTimer < 2f) return;
         m_releaseTimer = 0f;
         Player p = Player.m_localPlayer;
-        if (p != null) ReleaseNearbyZDOS(p.transform.position, ZoneSystem.GetZone(p.transform.position));
+        if (p != null) ReleaseNearbyZDOS(p.transform.position);
     }
 
     // Claims the objects near the reference point that nobody owns.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ReleaseNearbyZDOS(Vector3 refPosition, Vector2i refCenterZone)
+    public void ReleaseNearbyZDOS(Vector3 refPosition)
     {
         foreach (ZDO zdo in m_objectsByID.Values)
             if (!zdo.HasOwner() && Utils.DistanceXZ(zdo.m_position, refPosition) < 128f) zdo.SetOwner(SessionID);
@@ -207,9 +163,7 @@ public class ZNet : MonoBehaviour
 {
     public static ZNet instance;
     public static readonly DateTime StartTime = new DateTime(2024, 3, 1, 8, 0, 0, DateTimeKind.Utc);
-    public static bool m_isServer = true, m_openServer, m_publicServer;
-    public static string m_serverName = "", m_serverPassword = "";
-    public static World m_world;
+    public static bool m_isServer = true;
     public List<ZNetPeer> m_peers = new List<ZNetPeer>();
 
     void Awake()
@@ -223,31 +177,20 @@ public class ZNet : MonoBehaviour
     void OnDestroy() { if (instance == this) instance = null; }
 
     public DateTime GetTime() => StartTime.AddSeconds(Time.time);
-    public double GetTimeSeconds() => (GetTime() - DateTime.MinValue).TotalSeconds;
     public bool IsServer() => m_isServer;
-    public bool IsDedicated() => false;
     public List<ZNetPeer> GetPeers() => m_peers;
     public ZNetPeer GetServerPeer() => null;
-    public long GetUID() => ZDOMan.GetSessionID();
 
-    public static void SetServer(bool server, bool openServer, bool publicServer, string serverName, string password, World world)
-    {
-        m_isServer = server; m_openServer = openServer; m_publicServer = publicServer;
-        m_serverName = serverName ?? ""; m_serverPassword = password ?? ""; m_world = world;
-    }
+    // Only whether this machine is the server matters here; nothing is opened to others.
+    public static void SetServer(bool server, bool openServer, bool publicServer, string serverName, string password, World world) => m_isServer = server;
 
-    public static void ResetServerHost() { m_openServer = false; m_publicServer = false; }
+    public static void ResetServerHost() { }
 }
 
 // The network identity of a spawned object: its ZDO and its RPCs.
 public class ZNetView : MonoBehaviour
 {
     public const long Everybody = 0L;
-    // Set while prefabs are cloned outside a world, so the clones get no ZDO.
-    public static bool m_forceDisableInit;
-    public bool m_persistent = true;
-    public bool m_distant;
-    public bool m_syncInitialScale;
     public ZDO m_zdo;
     public Dictionary<string, Action<long, object[]>> m_functions = new Dictionary<string, Action<long, object[]>>();
 
@@ -255,33 +198,25 @@ public class ZNetView : MonoBehaviour
     {
         m_functions = new Dictionary<string, Action<long, object[]>>();
         m_zdo = null;
-        if (m_forceDisableInit || ZDOMan.instance == null) return;
-        m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
-        m_zdo.m_rotation = transform.rotation;
-        m_zdo.m_persistent = m_persistent;
-        if (ZNetScene.instance != null) ZNetScene.instance.m_instances[m_zdo] = this;
+        if (ZDOMan.instance != null) m_zdo = ZDOMan.instance.CreateNewZDO(transform.position);
     }
 
     void LateUpdate()
     {
-        if (m_zdo != null && m_zdo.IsOwner()) { m_zdo.m_position = transform.position; m_zdo.m_rotation = transform.rotation; }
+        if (m_zdo != null && m_zdo.IsOwner()) m_zdo.m_position = transform.position;
     }
 
     void OnDestroy()
     {
-        if (m_zdo == null) return;
-        if (ZNetScene.instance != null) ZNetScene.instance.m_instances.Remove(m_zdo);
         ZDOMan.instance?.DestroyZDO(m_zdo);
         m_zdo = null;
     }
 
     public bool IsValid() => m_zdo != null && this != null;
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
-    public bool HasOwner() => IsValid() && m_zdo.HasOwner();
     public ZDO GetZDO() => m_zdo;
     public void ResetZDO() => m_zdo = null;
     public void ClaimOwnership() { if (IsValid()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
-    public bool IsPersistent() => m_persistent;
     public void Destroy() { if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject); else UnityEngine.Object.Destroy(gameObject); }
 
     public void Register(string name, Action<long> f) => m_functions[name] = (s, a) => f(s);
@@ -291,7 +226,6 @@ public class ZNetView : MonoBehaviour
 
     // An argument as the handler's type; numbers are converted the way they would be read off the wire.
     static T Arg<T>(object[] a, int i) => i >= a.Length || a[i] == null ? default : a[i] is T t ? t : (T)Convert.ChangeType(a[i], typeof(T));
-    public void Unregister(string name) => m_functions.Remove(name);
 
     // Every peer is this machine, so the call is delivered here whoever it is meant for.
     public void InvokeRPC(long targetID, string method, params object[] parameters)
@@ -308,14 +242,13 @@ public class ZNetView : MonoBehaviour
     public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(m_zdo != null ? m_zdo.GetOwner() : 0L, method, parameters);
 }
 
-// Knows every networked prefab by name and every live network object.
+// Knows every networked prefab by name.
 public class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
     public List<GameObject> m_prefabs = new List<GameObject>();
     public List<GameObject> m_nonNetViewPrefabs = new List<GameObject>();
     public Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
-    public Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
@@ -346,22 +279,12 @@ public class ZNetScene : MonoBehaviour
 
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out GameObject p) && p != null ? p : null;
 
-    public ZNetView FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out ZNetView v) ? v : null;
-
-    public GameObject FindInstance(ZDOID id)
-    {
-        ZDO zdo = ZDOMan.instance?.GetZDO(id);
-        ZNetView view = FindInstance(zdo);
-        return view != null ? view.gameObject : null;
-    }
-
     public void Destroy(GameObject go)
     {
         if (go == null) return;
         ZNetView view = go.GetComponent<ZNetView>();
         if (view != null && view.GetZDO() != null)
         {
-            m_instances.Remove(view.GetZDO());
             ZDOMan.instance?.DestroyZDO(view.GetZDO());
             view.ResetZDO();
         }

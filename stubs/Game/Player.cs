@@ -21,15 +21,11 @@ public partial class Player : Humanoid
     public bool m_godMode;
     public bool m_teleporting;
     public GameObject m_hovering;
-    public Character m_hoveringCreature;
     public IDoodadController m_doodadController;
     public bool m_attached;
     public Transform m_attachPoint;
-    public GameObject m_attachColliderRoot;
     public string m_attachAnimation = "";
     public Vector3 m_detachOffset;
-    public bool m_attachedToShip;
-    public Transform m_attachPointCamera;
 
     public override void Awake()
     {
@@ -53,7 +49,7 @@ public partial class Player : Humanoid
         if (m_attached && m_attachPoint == null) AttachStop();
         if (m_doodadController != null && (m_doodadController as Object) == null) m_doodadController = null;
         if (this != m_localPlayer) return;
-        FindHoverObject(out m_hovering, out m_hoveringCreature);
+        FindHoverObject(out m_hovering, out _);
         UpdateEyeRotation();
     }
 
@@ -66,7 +62,6 @@ public partial class Player : Humanoid
     public void LateUpdate() => UpdateAttach();
 
     public static List<Player> GetAllPlayers() => s_players;
-    public static Player GetPlayer(long playerID) => s_players.FirstOrDefault(p => p != null && p.m_playerID == playerID);
 
     public override bool IsPlayer() => true;
     public override bool InGodMode() => m_godMode;
@@ -139,11 +134,8 @@ public partial class Player : Humanoid
         if (m_attached) AttachStop();
         m_attached = true;
         m_attachPoint = attachPoint;
-        m_attachColliderRoot = colliderRoot;
-        m_attachedToShip = onShip;
         m_attachAnimation = attachAnimation ?? "";
         m_detachOffset = detachOffset;
-        m_attachPointCamera = cameraRot;
         SetMoveDir(Vector3.zero);
         if (!string.IsNullOrEmpty(m_attachAnimation)) m_zanim?.SetBool(m_attachAnimation, true);
         if (m_body != null) { m_body.linearVelocity = Vector3.zero; m_body.isKinematic = true; }
@@ -159,7 +151,6 @@ public partial class Player : Humanoid
         Vector3 at = m_attachPoint != null ? m_attachPoint.position : transform.position;
         transform.SetPositionAndRotation(at + transform.rotation * m_detachOffset, m_lookYaw);
         m_attachPoint = null;
-        m_attachColliderRoot = null;
         if (m_body != null) { m_body.isKinematic = false; m_body.linearVelocity = Vector3.zero; }
     }
 
@@ -198,7 +189,6 @@ public partial class Player : Humanoid
     }
 
     public GameObject GetHoverObject() => m_hovering;
-    public Character GetHoverCreature() => m_hoveringCreature;
 
     // Uses (E) the object: the first Interactable among it and its parents.
     public bool Interact(GameObject go, bool hold, bool alt)

@@ -6,16 +6,14 @@ using System.Runtime.CompilerServices;
 public partial class Player
 {
     public CraftingStation m_currentStation;
-    public HashSet<string> m_knownRecipes = new HashSet<string>();
     public HashSet<string> m_knownMaterial = new HashSet<string>();
 
     public CraftingStation GetCurrentCraftingStation() => m_currentStation != null ? m_currentStation : null;
     public void SetCraftingStation(CraftingStation station) => m_currentStation = station;
 
     public void AddKnownItem(ItemDrop.ItemData item) { if (item != null) m_knownMaterial.Add(item.m_shared.m_name); }
-    public void AddKnownRecipe(Recipe recipe) { if (recipe != null && recipe.m_item != null) m_knownRecipes.Add(recipe.m_item.m_itemData.m_shared.m_name); }
-    public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);
-    public bool IsMaterialKnown(string name) => m_knownMaterial.Contains(name);
+    // Recipes are not discovered here: every recipe is listed (InventoryGui.UpdateCraftingPanel).
+    public void AddKnownRecipe(Recipe recipe) { }
 
     // At the recipe's station, at the level this quality needs, and with the items in the inventory.
     public bool HaveRequirements(Recipe piece, bool discover, int qualityLevel, int amount = 1)

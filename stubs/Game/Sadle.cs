@@ -5,7 +5,7 @@ using UnityEngine;
 
 public class Sadle : MonoBehaviour, IDoodadController, Interactable, Hoverable
 {
-    public enum Speed { Stop, Walk, Run, Turn, NoChange }
+    public enum Speed { Stop, Walk, Run, Turn }
 
     public string m_hoverText = "";
     public float m_maxUseRange = 10f;
@@ -43,9 +43,6 @@ public class Sadle : MonoBehaviour, IDoodadController, Interactable, Hoverable
 
     void Update() => CalculateHaveValidUser();
 
-    public bool IsValid() => this != null && m_nview != null && m_nview.IsValid();
-    public Component GetControlledComponent() => m_character;
-    public Vector3 GetPosition() => transform.position;
     public long GetUser() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_user, 0L) : 0L;
     Vector3 AttachPosition() => m_attachPoint != null ? m_attachPoint.position : transform.position;
 
@@ -173,7 +170,7 @@ public class Sadle : MonoBehaviour, IDoodadController, Interactable, Hoverable
     {
         if (m_nview == null || !m_nview.IsOwner()) return;
         m_controlDir = rideDir;
-        if ((Speed)rideSpeed != Speed.NoChange) m_speed = (Speed)rideSpeed;
+        m_speed = (Speed)rideSpeed;
         m_rideSkill = skill;
     }
 

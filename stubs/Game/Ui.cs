@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Text.RegularExpressions;
 using UnityEngine;
 
@@ -33,32 +32,18 @@ public class EffectList
 {
     public EffectData[] m_effectPrefabs = new EffectData[0];
 
-    public bool HasEffects() => m_effectPrefabs != null && m_effectPrefabs.Any(e => e != null && e.m_enabled && e.m_prefab != null);
-
-    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)
+    // Each effect appears at the base point; none here is attached to the parent or scaled.
+    public void Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f)
     {
-        var made = new List<GameObject>();
-        if (m_effectPrefabs == null) return made.ToArray();
+        if (m_effectPrefabs == null) return;
         foreach (EffectData e in m_effectPrefabs)
-        {
-            if (e == null || !e.m_enabled || e.m_prefab == null) continue;
-            if (variant >= 0 && e.m_variant >= 0 && e.m_variant != variant) continue;
-            GameObject go = UnityEngine.Object.Instantiate(e.m_prefab, basePos, baseRot);
-            if (e.m_attach && baseParent != null) go.transform.SetParent(baseParent, true);
-            if (e.m_scale) go.transform.localScale = go.transform.localScale * scale;
-            made.Add(go);
-        }
-        return made.ToArray();
+            if (e != null && e.m_prefab != null) UnityEngine.Object.Instantiate(e.m_prefab, basePos, baseRot);
     }
 
     [Serializable]
     public class EffectData
     {
         public GameObject m_prefab;
-        public bool m_enabled = true;
-        public int m_variant = -1;
-        public bool m_attach;
-        public bool m_scale;
     }
 }
 
@@ -90,12 +75,12 @@ public class MessageHud : MonoBehaviour
     void Awake() => instance = this;
     void OnDestroy() { if (instance == this) instance = null; }
 
-    // The last flag asks for no sound, which this stand-in never plays anyway.
+    // The last flags ask for a priority place and no sound; every message here is shown in turn, silently.
     public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null, bool priority = false, bool silent = false)
     {
         string line = "[" + type + "] " + Localization.instance.Localize(text ?? "") + (amount > 1 ? " x" + amount : "");
-        if (priority) m_messages.Insert(0, line); else m_messages.Add(line);
-        if (m_messages.Count > KeepMessages) m_messages.RemoveAt(priority ? m_messages.Count - 1 : 0);
+        m_messages.Add(line);
+        if (m_messages.Count > KeepMessages) m_messages.RemoveAt(0);
         Console.WriteLine(line);
     }
 }
@@ -112,11 +97,7 @@ public class Localization
     public readonly Dictionary<string, Dictionary<string, string>> m_languages = new Dictionary<string, Dictionary<string, string>>();
     public string m_language = DefaultLanguage;
 
-    public string GetSelectedLanguage() => m_language;
     public void SetLanguage(string language) => m_language = string.IsNullOrEmpty(language) ? DefaultLanguage : language;
-    public List<string> GetLanguages() => m_languages.Keys.ToList();
-
-    public void AddWord(string key, string value) => AddWord(m_language, key, value);
 
     public void AddWord(string language, string key, string value)
     {
@@ -130,8 +111,6 @@ public class Localization
         return m_languages.TryGetValue(m_language, out Dictionary<string, string> words) && words.TryGetValue(word, out value)
             || m_languages.TryGetValue(DefaultLanguage, out words) && words.TryGetValue(word, out value);
     }
-
-    public string Translate(string word) => TryTranslate(word, out string v) ? v : "[" + word + "]";
 
     public string Localize(string text)
     {
@@ -148,21 +127,11 @@ public class Hud : MonoBehaviour
     void OnDestroy() { if (instance == this) instance = null; }
 }
 
-// The game's input by button name, over keyboard and mouse (no gamepad here).
+// The game's input settings: classic keyboard and mouse, no gamepad.
 public static class ZInput
 {
-    public static readonly Dictionary<string, KeyCode> m_buttons = new Dictionary<string, KeyCode>
-    {
-        ["Use"] = KeyCode.E, ["Jump"] = KeyCode.Space, ["Attack"] = KeyCode.Mouse0, ["SecondaryAttack"] = KeyCode.Mouse1,
-        ["Block"] = KeyCode.Mouse2, ["Run"] = KeyCode.LeftShift, ["Crouch"] = KeyCode.LeftControl, ["AltPlace"] = KeyCode.LeftShift,
-        ["Forward"] = KeyCode.W, ["Backward"] = KeyCode.S, ["Left"] = KeyCode.A, ["Right"] = KeyCode.D, ["AutoRun"] = KeyCode.Q,
-        ["Hide"] = KeyCode.R, ["Inventory"] = KeyCode.Tab,
-    };
-
     public static bool IsNonClassicFunctionality() => false;
     public static bool IsGamepadActive() => false;
-    public static bool GetButton(string name) => m_buttons.TryGetValue(name, out KeyCode k) && Input.GetKey(k);
-    public static bool GetButtonDown(string name) => m_buttons.TryGetValue(name, out KeyCode k) && Input.GetKeyDown(k);
 }
 
 public static class Utils
@@ -188,7 +157,7 @@ public static class Utils
 
     public static void SetSaveDataPath(string path) => m_saveDataPath = path;
 
-    public static string GetSaveDataPath(FileHelpers.FileSource source = FileHelpers.FileSource.Local) =>
+    public static string GetSaveDataPath() =>
         m_saveDataPath ?? Path.Combine(Path.GetTempPath(), "BearRidingGame");
 }
 

@@ -46,30 +46,16 @@ public static partial class Vanilla
 
     static GameObject Bear(string name, GameObject[] weapons, bool drops)
     {
-        GameObject go = VanillaKit.Prefab(name, "character");
-        go.AddComponent<ZNetView>();
-        go.AddComponent<Rigidbody>().mass = 400f;
-        CapsuleCollider cap = go.AddComponent<CapsuleCollider>();
-        cap.radius = 1f;
-        cap.height = 2.6f;
-        cap.center = new Vector3(0f, 1.3f, 0f);
-        go.AddComponent<ZSyncAnimation>();
+        GameObject go = Body(name, 400f, 1f, 2.6f);
         GameObject eye = VanillaKit.Child(go, "EyePos", new Vector3(0f, 2.1f, 1.9f));
         BearBody.Build(go);
 
-        Humanoid h = go.AddComponent<Humanoid>();
-        h.m_name = "$enemy_bjorn";
+        Humanoid h = Stats<Humanoid>(go, "$enemy_bjorn", Character.Faction.ForestMonsters, 800f, 2f, 5f, 8f, eye.transform);
         h.m_group = "bear";
-        h.m_faction = Character.Faction.ForestMonsters;
-        h.m_health = 800f;
-        h.m_walkSpeed = 2f;
-        h.m_speed = 5f;
-        h.m_runSpeed = 8f;
         h.m_turnSpeed = 120f;
         h.m_runTurnSpeed = 90f;
         h.m_jumpForce = 6f;
         h.m_groundTilt = Character.GroundTiltType.Pitch;
-        h.m_eye = eye.transform;
         h.m_defaultItems = weapons;
         h.m_deathEffects = VanillaKit.Effects(Effect("Bjorn_ragdoll", 3f), Effect("vfx_bjorn_death", 2f));
 
@@ -375,29 +361,15 @@ public static partial class Vanilla
 
     static void BuildPlayer()
     {
-        GameObject go = VanillaKit.Prefab("Player", "character");
-        go.AddComponent<ZNetView>();
-        go.AddComponent<Rigidbody>().mass = 70f;
-        CapsuleCollider cap = go.AddComponent<CapsuleCollider>();
-        cap.radius = 0.4f;
-        cap.height = 1.85f;
-        cap.center = new Vector3(0f, 0.925f, 0f);
-        go.AddComponent<ZSyncAnimation>();
+        GameObject go = Body("Player", 70f, 0.4f, 1.85f);
         GameObject visual = VanillaKit.Child(go, "Visual", Vector3.zero);
         VanillaKit.Child(visual, "Head", new Vector3(0f, 1.7f, 0f));
         VanillaKit.Model(visual, new Vector3(0f, 0.925f, 0f), new Vector3(0.6f, 1.85f, 0.4f), new Color(0.8f, 0.65f, 0.5f));
         Animator animator = visual.AddComponent<Animator>();
         foreach (string state in new[] { "Idle", "Walk", "Run", "attach_lox", "attack" }) animator.AddState(state);
-        VanillaKit.Child(go, "EyePos", new Vector3(0f, 1.65f, 0f));
+        GameObject eye = VanillaKit.Child(go, "EyePos", new Vector3(0f, 1.65f, 0f));
 
-        Player player = go.AddComponent<Player>();
-        player.m_name = "Human";
-        player.m_faction = Character.Faction.Players;
-        player.m_health = 100f;
-        player.m_walkSpeed = 1.6f;
-        player.m_speed = 4f;
-        player.m_runSpeed = 7f;
-        player.m_eye = go.transform.Find("EyePos");
+        Player player = Stats<Player>(go, "Human", Character.Faction.Players, 100f, 1.6f, 4f, 7f, eye.transform);
         player.m_skillLevelupEffects = VanillaKit.Effects(Effect("vfx_skillup", 2f));
         player.m_unarmedWeapon = Weapon("PlayerUnarmed", "punch", new HitData.DamageTypes { m_blunt = 8f }, 1.5f, 60f, 1f, 0.25f, 0.6f).GetComponent<ItemDrop>();
         go.AddComponent<PlayerController>();
@@ -405,10 +377,8 @@ public static partial class Vanilla
 
     // ---- parts ----
 
-    // A creature with its network view, body, collider, animation sync, eye, a box model with an animator, and its
-    // character stats.
-    static T Creature<T>(string name, string token, Character.Faction faction, float health, float walk, float speed, float run,
-        float radius, float height, float mass, Color color) where T : Character
+    // A character's prefab: network view, body, upright capsule collider standing on the ground, animation sync.
+    static GameObject Body(string name, float mass, float radius, float height)
     {
         GameObject go = VanillaKit.Prefab(name, "character");
         go.AddComponent<ZNetView>();
@@ -418,12 +388,13 @@ public static partial class Vanilla
         cap.height = height;
         cap.center = new Vector3(0f, height / 2f, 0f);
         go.AddComponent<ZSyncAnimation>();
-        GameObject eye = VanillaKit.Child(go, "EyePos", new Vector3(0f, height * 0.85f, radius * 0.8f));
-        GameObject visual = VanillaKit.Child(go, "Visual", Vector3.zero);
-        VanillaKit.Model(visual, new Vector3(0f, height / 2f, 0f), new Vector3(radius * 2f, height, radius * 3f), color);
-        Animator animator = visual.AddComponent<Animator>();
-        foreach (string state in new[] { "Idle", "Walk", "Run", "attack", "attack_bite" }) animator.AddState(state);
+        return go;
+    }
 
+    // The character itself, with its name, side, health, speeds and eye.
+    static T Stats<T>(GameObject go, string token, Character.Faction faction, float health, float walk, float speed, float run, Transform eye)
+        where T : Character
+    {
         T c = go.AddComponent<T>();
         c.m_name = token;
         c.m_faction = faction;
@@ -431,7 +402,22 @@ public static partial class Vanilla
         c.m_walkSpeed = walk;
         c.m_speed = speed;
         c.m_runSpeed = run;
-        c.m_eye = eye.transform;
+        c.m_eye = eye;
+        return c;
+    }
+
+    // A creature with its body, eye, a box model with an animator, its character stats and its drops.
+    static T Creature<T>(string name, string token, Character.Faction faction, float health, float walk, float speed, float run,
+        float radius, float height, float mass, Color color) where T : Character
+    {
+        GameObject go = Body(name, mass, radius, height);
+        GameObject eye = VanillaKit.Child(go, "EyePos", new Vector3(0f, height * 0.85f, radius * 0.8f));
+        GameObject visual = VanillaKit.Child(go, "Visual", Vector3.zero);
+        VanillaKit.Model(visual, new Vector3(0f, height / 2f, 0f), new Vector3(radius * 2f, height, radius * 3f), color);
+        Animator animator = visual.AddComponent<Animator>();
+        foreach (string state in new[] { "Idle", "Walk", "Run", "attack", "attack_bite" }) animator.AddState(state);
+
+        T c = Stats<T>(go, token, faction, health, walk, speed, run, eye.transform);
         go.AddComponent<CharacterDrop>();
         return c;
     }

@@ -49,7 +49,7 @@ public static partial class Vanilla
         for (int i = 1; i <= 3; i++) VanillaKit.Extension("forge_ext" + i, forge);
         for (int i = 1; i <= 2; i++) VanillaKit.Extension("blackforge_ext" + i, blackforge);
 
-        GameObject chest = VanillaKit.Piece("piece_chest_wood", "$piece_chestwood", new Vector3(1.3f, 0.8f, 0.8f), new Color(0.5f, 0.35f, 0.2f));
+        GameObject chest = VanillaKit.Block("piece_chest_wood", "piece", new Vector3(1.3f, 0.8f, 0.8f), new Color(0.5f, 0.35f, 0.2f));
         Container box = chest.AddComponent<Container>();
         box.m_name = "$piece_chestwood";
         box.m_width = 5;
@@ -69,7 +69,6 @@ public static partial class Vanilla
         GameObject rock = VanillaKit.Prefab("rock4_copper", "static_solid");
         rock.AddComponent<ZNetView>();
         MineRock5 mine = rock.AddComponent<MineRock5>();
-        mine.m_name = "$piece_deposit_copper";
         mine.m_health = 50f;
         mine.m_minToolTier = 2;
         mine.m_hitEffect = VanillaKit.Effects(VanillaKit.Effect("vfx_RockHit", 1f));
@@ -169,13 +168,8 @@ public static class VanillaKit
     // An item that can lie in the world: network view, body, collider, model and ItemDrop named "$item_<name>".
     public static ItemDrop Item(string name, ItemDrop.ItemData.ItemType type, float weight, int maxStack, Vector3 size, Color color)
     {
-        GameObject go = Prefab(name, "item");
-        go.AddComponent<ZNetView>();
+        GameObject go = Block(name, "item", size, color);
         go.AddComponent<Rigidbody>().mass = weight;
-        BoxCollider col = go.AddComponent<BoxCollider>();
-        col.center = new Vector3(0f, size.y / 2f, 0f);
-        col.size = size;
-        Model(go, col.center, size, color);
         ItemDrop drop = go.AddComponent<ItemDrop>();
         ItemDrop.ItemData.SharedData s = drop.m_itemData.m_shared;
         s.m_name = "$item_" + name.ToLowerInvariant();
@@ -188,27 +182,24 @@ public static class VanillaKit
         return drop;
     }
 
-    // A building piece with a network view, a box collider and a model.
-    public static GameObject Piece(string name, string token, Vector3 size, Color color)
+    // A networked prefab standing on the ground: a box collider of this size and a model of it.
+    public static GameObject Block(string name, string layer, Vector3 size, Color color)
     {
-        GameObject go = Prefab(name, "piece");
+        GameObject go = Prefab(name, layer);
         go.AddComponent<ZNetView>();
         BoxCollider col = go.AddComponent<BoxCollider>();
         col.center = new Vector3(0f, size.y / 2f, 0f);
         col.size = size;
         Model(go, col.center, size, color);
-        global::Piece piece = go.AddComponent<global::Piece>();
-        piece.m_name = token;
         return go;
     }
 
     // This world has no roofs or fires, so stations here need neither.
     public static CraftingStation Station(string name, string token, Vector3 size)
     {
-        GameObject go = Piece(name, token, size, new Color(0.4f, 0.3f, 0.25f));
+        GameObject go = Block(name, "piece", size, new Color(0.4f, 0.3f, 0.25f));
         CraftingStation st = go.AddComponent<CraftingStation>();
         st.m_name = token;
-        st.m_icon = Icon(name + "_icon");
         st.m_craftRequireRoof = false;
         st.m_craftRequireFire = false;
         return st;
@@ -216,46 +207,36 @@ public static class VanillaKit
 
     public static StationExtension Extension(string name, CraftingStation station)
     {
-        GameObject go = Piece(name, "$" + name, new Vector3(0.8f, 1f, 0.8f), new Color(0.35f, 0.35f, 0.4f));
+        GameObject go = Block(name, "piece", new Vector3(0.8f, 1f, 0.8f), new Color(0.35f, 0.35f, 0.4f));
         StationExtension ext = go.AddComponent<StationExtension>();
         ext.m_craftingStation = station;
         ext.m_maxStationDistance = 5f;
         return ext;
     }
 
+    // A wooden thing that breaks: a block with its health, the tool tier it needs and its hit effect.
+    public static T Wood<T>(string name, Vector3 size, float health, int minToolTier, EffectList hit) where T : DestructibleBase
+    {
+        T wood = Block(name, "static_solid", size, new Color(0.4f, 0.3f, 0.2f)).AddComponent<T>();
+        wood.m_health = health;
+        wood.m_minToolTier = minToolTier;
+        wood.m_hitEffect = hit;
+        return wood;
+    }
+
+    // A trunk with a crown, which falls into its log.
     public static TreeBase Tree(string name, float health, int minToolTier, GameObject log, EffectList hit, EffectList fall)
     {
-        GameObject go = Prefab(name, "static_solid");
-        go.AddComponent<ZNetView>();
-        BoxCollider trunk = go.AddComponent<BoxCollider>();
-        trunk.center = new Vector3(0f, 4f, 0f);
-        trunk.size = new Vector3(0.7f, 8f, 0.7f);
-        Model(go, trunk.center, trunk.size, new Color(0.4f, 0.3f, 0.2f));
-        Model(go, new Vector3(0f, 9f, 0f), new Vector3(4f, 4f, 4f), new Color(0.2f, 0.5f, 0.2f));
-        TreeBase tree = go.AddComponent<TreeBase>();
-        tree.m_health = health;
-        tree.m_minToolTier = minToolTier;
+        TreeBase tree = Wood<TreeBase>(name, new Vector3(0.7f, 8f, 0.7f), health, minToolTier, hit);
+        Model(tree.gameObject, new Vector3(0f, 9f, 0f), new Vector3(4f, 4f, 4f), new Color(0.2f, 0.5f, 0.2f));
         tree.m_logPrefab = log;
-        tree.m_hitEffect = hit;
         tree.m_destroyedEffect = fall;
         return tree;
     }
 
     // A felled trunk lying along x.
-    public static TreeLog Log(string name, float health, int minToolTier, EffectList hit)
-    {
-        GameObject go = Prefab(name, "static_solid");
-        go.AddComponent<ZNetView>();
-        BoxCollider col = go.AddComponent<BoxCollider>();
-        col.center = new Vector3(0f, 0.35f, 0f);
-        col.size = new Vector3(7f, 0.7f, 0.7f);
-        Model(go, col.center, col.size, new Color(0.4f, 0.3f, 0.2f));
-        TreeLog log = go.AddComponent<TreeLog>();
-        log.m_health = health;
-        log.m_minToolTier = minToolTier;
-        log.m_hitEffect = hit;
-        return log;
-    }
+    public static TreeLog Log(string name, float health, int minToolTier, EffectList hit) =>
+        Wood<TreeLog>(name, new Vector3(7f, 0.7f, 0.7f), health, minToolTier, hit);
 
     // An effect that removes itself after some seconds.
     public static GameObject Effect(string name, float seconds)

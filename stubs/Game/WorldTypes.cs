@@ -20,30 +20,27 @@ public class EnvMan : MonoBehaviour
 // The loaded zones: everything is loaded, and the ground is flat at height 0.
 public class ZoneSystem : MonoBehaviour
 {
-    public const float ZoneSize = 64f;
     public static ZoneSystem instance;
     public float m_waterLevel = -100f;
     void Awake() => instance = this;
     void OnDestroy() { if (instance == this) instance = null; }
 
     public float GetGroundHeight(Vector3 p) => 0f;
-    public bool GetSolidHeight(Vector3 p, out float height) { height = 0f; return true; }
     public bool IsZoneLoaded(Vector3 point) => true;
-    public static Vector2i GetZone(Vector3 p) => new Vector2i(Mathf.FloorToInt((p.x + ZoneSize / 2) / ZoneSize), Mathf.FloorToInt((p.z + ZoneSize / 2) / ZoneSize));
 }
 
+// Every world is the same flat meadow, whatever its seed.
 public class WorldGenerator
 {
     public static WorldGenerator instance;
-    public World m_world;
-    public WorldGenerator(World world) { m_world = world; instance = this; }
+    public WorldGenerator() { instance = this; }
     public Heightmap.Biome GetBiome(Vector3 point) => Heightmap.Biome.Meadows;
     public float GetHeight(float wx, float wy) => 0f;
 }
 
 public class Heightmap : MonoBehaviour
 {
-    public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512 }
+    public enum Biome { Meadows }
 }
 
 // The tutorial raven; tutorials are only switched on or off.
@@ -54,7 +51,7 @@ public class Raven : MonoBehaviour
 
 public static class FileHelpers
 {
-    public enum FileSource { Auto, Local, Legacy, Cloud }
+    public enum FileSource { Local, Legacy }
 }
 
 public class ServerJoinDataDedicated
@@ -72,19 +69,14 @@ public class ServerJoinData
 public class PlayerProfile
 {
     public string m_filename;
-    public FileHelpers.FileSource m_fileSource;
     public string m_playerName = "Stranger";
     public bool m_firstSpawn = true;
 
-    public PlayerProfile(string filename = null, FileHelpers.FileSource fileSource = FileHelpers.FileSource.Auto)
-    {
-        m_filename = filename ?? "";
-        m_fileSource = fileSource;
-    }
+    // Every file source is the one save folder here.
+    public PlayerProfile(string filename, FileHelpers.FileSource fileSource) => m_filename = filename ?? "";
 
     public void SetName(string name) => m_playerName = name;
-    public string GetName() => m_playerName;
-    public string GetPath() => Path.Combine(Utils.GetSaveDataPath(m_fileSource), "characters", m_filename + ".fch");
+    public string GetPath() => Path.Combine(Utils.GetSaveDataPath(), "characters", m_filename + ".fch");
 
     public bool Save()
     {
@@ -98,17 +90,15 @@ public class World
 {
     public string m_name = "";
     public string m_seedName = "";
-    public int m_seed;
     public FileHelpers.FileSource m_fileSource = FileHelpers.FileSource.Local;
 
     public World(string name, string seed)
     {
         m_name = name;
         m_seedName = seed;
-        m_seed = seed.GetStableHashCode();
     }
 
-    public string GetMetaPath() => Path.Combine(Utils.GetSaveDataPath(m_fileSource), "worlds", m_name + ".fwl");
+    public string GetMetaPath() => Path.Combine(Utils.GetSaveDataPath(), "worlds", m_name + ".fwl");
 
     // Writes the world's name and seed; the terrain itself is not generated.
     public void SaveWorldFWLData(DateTime now)
@@ -118,20 +108,12 @@ public class World
     }
 }
 
-public class Game : MonoBehaviour
+public static class Game
 {
-    public static Game instance;
     public static int m_worldLevel;
-    public static string m_profileFilename;
-    public static FileHelpers.FileSource m_profileFileSource;
-    void Awake() => instance = this;
-    void OnDestroy() { if (instance == this) instance = null; }
 
-    public static void SetProfile(string filename, FileHelpers.FileSource fileSource)
-    {
-        m_profileFilename = filename;
-        m_profileFileSource = fileSource;
-    }
+    // The player is always the one spawned by Boot.LoadMain; a profile is not loaded.
+    public static void SetProfile(string filename, FileHelpers.FileSource fileSource) { }
 }
 
 // The main menu. It stays for the whole session; starting a world loads the main scene once.
@@ -147,7 +129,6 @@ public class FejdStartup : MonoBehaviour
 
     public void TransitionToMainScene()
     {
-        if (m_world != null) new WorldGenerator(m_world);
         if (UnityEngine.SceneManagement.SceneManager.GetActiveScene().name != "main") Boot.LoadMain();
     }
 

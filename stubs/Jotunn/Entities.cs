@@ -16,42 +16,20 @@ namespace Jotunn.Entities
             ItemPrefab = PrefabManager.Instance.CreateClonedPrefab(name, basePrefabName);
             if (ItemPrefab != null) ItemDrop = ItemPrefab.GetComponent<ItemDrop>();
         }
-
-        public override string ToString() => ItemPrefab != null ? ItemPrefab.name : "(no prefab)";
     }
 
     public class CustomStatusEffect
     {
         public StatusEffect StatusEffect { get; }
-        /// <summary>Whether Jotunn should swap placeholder references for vanilla ones (nothing to fix here).</summary>
-        public bool FixReference { get; }
-
-        public CustomStatusEffect(StatusEffect statusEffect, bool fixReference = false)
-        {
-            StatusEffect = statusEffect;
-            FixReference = fixReference;
-        }
+        public CustomStatusEffect(StatusEffect statusEffect) { StatusEffect = statusEffect; }
     }
 
     public class CustomLocalization
     {
-        readonly Dictionary<string, Dictionary<string, string>> m_translations = new Dictionary<string, Dictionary<string, string>>();
-
-        /// <summary>Adds the texts of one language (keys without "$") and feeds them to the game's Localization.</summary>
+        /// <summary>Feeds the texts of one language (keys without "$") to the game's Localization.</summary>
         public void AddTranslation(string language, Dictionary<string, string> translations)
         {
-            if (!m_translations.TryGetValue(language, out var words)) m_translations[language] = words = new Dictionary<string, string>();
-            foreach (var kv in translations)
-            {
-                words[kv.Key] = kv.Value;
-                Localization.instance.AddWord(language, kv.Key, kv.Value);
-            }
-        }
-
-        public bool TryTranslate(string language, string key, out string value)
-        {
-            value = null;
-            return m_translations.TryGetValue(language, out var words) && words.TryGetValue(key, out value);
+            foreach (var kv in translations) Localization.instance.AddWord(language, kv.Key, kv.Value);
         }
     }
 }

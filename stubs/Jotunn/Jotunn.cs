@@ -15,7 +15,6 @@ namespace Jotunn
     public static class Logger
     {
         static readonly ManualLogSource s_log = BepInEx.Logging.Logger.CreateLogSource(Jotunn.ModName);
-        public static void LogInfo(object data) => s_log.LogInfo(data);
         public static void LogWarning(object data) => s_log.LogWarning(data);
         public static void LogError(object data) => s_log.LogError(data);
     }

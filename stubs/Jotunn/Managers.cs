@@ -188,7 +188,7 @@ namespace Jotunn.Managers
         /// Host-facing: the server's values arrive. Each setting takes its value (raising its SettingChanged) without the
         /// local file being written, then OnConfigurationSynchronized is raised.
         /// </summary>
-        public void ApplyFromServer(ConfigFile file, IDictionary<ConfigDefinition, string> values, bool initial = false)
+        public void ApplyFromServer(ConfigFile file, IDictionary<ConfigDefinition, string> values)
         {
             bool save = file.SaveOnConfigSet;
             file.SaveOnConfigSet = false;
@@ -198,7 +198,7 @@ namespace Jotunn.Managers
                     if (file.ContainsKey(kv.Key)) file[kv.Key].SetSerializedValue(kv.Value);
             }
             finally { file.SaveOnConfigSet = save; }
-            OnConfigurationSynchronized?.Invoke(this, new ConfigurationSynchronizationEventArgs(initial));
+            OnConfigurationSynchronized?.Invoke(this, new ConfigurationSynchronizationEventArgs());
         }
     }
 }

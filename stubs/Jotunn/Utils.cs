@@ -4,29 +4,17 @@ using UnityEngine;
 
 namespace Jotunn.Utils
 {
-    public enum CompatibilityLevel { NotEnforced, VersionCheckOnly, EveryoneMustHaveMod, ClientMustHaveMod, ServerMustHaveMod }
-    public enum VersionStrictness { None, Major, Minor, Patch }
+    public enum CompatibilityLevel { EveryoneMustHaveMod = 2 }
+    public enum VersionStrictness { Minor = 2 }
 
     /// <summary>Declares which side must have the mod and how closely versions must match; read by a joining peer (no network here).</summary>
     [AttributeUsage(AttributeTargets.Class)]
     public class NetworkCompatibilityAttribute : Attribute
     {
-        public CompatibilityLevel EnforceModOnClients { get; }
-        public VersionStrictness EnforceSameVersion { get; }
-
-        public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion)
-        {
-            EnforceModOnClients = enforceModOnClients;
-            EnforceSameVersion = enforceSameVersion;
-        }
+        public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion) { }
     }
 
-    public class ConfigurationSynchronizationEventArgs : EventArgs
-    {
-        /// <summary>True for the first sync after joining a server.</summary>
-        public bool InitialSynchronization { get; }
-        public ConfigurationSynchronizationEventArgs(bool initialSynchronization) { InitialSynchronization = initialSynchronization; }
-    }
+    public class ConfigurationSynchronizationEventArgs : EventArgs { }
 
     public static class AssetUtils
     {

@@ -29,7 +29,7 @@ namespace UnityEngine
             return s_fields[t] = l.ToArray();
         }
 
-        internal static Object Instantiate(Object original, Transform parent, bool worldPositionStays, Vector3? position, Quaternion? rotation)
+        internal static Object Instantiate(Object original, Transform parent, Vector3? position, Quaternion? rotation)
         {
             if (Object.IsNull(original)) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject srcRoot = original as GameObject ?? (original as Component)?.gameObject;
@@ -41,17 +41,17 @@ namespace UnityEngine
                 if (pair.Key is Component src) CopyFields(src, pair.Value, map);
             root.m_name = srcRoot.m_name + "(Clone)";
 
-            // Without a parent (or keeping world placement) the clone stands where the original stands in the world.
+            // Under a parent the clone keeps the original's local placement; without one it stands where the original stands in the world.
             Transform rt = root.m_transform, st = srcRoot.m_transform;
             if (parent != null)
             {
                 rt.m_parent = parent;
                 parent.m_children.Add(rt);
             }
-            if (parent == null || worldPositionStays)
+            else
             {
                 rt.position = st.position; rt.rotation = st.rotation;
-                if (parent == null) rt.m_localScale = st.lossyScale;
+                rt.m_localScale = st.lossyScale;
             }
             if (position.HasValue) rt.position = position.Value;
             if (rotation.HasValue) rt.rotation = rotation.Value;
@@ -64,7 +64,7 @@ namespace UnityEngine
         {
             var go = new GameObject(src.m_name, false)
             {
-                m_activeSelf = src.m_activeSelf, m_layer = src.m_layer, m_tag = src.m_tag, m_hideFlags = src.m_hideFlags,
+                m_activeSelf = src.m_activeSelf, m_layer = src.m_layer, m_tag = src.m_tag,
             };
             map[src] = go;
             foreach (Component c in src.m_components)

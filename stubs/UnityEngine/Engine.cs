@@ -18,13 +18,13 @@ namespace UnityEngine
         internal static readonly List<Collider> s_colliders = new List<Collider>();
         static readonly List<WeakReference<Object>> s_all = new List<WeakReference<Object>>();
         static int s_allPruneAt = 1024;
-        static readonly List<(Object obj, float at)> s_pendingDestroy = new List<(Object, float)>();
+        static readonly List<Object> s_pendingDestroy = new List<Object>();
         static readonly List<Coroutine> s_coroutines = new List<Coroutine>();
         // Where the frame is: 0 outside a frame, then the stages of Step in order.
         internal static int s_stage;
         const int StageStart = 1, StageFixed = 2, StagePhysics = 3, StageFixedRoutines = 4, StageUpdate = 5, StageRoutines = 6, StageLate = 7, StageEndOfFrame = 8, StageDestroy = 9;
 
-        public static IEnumerable<GameObject> GameObjects => s_gameObjects.Where(g => !g.m_destroyed).ToArray();
+        internal static IEnumerable<GameObject> GameObjects => s_gameObjects.Where(g => !g.m_destroyed).ToArray();
 
         // Takes a hierarchy out of the scene: it gets no messages; clones of it are scene objects.
         public static void MakePrefab(GameObject go)
@@ -189,16 +189,15 @@ namespace UnityEngine
         }
 
         // ---- destroy ----
-        internal static void QueueDestroy(Object o, float t)
+        internal static void QueueDestroy(Object o)
         {
-            foreach (var p in s_pendingDestroy) if (ReferenceEquals(p.obj, o)) return;
-            s_pendingDestroy.Add((o, Time.time + t));
+            if (!s_pendingDestroy.Any(p => ReferenceEquals(p, o))) s_pendingDestroy.Add(o);
         }
         static void FlushDestroys()
         {
-            var due = s_pendingDestroy.Where(p => p.at <= Time.time + 1e-5f).ToList();
-            s_pendingDestroy.RemoveAll(p => p.at <= Time.time + 1e-5f);
-            foreach (var p in due) DestroyNow(p.obj);
+            Object[] due = s_pendingDestroy.ToArray();
+            s_pendingDestroy.Clear();
+            foreach (Object o in due) DestroyNow(o);
         }
         internal static void DestroyNow(Object o)
         {
@@ -250,16 +249,11 @@ namespace UnityEngine
                 Debug.LogError($"Coroutine couldn't be started because the game object '{b.name}' is inactive!");
                 return new Coroutine { m_owner = b, m_done = true };
             }
-            var co = new Coroutine { m_owner = b, m_root = routine };
+            var co = new Coroutine { m_owner = b };
             co.m_stack.Push(routine);
             s_coroutines.Add(co);
             Advance(co);
             return co;
-        }
-        internal static void StopCoroutine(MonoBehaviour b, Coroutine co, IEnumerator routine)
-        {
-            foreach (Coroutine c in s_coroutines)
-                if (c.m_owner == b && (c == co || (routine != null && ReferenceEquals(c.m_root, routine)))) c.m_done = true;
         }
         internal static void StopAllCoroutines(MonoBehaviour b)
         {
@@ -281,8 +275,6 @@ namespace UnityEngine
                 co.m_wait = y;
                 co.m_yieldFrame = Time.frameCount;
                 co.m_yieldStage = s_stage;
-                co.m_until = y is WaitForSeconds w ? Time.time + w.m_seconds : 0f;
-                if (y is CustomYieldInstruction cy && !cy.keepWaiting) co.m_wait = null;
                 return;
             }
         }
@@ -296,13 +288,7 @@ namespace UnityEngine
                 case WaitForEndOfFrame _: return s_stage == StageEndOfFrame && (later || co.m_yieldStage < StageEndOfFrame);
             }
             if (s_stage != StageRoutines || !later) return false;
-            switch (co.m_wait)
-            {
-                case WaitForSeconds _: return Time.time >= co.m_until - 1e-5f;
-                case Coroutine other: return other.m_done;
-                case CustomYieldInstruction cy: return !cy.keepWaiting;
-                default: return true;
-            }
+            return !(co.m_wait is Coroutine other) || other.m_done;
         }
 
         static void ResumeCoroutines()
@@ -347,42 +333,28 @@ namespace UnityEngine
     public class YieldInstruction { }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
     public sealed class WaitForFixedUpdate : YieldInstruction { }
-    public sealed class WaitForSeconds : YieldInstruction
+    // A nested routine to the engine: it yields null each frame until the real time has passed.
+    public class WaitForSecondsRealtime : IEnumerator
     {
-        internal float m_seconds;
-        public WaitForSeconds(float seconds) { m_seconds = seconds; }
-    }
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public virtual void Reset() { }
-    }
-    public class WaitForSecondsRealtime : CustomYieldInstruction
-    {
+        readonly float m_seconds;
         double m_until = -1;
-        public float waitTime { get; set; }
-        public WaitForSecondsRealtime(float time) { waitTime = time; }
-        public override bool keepWaiting
+        public WaitForSecondsRealtime(float time) { m_seconds = time; }
+        public object Current => null;
+        public bool MoveNext()
         {
-            get
-            {
-                if (m_until < 0) m_until = Time.s_realtime + waitTime - 1e-5;
-                if (Time.s_realtime < m_until) return true;
-                m_until = -1;
-                return false;
-            }
+            if (m_until < 0) m_until = Time.s_realtime + m_seconds - 1e-5;
+            if (Time.s_realtime < m_until) return true;
+            m_until = -1;
+            return false;
         }
+        public void Reset() { }
     }
     public sealed class Coroutine : YieldInstruction
     {
         internal MonoBehaviour m_owner;
-        internal IEnumerator m_root;
         internal readonly Stack<IEnumerator> m_stack = new Stack<IEnumerator>();
         internal object m_wait;
         internal int m_yieldFrame, m_yieldStage;
-        internal float m_until;
         internal bool m_done;
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's object model: Object (fake null, Destroy, Instantiate, Find), Component, Behaviour, MonoBehaviour, ScriptableObject, GameObject, Resources.
+// Stand-in for UnityEngine's object model: Object (fake null, Destroy, Instantiate, FindObjectsByType), Component, Behaviour, MonoBehaviour, ScriptableObject, GameObject, Resources.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -14,7 +14,7 @@ namespace UnityEngine
     public sealed class SerializeField : Attribute { }
 
     [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { DontUnloadUnusedAsset = 32 }
     public enum FindObjectsSortMode { None, InstanceID }
 
     public class Object
@@ -23,14 +23,13 @@ namespace UnityEngine
         [NoClone] internal int m_instanceID;
         [NoClone] internal bool m_destroyed;
         internal string m_name = "";
-        internal HideFlags m_hideFlags;
 
         public Object() { m_instanceID = ++s_nextId; Engine.Track(this); }
 
         public string name { get => GetName(); set => SetName(value); }
         internal virtual string GetName() => m_name;
         internal virtual void SetName(string value) => m_name = value ?? "";
-        public HideFlags hideFlags { get => m_hideFlags; set => m_hideFlags = value; }
+        public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => m_instanceID;
         public override string ToString() => IsNull(this) ? "null" : $"{name} ({GetType().FullName})";
         public override bool Equals(object o) => o is Object other ? this == other : o == null && IsNull(this);
@@ -46,16 +45,14 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
         public static implicit operator bool(Object o) => !IsNull(o);
 
-        public static void Destroy(Object obj) => Destroy(obj, 0f);
-        public static void Destroy(Object obj, float t) { if (!IsNull(obj)) Engine.QueueDestroy(obj, t); }
+        public static void Destroy(Object obj) { if (!IsNull(obj)) Engine.QueueDestroy(obj); }
         public static void DestroyImmediate(Object obj) => Engine.DestroyNow(obj);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => Engine.DestroyNow(obj);
         // No scenes are unloaded in the stand-in, so this only notes nothing.
         public static void DontDestroyOnLoad(Object target) { }
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Clone.Instantiate(original, null, false, null, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone.Instantiate(original, parent, false, null, null);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone.Instantiate(original, null, false, position, rotation);
+        public static T Instantiate<T>(T original) where T : Object => (T)Clone.Instantiate(original, null, null, null);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone.Instantiate(original, parent, null, null);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone.Instantiate(original, null, position, rotation);
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
         {
@@ -84,12 +81,9 @@ namespace UnityEngine
         public Transform transform => m_gameObject?.m_transform;
         internal override string GetName() => m_gameObject != null ? m_gameObject.m_name : m_name;
         internal override void SetName(string value) { if (m_gameObject != null) m_gameObject.m_name = value ?? ""; else m_name = value ?? ""; }
-        public string tag { get => m_gameObject.tag; set => m_gameObject.tag = value; }
         public bool CompareTag(string t) => m_gameObject.CompareTag(t);
 
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
-        public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
         public T GetComponentInParent<T>() => m_gameObject.GetComponentInParent<T>();
         public T GetComponentInChildren<T>() => m_gameObject.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => m_gameObject.GetComponentInChildren<T>(includeInactive);
@@ -118,15 +112,11 @@ namespace UnityEngine
         [NoClone] internal bool m_awoken, m_started, m_enableNotified;
 
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
-        public void StopCoroutine(Coroutine routine) => Engine.StopCoroutine(this, routine, null);
-        public void StopCoroutine(IEnumerator routine) => Engine.StopCoroutine(this, null, routine);
-        public void StopAllCoroutines() => Engine.StopAllCoroutines(this);
     }
 
     public class ScriptableObject : Object
     {
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-        public static ScriptableObject CreateInstance(Type type) => (ScriptableObject)Activator.CreateInstance(type, true);
+        public static T CreateInstance<T>() where T : ScriptableObject => (T)Activator.CreateInstance(typeof(T), true);
     }
 
     public sealed class GameObject : Object
@@ -138,9 +128,7 @@ namespace UnityEngine
         internal int m_layer;
         internal string m_tag = "Untagged";
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, true) { }
-        public GameObject(string name, params Type[] components) : this(name, true) { foreach (Type t in components) AddComponent(t); }
         internal GameObject(string name, bool withTransform)
         {
             m_name = name ?? "";
@@ -148,7 +136,6 @@ namespace UnityEngine
             if (withTransform) Attach(new Transform());
         }
 
-        public GameObject gameObject => this;
         public Transform transform => m_transform;
         public int layer { get => m_layer; set => m_layer = value; }
         public string tag { get => m_tag; set => m_tag = value ?? "Untagged"; }
@@ -205,16 +192,11 @@ namespace UnityEngine
             foreach (Component c in m_components) if (c is T t && !c.m_destroyed) return t;
             return default;
         }
-        public Component GetComponent(Type type)
+        public T[] GetComponents<T>()
         {
-            foreach (Component c in m_components) if (type.IsInstanceOfType(c) && !c.m_destroyed) return c;
-            return null;
-        }
-        public T[] GetComponents<T>() { var l = new List<T>(); GetComponents(l); return l.ToArray(); }
-        public void GetComponents<T>(List<T> results)
-        {
-            results.Clear();
-            foreach (Component c in m_components) if (c is T t && !c.m_destroyed) results.Add(t);
+            var l = new List<T>();
+            foreach (Component c in m_components) if (c is T t && !c.m_destroyed) l.Add(t);
+            return l.ToArray();
         }
 
         // Like Unity, inactive objects are passed over.
@@ -243,24 +225,6 @@ namespace UnityEngine
             foreach (Component c in go.m_components) if (c is T t && !c.m_destroyed) results.Add(t);
             foreach (Transform child in go.m_transform.m_children)
                 if (includeInactive || child.m_gameObject.m_activeSelf) Collect(child.m_gameObject, includeInactive, results);
-        }
-
-        // An active scene object by name, or by path "a/b" from a root.
-        public static GameObject Find(string name)
-        {
-            if (name.Contains("/"))
-            {
-                string[] parts = name.TrimStart('/').Split(new[] { '/' }, 2);
-                foreach (GameObject go in Engine.GameObjects)
-                    if (go.m_transform.m_parent == null && go.m_name == parts[0] && go.IsLive)
-                    {
-                        Transform t = go.m_transform.Find(parts[1]);
-                        if (t != null && t.gameObject.IsLive) return t.gameObject;
-                    }
-                return null;
-            }
-            foreach (GameObject go in Engine.GameObjects) if (go.m_name == name && go.IsLive) return go;
-            return null;
         }
     }
 }

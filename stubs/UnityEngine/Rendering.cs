@@ -6,8 +6,8 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
+    public enum IndexFormat { UInt32 = 1 }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
 }
 
 namespace UnityEngine
@@ -21,25 +21,21 @@ namespace UnityEngine
     public sealed class Mesh : Object
     {
         Vector3[] m_vertices = new Vector3[0], m_normals = new Vector3[0];
-        Vector4[] m_tangents = new Vector4[0];
         readonly Dictionary<int, Vector2[]> m_uvs = new Dictionary<int, Vector2[]>();
         List<int[]> m_submeshes = new List<int[]> { new int[0] };
         BoneWeight[] m_boneWeights = new BoneWeight[0];
         Matrix4x4[] m_bindposes = new Matrix4x4[0];
         Bounds m_bounds;
 
-        public Mesh() { }
         public IndexFormat indexFormat { get; set; }
         public bool isReadable => true;
         public int vertexCount => m_vertices.Length;
-        public Bounds bounds { get => m_bounds; set => m_bounds = value; }
+        public Bounds bounds => m_bounds;
         public Vector3[] vertices { get => (Vector3[])m_vertices.Clone(); set => m_vertices = (Vector3[])(value ?? new Vector3[0]).Clone(); }
         public Vector3[] normals { get => (Vector3[])m_normals.Clone(); set => m_normals = (Vector3[])(value ?? new Vector3[0]).Clone(); }
-        public Vector4[] tangents { get => (Vector4[])m_tangents.Clone(); set => m_tangents = (Vector4[])(value ?? new Vector4[0]).Clone(); }
-        public Vector2[] uv { get => GetUV(0); set => SetUVs(0, value); }
+        public Vector2[] uv => m_uvs.TryGetValue(0, out Vector2[] a) ? (Vector2[])a.Clone() : new Vector2[0];
         public BoneWeight[] boneWeights { get => (BoneWeight[])m_boneWeights.Clone(); set => m_boneWeights = (BoneWeight[])(value ?? new BoneWeight[0]).Clone(); }
         public Matrix4x4[] bindposes { get => (Matrix4x4[])m_bindposes.Clone(); set => m_bindposes = (Matrix4x4[])(value ?? new Matrix4x4[0]).Clone(); }
-        Vector2[] GetUV(int ch) => m_uvs.TryGetValue(ch, out Vector2[] a) ? (Vector2[])a.Clone() : new Vector2[0];
 
         public int subMeshCount
         {
@@ -50,11 +46,7 @@ namespace UnityEngine
                 while (m_submeshes.Count < value) m_submeshes.Add(new int[0]);
             }
         }
-        public int[] triangles
-        {
-            get => m_submeshes.SelectMany(s => s).ToArray();
-            set { m_submeshes = new List<int[]> { Check(value ?? new int[0]) }; RecalculateBounds(); }
-        }
+        public int[] triangles => m_submeshes.SelectMany(s => s).ToArray();
         public int[] GetTriangles(int submesh) => (int[])m_submeshes[submesh].Clone();
         public void SetTriangles(int[] tris, int submesh, bool calculateBounds = true)
         {
@@ -79,10 +71,9 @@ namespace UnityEngine
         public void SetUVs(int channel, List<Vector2> uvs) => SetUVs(channel, uvs.ToArray());
         public void SetUVs(int channel, Vector2[] uvs) => m_uvs[channel] = (Vector2[])(uvs ?? new Vector2[0]).Clone();
 
-        public void Clear() => Clear(true);
-        public void Clear(bool keepVertexLayout)
+        public void Clear()
         {
-            m_vertices = new Vector3[0]; m_normals = new Vector3[0]; m_tangents = new Vector4[0];
+            m_vertices = new Vector3[0]; m_normals = new Vector3[0];
             m_uvs.Clear(); m_boneWeights = new BoneWeight[0];
             m_submeshes = new List<int[]> { new int[0] };
             m_bounds = default;
@@ -111,69 +102,23 @@ namespace UnityEngine
             m_normals = n;
         }
 
-        // Tangents from the uv gradient of each triangle (x axis of uv space), w = handedness.
-        public void RecalculateTangents()
-        {
-            var t = new Vector3[m_vertices.Length];
-            var bt = new Vector3[m_vertices.Length];
-            Vector2[] uv = m_uvs.TryGetValue(0, out Vector2[] u) && u.Length == m_vertices.Length ? u : null;
-            if (uv != null)
-                foreach (int[] tris in m_submeshes)
-                    for (int i = 0; i + 2 < tris.Length; i += 3)
-                    {
-                        int i0 = tris[i], i1 = tris[i + 1], i2 = tris[i + 2];
-                        Vector3 e1 = m_vertices[i1] - m_vertices[i0], e2 = m_vertices[i2] - m_vertices[i0];
-                        Vector2 d1 = uv[i1] - uv[i0], d2 = uv[i2] - uv[i0];
-                        float det = d1.x * d2.y - d2.x * d1.y;
-                        if (Math.Abs(det) < 1e-12f) continue;
-                        float r = 1f / det;
-                        Vector3 sd = (e1 * d2.y - e2 * d1.y) * r, td = (e2 * d1.x - e1 * d2.x) * r;
-                        t[i0] += sd; t[i1] += sd; t[i2] += sd;
-                        bt[i0] += td; bt[i1] += td; bt[i2] += td;
-                    }
-            var tan = new Vector4[m_vertices.Length];
-            for (int i = 0; i < tan.Length; i++)
-            {
-                Vector3 n = i < m_normals.Length ? m_normals[i] : Vector3.up;
-                Vector3 tt = Vector3.ProjectOnPlane(t[i], n);
-                if (tt.sqrMagnitude < 1e-12f) tt = Vector3.ProjectOnPlane(Math.Abs(n.x) < 0.9f ? Vector3.right : Vector3.forward, n);
-                tt = tt.normalized;
-                float w = Vector3.Dot(Vector3.Cross(n, tt), bt[i]) < 0f ? -1f : 1f;
-                tan[i] = new Vector4(tt.x, tt.y, tt.z, w);
-            }
-            m_tangents = tan;
-        }
-
+        // Tangents only feed a renderer, which the stand-in lacks: nothing to compute.
+        public void RecalculateTangents() { }
     }
 
     public sealed class MeshFilter : Component
     {
-        internal Mesh m_mesh;
-        [NoClone] bool m_ownMesh;
-        public Mesh sharedMesh { get => m_mesh; set { m_mesh = value; m_ownMesh = false; } }
-        // Like Unity, the first read gives this filter its own copy of the shared mesh.
-        public Mesh mesh
-        {
-            get
-            {
-                if (m_mesh != null && !m_ownMesh) { m_mesh = Object.Instantiate(m_mesh); m_ownMesh = true; }
-                return m_mesh;
-            }
-            set { m_mesh = value; m_ownMesh = true; }
-        }
+        public Mesh sharedMesh { get; set; }
     }
 
     public class MaterialPropertyBlock { }
 
     public class Renderer : Component
     {
-        internal bool m_enabled = true;
         internal Material[] m_materials = new Material[0];
-        [NoClone] bool m_ownMaterials;
-        internal MaterialPropertyBlock m_block;
-        public bool enabled { get => m_enabled; set => m_enabled = value; }
-        public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
-        public bool receiveShadows { get; set; } = true;
+        public bool enabled { get; set; } = true;
+        public ShadowCastingMode shadowCastingMode { get; set; }
+        public bool receiveShadows { get; set; }
 
         public Material sharedMaterial
         {
@@ -181,27 +126,10 @@ namespace UnityEngine
             set { if (m_materials.Length == 0) m_materials = new Material[1]; m_materials[0] = value; }
         }
         public Material[] sharedMaterials { get => (Material[])m_materials.Clone(); set => m_materials = (Material[])(value ?? new Material[0]).Clone(); }
-        // Instances on first access, so changing them leaves the shared materials alone.
-        public Material[] materials
-        {
-            get
-            {
-                if (!m_ownMaterials)
-                {
-                    for (int i = 0; i < m_materials.Length; i++) if (m_materials[i] != null) m_materials[i] = new Material(m_materials[i]) { name = m_materials[i].name + " (Instance)" };
-                    m_ownMaterials = true;
-                }
-                return (Material[])m_materials.Clone();
-            }
-            set { sharedMaterials = value; m_ownMaterials = true; }
-        }
-        public Material material { get => m_materials.Length > 0 ? materials[0] : null; set { sharedMaterial = value; } }
-
-        public void SetPropertyBlock(MaterialPropertyBlock properties) => m_block = properties;
+        // Property blocks only feed a renderer, which the stand-in lacks.
+        public void SetPropertyBlock(MaterialPropertyBlock properties) { }
 
         internal virtual Bounds LocalMeshBounds => new Bounds(Vector3.zero, Vector3.zero);
-        public Bounds localBounds { get => LocalMeshBounds; set => SetLocalBounds(value); }
-        internal virtual void SetLocalBounds(Bounds b) { }
         public Bounds bounds => Collider.WorldBox(BoundsSpace.localToWorldMatrix, LocalMeshBounds);
         internal virtual Transform BoundsSpace => transform;
     }
@@ -220,10 +148,9 @@ namespace UnityEngine
         public Transform rootBone { get; set; }
         public Transform[] bones { get => (Transform[])m_bones.Clone(); set => m_bones = (Transform[])(value ?? new Transform[0]).Clone(); }
         internal override Bounds LocalMeshBounds => m_boundsSet ? m_localBounds : sharedMesh != null ? sharedMesh.bounds : default;
-        internal override void SetLocalBounds(Bounds b) { m_localBounds = b; m_boundsSet = true; }
+        public Bounds localBounds { get => LocalMeshBounds; set { m_localBounds = value; m_boundsSet = true; } }
         internal override Transform BoundsSpace => rootBone != null ? rootBone : transform;
 
-        public void BakeMesh(Mesh mesh) => BakeMesh(mesh, false);
         // Skins the shared mesh by the bones' current pose into this renderer's space;
         // without useScale the renderer's own scale is left in the vertices.
         public void BakeMesh(Mesh mesh, bool useScale)
@@ -261,7 +188,7 @@ namespace UnityEngine
             }
             mesh.vertices = ov;
             mesh.normals = on;
-            mesh.uv = src.uv;
+            mesh.SetUVs(0, src.uv);
             mesh.subMeshCount = src.subMeshCount;
             for (int s = 0; s < src.subMeshCount; s++) mesh.SetTriangles(src.GetTriangles(s), s, false);
             mesh.RecalculateBounds();
@@ -274,12 +201,12 @@ namespace UnityEngine
         }
     }
 
+    // Nothing draws lines here, so a line renderer holds no positions.
     public class LineRenderer : Renderer
     {
-        Vector3[] m_positions = new Vector3[0];
-        public bool useWorldSpace { get; set; } = true;
-        public int positionCount { get => m_positions.Length; set => Array.Resize(ref m_positions, Math.Max(0, value)); }
-        public int GetPositions(Vector3[] ps) { int n = Math.Min(ps.Length, m_positions.Length); Array.Copy(m_positions, ps, n); return n; }
+        public bool useWorldSpace => true;
+        public int positionCount => 0;
+        public int GetPositions(Vector3[] ps) => 0;
     }
 
     public class ParticleSystemRenderer : Renderer { }
@@ -312,14 +239,8 @@ namespace UnityEngine
         // Unity's own built-in shaders and the properties they declare.
         static readonly Dictionary<string, string[]> s_builtin = new Dictionary<string, string[]>
         {
-            ["Standard"] = new[] { "_Color", "_MainTex", "_Cutoff", "_Glossiness", "_GlossMapScale", "_SmoothnessTextureChannel", "_Metallic", "_MetallicGlossMap",
-                                   "_SpecularHighlights", "_GlossyReflections", "_BumpScale", "_BumpMap", "_Parallax", "_ParallaxMap", "_OcclusionStrength",
-                                   "_OcclusionMap", "_EmissionColor", "_EmissionMap", "_DetailMask", "_DetailAlbedoMap", "_DetailNormalMapScale", "_DetailNormalMap",
-                                   "_UVSec", "_Mode", "_SrcBlend", "_DstBlend", "_ZWrite" },
+            ["Standard"] = new[] { "_Color", "_MainTex", "_Glossiness", "_Metallic", "_BumpMap" },
             ["Legacy Shaders/Diffuse"] = new[] { "_Color", "_MainTex" },
-            ["Unlit/Texture"] = new[] { "_MainTex" },
-            ["Unlit/Color"] = new[] { "_Color" },
-            ["Sprites/Default"] = new[] { "_MainTex", "_Color" },
         };
 
         Shader(string name) { m_name = name; }
@@ -348,7 +269,6 @@ namespace UnityEngine
         internal Dictionary<int, float> m_floats = new Dictionary<int, float>();
         internal Dictionary<int, Color> m_colors = new Dictionary<int, Color>();
         internal Dictionary<int, Texture> m_textures = new Dictionary<int, Texture>();
-        internal HashSet<string> m_keywords = new HashSet<string>();
         static readonly int ColorId = Shader.PropertyToID("_Color"), MainTexId = Shader.PropertyToID("_MainTex");
 
         public Material(Shader shader) { m_shader = shader; m_name = ""; }
@@ -359,85 +279,56 @@ namespace UnityEngine
             m_floats = new Dictionary<int, float>(source.m_floats);
             m_colors = new Dictionary<int, Color>(source.m_colors);
             m_textures = new Dictionary<int, Texture>(source.m_textures);
-            m_keywords = new HashSet<string>(source.m_keywords);
         }
 
         public Shader shader { get => m_shader; set => m_shader = value; }
-        public Color color { get => GetColor(ColorId); set => SetColor(ColorId, value); }
-        public Texture mainTexture { get => GetTexture(MainTexId); set => SetTexture(MainTexId, value); }
+        public Color color { get => m_colors.TryGetValue(ColorId, out Color c) ? c : Color.white; set => m_colors[ColorId] = value; }
+        public Texture mainTexture { get => m_textures.TryGetValue(MainTexId, out Texture t) ? t : null; set => m_textures[MainTexId] = value; }
 
         public bool HasProperty(int id) => (m_shader != null && m_shader.m_properties.Contains(id)) || m_floats.ContainsKey(id) || m_colors.ContainsKey(id) || m_textures.ContainsKey(id);
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
         public void SetFloat(int id, float v) => m_floats[id] = v;
-        public void SetFloat(string name, float v) => SetFloat(Shader.PropertyToID(name), v);
         public float GetFloat(int id) => m_floats.TryGetValue(id, out float f) ? f : 0f;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public void SetColor(int id, Color c) => m_colors[id] = c;
-        public void SetColor(string name, Color c) => SetColor(Shader.PropertyToID(name), c);
-        public Color GetColor(int id) => m_colors.TryGetValue(id, out Color c) ? c : id == ColorId ? Color.white : default;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public void SetTexture(int id, Texture t) => m_textures[id] = t;
-        public void SetTexture(string name, Texture t) => SetTexture(Shader.PropertyToID(name), t);
-        public Texture GetTexture(int id) => m_textures.TryGetValue(id, out Texture t) ? t : null;
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
-        public void EnableKeyword(string k) => m_keywords.Add(k);
-        public void DisableKeyword(string k) => m_keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => m_keywords.Contains(k);
+        // Keywords only feed a renderer, which the stand-in lacks.
+        public void EnableKeyword(string k) { }
     }
 
-    public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, DXT1 = 10, DXT5 = 12, RGBA4444 = 13, BGRA32 = 14, RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, ARGBFloat = 11 }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum TextureWrapMode { Repeat = 0 }
+    public enum FilterMode { Trilinear = 2 }
+    public enum RenderTextureFormat { ARGB32 = 0 }
 
     public class Texture : Object
     {
         internal int m_width, m_height;
-        public virtual int width { get => m_width; set => m_width = value; }
-        public virtual int height { get => m_height; set => m_height = value; }
+        public int width => m_width;
+        public int height => m_height;
         public TextureWrapMode wrapMode { get; set; }
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-        public int anisoLevel { get; set; } = 1;
+        public FilterMode filterMode { get; set; }
+        public int anisoLevel { get; set; }
     }
 
+    // No pixels are kept: nothing is drawn or read back.
     public sealed class Texture2D : Texture
     {
-        Color[] m_pixels;
-        public TextureFormat format { get; private set; }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { m_width = width; m_height = height; }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) : this(width, height, textureFormat, mipChain) { }
 
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
-        {
-            m_width = width; m_height = height; format = textureFormat;
-        }
-
-        // Host-facing too (Jotunn's LoadImage sets the decoded image's size); pixels start clear.
-        public bool Reinitialize(int width, int height) { m_width = width; m_height = height; m_pixels = null; return true; }
-        public bool Reinitialize(int width, int height, TextureFormat f, bool hasMipMap) { format = f; return Reinitialize(width, height); }
-
-        Color[] Pixels => m_pixels ?? (m_pixels = new Color[m_width * m_height]);
-        public Color[] GetPixels() => (Color[])Pixels.Clone();
-        public void SetPixels(Color[] colors)
-        {
-            if (colors.Length != m_width * m_height) throw new ArgumentException("Array size must be at least width*height");
-            m_pixels = (Color[])colors.Clone();
-        }
+        // Host-facing too (Jotunn's LoadImage sets the decoded image's size).
+        public bool Reinitialize(int width, int height) { m_width = width; m_height = height; return true; }
         // Nothing on the GPU to update.
         public void Apply() { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
         // No render target exists to read from.
-        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true) { }
+        public void ReadPixels(Rect source, int destX, int destY) { }
     }
 
     // No renderer: a render texture is just a sized texture.
     public class RenderTexture : Texture
     {
         public static RenderTexture active { get; set; }
-        public int depth { get; set; }
-        public RenderTextureFormat format { get; set; }
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { m_width = width; m_height = height; this.depth = depth; this.format = format; }
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default) => new RenderTexture(width, height, depthBuffer, format);
+        RenderTexture(int width, int height) { m_width = width; m_height = height; }
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) => new RenderTexture(width, height);
         public static void ReleaseTemporary(RenderTexture temp) => Object.DestroyImmediate(temp);
     }
 
@@ -457,8 +348,7 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         Sprite() { }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) =>
-            new Sprite { texture = texture };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture };
     }
 
     // No renderer: a camera keeps its settings and draws nothing.

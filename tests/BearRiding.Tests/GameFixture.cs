@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using BearRiding.Gameplay;
@@ -77,6 +78,35 @@ namespace BearRiding.Tests
             Player.transform.position = at;
             Player.transform.rotation = Quaternion.LookRotation(dir.normalized);
             Player.SetLookDir(dir.normalized);
+        }
+
+        /// <summary>
+        /// Runs the start (the example, built beside the tests) as a game of its own, without the caller's self-test
+        /// flags, and BEARRIDING_SELFTEST set when a folder is given; its exit code and all it printed.
+        /// </summary>
+        public static (int code, string log) RunExample(string selfTestFolder, params string[] args)
+        {
+            var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
+            {
+                WorkingDirectory = AppContext.BaseDirectory,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "example.dll"));
+            foreach (string a in args) start.ArgumentList.Add(a);
+            foreach (string key in start.Environment.Keys.Where(k => k.StartsWith("BEARRIDING_SELFTEST")).ToList())
+                start.Environment.Remove(key);
+            if (selfTestFolder != null) start.Environment["BEARRIDING_SELFTEST"] = selfTestFolder;
+
+            using Process game = Process.Start(start);
+            var stdout = game.StandardOutput.ReadToEndAsync();
+            var stderr = game.StandardError.ReadToEndAsync();
+            if (!game.WaitForExit(180_000))
+            {
+                game.Kill(true);
+                Assert.Fail("the game did not quit within three minutes");
+            }
+            return (game.ExitCode, stdout.Result + stderr.Result);
         }
 
         /// <summary>Removes what a test spawned, at once.</summary>

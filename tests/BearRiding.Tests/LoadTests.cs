@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -237,24 +236,26 @@ namespace BearRiding.Tests
             Assert.True(GameFixture.RunUntil(() => !_game.Player.IsRiding(), 5f));
             GameFixture.Remove(bear);
 
-            // A player turns them off in the file, and sets a taming time past the range; then the game starts again.
+            // A player turns them off in the file, sets a taming time past the range and another roar key; then the game starts again.
             string dir = Path.Combine(Path.GetTempPath(), "BearRiding.Tests", Guid.NewGuid().ToString("N"));
             string cfg = Path.Combine(dir, "BepInEx", "config", BearRidingPlugin.PluginGuid + ".cfg");
             Directory.CreateDirectory(Path.GetDirectoryName(cfg));
             string text = File.ReadAllText(_game.ConfigFile);
             text = Regex.Replace(text, @"(?m)^ShowRidingHints = .*$", "ShowRidingHints = false");
             text = Regex.Replace(text, @"(?m)^TamingMinutes = .*$", "TamingMinutes = 999");
+            text = Regex.Replace(text, @"(?m)^RoarKey = .*$", "RoarKey = LeftShift + G");
             File.WriteAllText(cfg, text);
 
             try
             {
-                var (exit, output) = RunExample("-batchmode", "-gamedir", dir);
+                var (exit, output) = GameFixture.RunExample(null, "-batchmode", "-gamedir", dir);
                 Assert.True(exit == 0, output);
                 Assert.Contains("[Ok]    the player rides the bear", output);
                 Assert.DoesNotContain(hint, output);
                 var saved = LoadTests.ReadCfg(cfg);
                 Assert.Equal("false", saved[("9 - Client", "ShowRidingHints")].Value);
                 Assert.Equal("240", saved[("2 - Taming", "TamingMinutes")].Value);
+                Assert.Equal("LeftShift + G", saved[("9 - Client", "RoarKey")].Value);
             }
             finally { Directory.Delete(dir, true); }
         }
@@ -314,19 +315,5 @@ namespace BearRiding.Tests
 
         static string Cost(Recipe r) =>
             string.Join(",", r.m_resources.Select(q => Utils.GetPrefabName(q.m_resItem.gameObject) + ":" + q.GetAmount(1)));
-
-        /// <summary>Runs the start (example) in its own process and returns its exit code and output.</summary>
-        static (int, string) RunExample(params string[] args)
-        {
-            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
-            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "example.dll"));
-            foreach (string a in args) start.ArgumentList.Add(a);
-            foreach (string key in start.Environment.Keys.Where(k => k.StartsWith("BEARRIDING_SELFTEST")).ToList()) start.Environment.Remove(key);
-            using Process p = Process.Start(start);
-            var stderr = p.StandardError.ReadToEndAsync();
-            string stdout = p.StandardOutput.ReadToEnd();
-            if (!p.WaitForExit(180_000)) { p.Kill(true); return (-1, stdout + "\n(timed out)"); }
-            return (p.ExitCode, stdout + stderr.Result);
-        }
     }
 }

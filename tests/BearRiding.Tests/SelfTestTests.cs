@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using BearRiding.Dev;
@@ -26,7 +25,7 @@ namespace BearRiding.Tests
             try
             {
                 string output = Path.Combine(dir, "out"), save = Path.Combine(dir, "save");
-                var (code, log) = RunGame(output, "-savedir", save, "-gamedir", Path.Combine(dir, "game"));
+                var (code, log) = GameFixture.RunExample(output, "-savedir", save, "-gamedir", Path.Combine(dir, "game"));
 
                 Assert.Equal(0, code);
                 // No JOIN and no WORLD: just the result line, and the game quit on its own before the host's session.
@@ -49,7 +48,7 @@ namespace BearRiding.Tests
             try
             {
                 string output = Path.Combine(dir, "out");
-                var (code, log) = RunGame(output, "-gamedir", Path.Combine(dir, "game"));
+                var (code, log) = GameFixture.RunExample(output, "-gamedir", Path.Combine(dir, "game"));
 
                 // Refused with the error, and the game runs untouched: the host plays its own session to the end.
                 Assert.Contains("Self test needs -savedir <scratch folder>; not starting it.", log);
@@ -65,34 +64,6 @@ namespace BearRiding.Tests
             string dir = Path.Combine(Path.GetTempPath(), "BearRiding.Tests", "selftest-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             return dir;
-        }
-
-        /// <summary>Runs the example host (built beside this assembly) as a game of its own; its exit code and all it printed.</summary>
-        static (int code, string log) RunGame(string selfTestFolder, params string[] args)
-        {
-            string host = Path.Combine(AppContext.BaseDirectory, "example.dll");
-            var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
-            {
-                WorkingDirectory = AppContext.BaseDirectory,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            };
-            start.ArgumentList.Add(host);
-            foreach (string a in args) start.ArgumentList.Add(a);
-            // Only the output folder: no JOIN, no WORLD and no scene flags from the caller's environment.
-            foreach (string key in start.Environment.Keys.Where(k => k.StartsWith("BEARRIDING_SELFTEST")).ToList())
-                start.Environment.Remove(key);
-            start.Environment["BEARRIDING_SELFTEST"] = selfTestFolder;
-
-            using Process game = Process.Start(start);
-            var stdout = game.StandardOutput.ReadToEndAsync();
-            var stderr = game.StandardError.ReadToEndAsync();
-            if (!game.WaitForExit(60_000))
-            {
-                game.Kill(true);
-                Assert.Fail("the game did not quit within a minute");
-            }
-            return (game.ExitCode, stdout.Result + stderr.Result);
         }
     }
 }
