@@ -86,6 +86,16 @@ public static class Host
         return done();
     }
 
+    /// <summary>Stands the player at a point, looking at another (as the player would turn to it).</summary>
+    public static void Stand(Player player, Vector3 at, Vector3 lookAt)
+    {
+        Vector3 dir = lookAt - at;
+        dir.y = 0f;
+        player.transform.position = at;
+        player.transform.rotation = Quaternion.LookRotation(dir.normalized);
+        player.SetLookDir(dir.normalized);
+    }
+
     sealed class ProblemListener : ILogListener
     {
         public void LogEvent(object sender, LogEventArgs e)

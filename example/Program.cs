@@ -12,7 +12,7 @@ public static class Program
 {
     public static int Main(string[] args)
     {
-        // "-gamedir <folder>" picks the game's folder (the .cfg lives in its BepInEx/config); the rest goes to the engine.
+        // "-gamedir <folder>" picks the game's folder (the .cfg lives in its BepInEx/config); every argument goes to the engine.
         int at = Array.IndexOf(args, "-gamedir");
         string gameDir = at >= 0 && at + 1 < args.Length ? args[at + 1] : null;
         if (Host.Start(Environment.GetCommandLineArgs(), gameDir) == null) return 2;
@@ -49,7 +49,7 @@ public static class Program
 
         // The player gets a saddle, looks at the bear and uses the saddle on it.
         ItemDrop.ItemData saddle = player.GetInventory().AddItem(Items.PrefabName(TackKind.Saddle), 1, 2, 0, player.GetPlayerID(), player.GetPlayerName());
-        Stand(player, bear.transform.position + bear.transform.forward * 3f, bear.transform.position);
+        Host.Stand(player, bear.transform.position + bear.transform.forward * 3f, bear.transform.position);
         Engine.Run(0.2f);
         player.UseItem(player.GetInventory(), saddle, true);
         Engine.Run(0.5f);
@@ -58,7 +58,7 @@ public static class Program
         Show("its saddle", gear.Saddle.GetHoverText());
 
         // Mount from its left side, ride a moment, get off again.
-        Stand(player, bear.transform.position - bear.transform.right * 2.5f, bear.transform.position);
+        Host.Stand(player, bear.transform.position - bear.transform.right * 2.5f, bear.transform.position);
         Engine.Run(0.2f);
         gear.Saddle.Interact(player, false, false);
         if (!Step("the player rides the bear", Host.RunUntil(() => player.IsRiding(), 5f))) return false;
@@ -68,15 +68,6 @@ public static class Program
         Show("the bear after the ride", tameable.GetHoverText());
         Console.WriteLine(Engine.QuitRequested ? "The game was quit." : "The session is over.");
         return true;
-    }
-
-    static void Stand(Player player, Vector3 at, Vector3 lookAt)
-    {
-        player.transform.position = at;
-        Vector3 dir = lookAt - at;
-        dir.y = 0f;
-        player.transform.rotation = Quaternion.LookRotation(dir.normalized);
-        player.SetLookDir(dir.normalized);
     }
 
     static void Show(string what, string hoverText) =>

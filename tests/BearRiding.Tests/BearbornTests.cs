@@ -135,9 +135,7 @@ namespace BearRiding.Tests
                 // Saddled and ridden as the player does it.
                 Assert.True(bear.Tameable.UseItem(_game.Player, _game.Give(Items.PrefabName(TackKind.Saddle))));
                 GameFixture.Frames(1);
-                _game.Stand(bear.transform.position - bear.transform.right * 2.5f, bear.transform.position);
-                bear.Saddle.Interact(_game.Player, false, false);
-                Assert.True(GameFixture.RunUntil(() => bear.IsRidden, 1f));
+                Assert.True(_game.Mount(bear));
                 var burning = ScriptableObject.CreateInstance<StatusEffect>();
                 burning.name = "Burning";
                 c.GetSEMan().AddStatusEffect(burning);

@@ -71,14 +71,19 @@ namespace BearRiding.Tests
             Player.GetInventory().AddItem(prefab, amount, quality, 0, Player.GetPlayerID(), Player.GetPlayerName());
 
         /// <summary>Stands the player at a point, looking at another (as the player would turn to it).</summary>
-        public void Stand(Vector3 at, Vector3 lookAt)
+        public void Stand(Vector3 at, Vector3 lookAt) => Host.Stand(Player, at, lookAt);
+
+        /// <summary>Uses a saddled bear's seat from its left side; true once the player rides it.</summary>
+        public bool Mount(BearGear bear)
         {
-            Vector3 dir = lookAt - at;
-            dir.y = 0f;
-            Player.transform.position = at;
-            Player.transform.rotation = Quaternion.LookRotation(dir.normalized);
-            Player.SetLookDir(dir.normalized);
+            Stand(bear.transform.position - bear.transform.right * 2.5f, bear.transform.position);
+            bear.Saddle.Interact(Player, false, false);
+            return RunUntil(() => Player.IsRiding() && bear.IsRidden, 1f);
         }
+
+        /// <summary>The player's keys for one step, as the game's input hands them to the player (a rider's go to the bear).</summary>
+        public void Press(Vector3 move = default, bool attack = false, bool secondary = false, bool jump = false, bool run = false) =>
+            Player.SetControls(move, attack, attack, secondary, secondary, false, false, jump, false, run, false, false);
 
         /// <summary>
         /// Runs the start (the example, built beside the tests) as a game of its own, without the caller's self-test

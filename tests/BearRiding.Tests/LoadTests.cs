@@ -227,9 +227,7 @@ namespace BearRiding.Tests
             // Here, with the hints on, mounting a saddled bear shows the riding keys.
             BearGear bear = GameFixture.TameBear(new Vector3(40f, 0f, 40f));
             Assert.True(bear.Tameable.UseItem(_game.Player, _game.Give(Items.PrefabName(TackKind.Saddle), 1)));
-            _game.Stand(bear.transform.position - bear.transform.right * 2.5f, bear.transform.position);
-            bear.Saddle.Interact(_game.Player, false, false);
-            Assert.True(GameFixture.RunUntil(() => _game.Player.IsRiding(), 5f));
+            Assert.True(_game.Mount(bear));
             string hint = Localization.instance.Localize(Lang.T("br_hint"));
             Assert.Contains(_game.Messages, m => m.EndsWith(hint));
             bear.Saddle.Interact(_game.Player, false, false);

@@ -24,23 +24,12 @@ namespace BearRiding.Tests
             return bear;
         }
 
-        bool Mount(BearGear bear)
-        {
-            _game.Stand(bear.transform.position - bear.transform.right * 2.5f, bear.transform.position);
-            bear.Saddle.Interact(P, false, false);
-            return GameFixture.RunUntil(() => P.IsRiding() && bear.IsRidden, 1f);
-        }
-
         void Done(params BearGear[] bears)
         {
             if (P.IsRiding()) P.StopDoodadControl();
             GameFixture.Frames(1);
             foreach (BearGear bear in bears) GameFixture.Remove(bear);
         }
-
-        // The rider's keys for one step, as the game's input hands them to the player.
-        void Press(Vector3 move = default, bool attack = false, bool secondary = false, bool jump = false, bool run = false) =>
-            P.SetControls(move, attack, attack, secondary, secondary, false, false, jump, false, run, false, false);
 
         static float Flat(Vector3 v) => new Vector3(v.x, 0f, v.z).magnitude;
         static HitData Slash(float damage) => new HitData { m_damage = new HitData.DamageTypes { m_slash = damage } };
@@ -52,17 +41,17 @@ namespace BearRiding.Tests
             bool was = Cfg.MountFightsOnItsOwn.Value;
             try
             {
-                Assert.True(Mount(bear));
+                Assert.True(_game.Mount(bear));
                 Assert.Same(bear.Saddle.m_attachPoint, P.GetAttachPoint());
                 Assert.Equal(BearGear.RideAnimation, P.m_attachAnimation);
                 Assert.EndsWith(Localization.instance.Localize(Lang.T("br_hint")), _game.Messages.Last());
 
                 // Forward moves the bear; let go, it stands instead of following its AI, unless it fights on its own.
                 Vector3 at = bear.transform.position;
-                Press(Vector3.forward);
+                _game.Press(Vector3.forward);
                 GameFixture.Run(1f);
                 Assert.True(Vector3.Distance(at, bear.transform.position) > 4f);
-                Press();
+                _game.Press();
                 bear.AI.SetFollowTarget(bags.gameObject);
                 GameFixture.Run(0.5f);
                 Assert.True(Flat(bear.Character.GetVelocity()) < 0.01f);
@@ -77,7 +66,7 @@ namespace BearRiding.Tests
 
                 // Bags alone carry no rider: the owner answers no.
                 Assert.False(bags.Saddle.isActiveAndEnabled);
-                Assert.False(Mount(bags));
+                Assert.False(_game.Mount(bags));
                 Assert.Equal("[Center] " + Localization.instance.Localize("$msg_inuse"), _game.Messages.Last());
             }
             finally { Cfg.MountFightsOnItsOwn.Value = was; Done(bear, bags); }
@@ -93,14 +82,14 @@ namespace BearRiding.Tests
                 bear.Bags.Interact(P, false, false);
                 GameFixture.Frames(1);
                 Assert.Same(bear.Bags, InventoryGui.instance.m_currentContainer);
-                Assert.False(Mount(bear));
+                Assert.False(_game.Mount(bear));
                 InventoryGui.instance.Hide();
 
                 // Asleep.
                 bear.NView.GetZDO().Set(Keys.SleepUntil, long.MaxValue);
-                Assert.False(Mount(bear));
+                Assert.False(_game.Mount(bear));
                 bear.NView.GetZDO().Set(Keys.SleepUntil, 0L);
-                Assert.True(Mount(bear));
+                Assert.True(_game.Mount(bear));
                 // A Bearborn's rider is also shown the roar key.
                 Assert.EndsWith(Lang.T("br_hint_roar", Cfg.RoarKey.Value.ToString()), _game.Messages.Last());
             }
@@ -113,17 +102,17 @@ namespace BearRiding.Tests
             BearGear bear = Tacked(180f);
             try
             {
-                Assert.True(Mount(bear));
+                Assert.True(_game.Mount(bear));
                 float full = bear.Saddle.GetStamina();
                 Assert.Equal(140f, full);
 
                 // A leap from standing: up by LeapUp, forward by 35 % of LeapForward.
-                Press(jump: true);
+                _game.Press(jump: true);
                 Assert.Equal(Cfg.LeapUp.Value, bear.Character.GetVelocity().y, 0.01f);
                 Assert.Equal(Cfg.LeapForward.Value * 0.35f, Flat(bear.Character.GetVelocity()), 0.01f);
                 Assert.Equal(full - Cfg.LeapStamina.Value, bear.Saddle.GetStamina(), 0.01f);
                 // In the air: no second leap, no stamina.
-                Press(jump: true);
+                _game.Press(jump: true);
                 Assert.Equal(full - Cfg.LeapStamina.Value, bear.Saddle.GetStamina(), 0.01f);
                 Assert.True(GameFixture.RunUntil(() => bear.Character.IsOnGround(), 3f));
 
@@ -133,13 +122,13 @@ namespace BearRiding.Tests
                 for (int i = 0; i < 3; i++)
                 {
                     float before = bear.Saddle.GetStamina();
-                    Press(attack: i < 2, secondary: i == 2);
+                    _game.Press(attack: i < 2, secondary: i == 2);
                     Assert.Equal(names[i], bear.Humanoid.m_currentAttack.m_weapon.m_dropPrefab.name);
                     Assert.False(P.InAttack());
                     float cost = i < 2 ? Cfg.ClawStamina.Value : Cfg.SlamStamina.Value;
                     Assert.Equal(before - cost, bear.Saddle.GetStamina(), 0.01f);
                     // Mid-attack a press does nothing.
-                    Press(attack: true);
+                    _game.Press(attack: true);
                     Assert.Equal(before - cost, bear.Saddle.GetStamina(), 0.01f);
                     Assert.True(GameFixture.RunUntil(() => !bear.Character.InAttack(), 3f));
                 }
@@ -147,7 +136,7 @@ namespace BearRiding.Tests
 
                 // Out of breath: no strike, no leap, and the rider is told.
                 bear.Saddle.SetStamina(5f);
-                Press(attack: true, jump: true);
+                _game.Press(attack: true, jump: true);
                 Assert.False(bear.Character.InAttack());
                 Assert.True(bear.Character.IsOnGround());
                 Assert.Equal("[Center] " + Lang.T("br_msg_tired", bear.Tameable.GetHoverName()), _game.Messages.Last());
@@ -170,8 +159,8 @@ namespace BearRiding.Tests
                 Assert.Equal(plain * 1.2f - 84f, bear.Character.GetHealth(), 0.1f);
 
                 // Ridden at a walk: its speed less 15 %.
-                Assert.True(Mount(bear));
-                Press(Vector3.forward);
+                Assert.True(_game.Mount(bear));
+                _game.Press(Vector3.forward);
                 GameFixture.Run(0.5f);
                 Assert.Equal(bear.Character.m_speed * 0.85f, Flat(bear.Character.GetVelocity()), 0.01f);
 
@@ -197,8 +186,8 @@ namespace BearRiding.Tests
                 Assert.Equal(max - 100f, big.Character.GetHealth(), 0.1f);
                 Assert.True(big.Saddle.m_maxUseRange > 5.2f);
 
-                Assert.True(Mount(big));
-                Press(Vector3.forward);
+                Assert.True(_game.Mount(big));
+                _game.Press(Vector3.forward);
                 GameFixture.Run(0.5f);
                 Assert.Equal(big.Character.m_speed * Mathf.Pow(1.5f, 0.25f), Flat(big.Character.GetVelocity()), 0.01f);
             }
@@ -211,9 +200,9 @@ namespace BearRiding.Tests
             BearGear bear = Tacked(480f);
             try
             {
-                Assert.True(Mount(bear));
+                Assert.True(_game.Mount(bear));
                 GameCamera cam = GameCamera.instance;
-                Press(Vector3.forward, run: true);
+                _game.Press(Vector3.forward, run: true);
                 for (int i = 0; i < 10; i++)
                 {
                     Engine.Step();
@@ -224,7 +213,7 @@ namespace BearRiding.Tests
                 }
                 // Seated high on the bear the rider keeps the seated pose.
                 Assert.True(P.m_zanim.GetBool("onGround"));
-                Press();
+                _game.Press();
                 GameFixture.Run(2f);
                 // After the first second the camera's base holds the rider's head, 0.3 higher, without drift.
                 Assert.Equal(Vector3.zero, cam.m_offsetBaseVel);
@@ -244,7 +233,7 @@ namespace BearRiding.Tests
             {
                 GameFixture.Frames(3);
                 Assert.Equal(3, controller.m_updates);
-                Assert.True(Mount(bear));
+                Assert.True(_game.Mount(bear));
                 int n = controller.m_updates;
                 GameFixture.Frames(3);
                 Assert.Equal(n, controller.m_updates);

@@ -25,9 +25,7 @@ namespace BearRiding.Tests
             if (size != 1f) bear.transform.localScale = Vector3.one * size;
             Assert.True(bear.Tameable.UseItem(P, _game.Give(Items.PrefabName(TackKind.Saddle))));
             GameFixture.Frames(1);
-            _game.Stand(bear.transform.position - bear.transform.right * 2.5f, bear.transform.position);
-            bear.Saddle.Interact(P, false, false);
-            Assert.True(GameFixture.RunUntil(() => P.IsRiding() && bear.IsRidden, 1f));
+            Assert.True(_game.Mount(bear));
             P.SetLookDir(Vector3.forward);
             return bear;
         }
@@ -40,14 +38,11 @@ namespace BearRiding.Tests
             foreach (Component c in things) GameFixture.Remove(c);
         }
 
-        void Press(Vector3 move = default, bool attack = false, bool secondary = false, bool run = false) =>
-            P.SetControls(move, attack, attack, secondary, secondary, false, false, false, false, run, false, false);
-
         // Claws (or the slam) toward +z, until the strike is over.
         void Strike(BearGear bear, bool slam)
         {
             P.SetLookDir(Vector3.forward);
-            Press(attack: !slam, secondary: slam);
+            _game.Press(attack: !slam, secondary: slam);
             Assert.True(bear.Character.InAttack());
             Assert.True(GameFixture.RunUntil(() => !bear.Character.InAttack(), 3f));
         }
@@ -65,11 +60,11 @@ namespace BearRiding.Tests
             MineRock5 rock = null;
             try
             {
-                Press(Vector3.forward, run: true);
+                _game.Press(Vector3.forward, run: true);
                 GameFixture.RunUntil(() => beech == null || Health(beech, 60f) < 60f || bear.transform.position.z > beech.transform.position.z + 3f, 4f);
                 GameFixture.Run(0.3f);
                 float run = beech == null ? 60f : 60f - Health(beech, 60f);
-                Press();
+                _game.Press();
                 GameFixture.Run(1.5f);
 
                 float reach = 1.7f * bear.Size;
