@@ -159,8 +159,6 @@ namespace BepInEx.Configuration
             SettingChanged?.Invoke(sender, EventArgs.Empty);
             base.OnSettingChanged(sender);
         }
-
-        public override string ToString() => $"{Definition} = {GetSerializedValue()}";
     }
 
     /// <summary>

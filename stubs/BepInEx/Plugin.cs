@@ -51,8 +51,6 @@ namespace BepInEx
         public string Location { get; set; }
         public BaseUnityPlugin Instance { get; set; }
         public string TypeName { get; set; }
-
-        public override string ToString() => $"{Metadata?.Name} {Metadata?.Version}";
     }
 
     /// <summary>The loader's folders; the host sets them before it loads a plugin.</summary>

@@ -117,6 +117,5 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         return Localization.instance.Localize(text + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_container_open");
     }
 
-    public string GetHoverName() => m_name;
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }

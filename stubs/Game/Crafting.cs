@@ -75,7 +75,6 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
     public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_use");
-    public string GetHoverName() => m_name;
 }
 
 // A piece that raises the level of a station nearby.

@@ -77,7 +77,9 @@ public class TreeLog : DestructibleBase
 // Anything else that breaks (stumps, stones, pots): every kind of damage counts, through its modifiers.
 public class Destructible : DestructibleBase
 {
-    public DestructibleType GetDestructibleType() => DestructibleType.Default;
+    public DestructibleType m_destructibleType = DestructibleType.Default;
+
+    public DestructibleType GetDestructibleType() => m_destructibleType;
     public override float Counted(HitData.DamageTypes d) => d.m_chop + d.m_pickaxe + d.GetTotalDamage();
 }
 

@@ -125,7 +125,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         return Localization.instance.Localize(name + "\n[<color=yellow><b>$KEY_Use</b></color>] $inventory_pickup");
     }
 
-    public string GetHoverName() => m_itemData.m_shared.m_name;
     public bool Interact(Humanoid user, bool hold, bool alt) => !hold && Pickup(user);
     public bool UseItem(Humanoid user, ItemData item) => false;
 

@@ -93,8 +93,6 @@ public class Sadle : MonoBehaviour, IDoodadController, Interactable, Hoverable
         return Localization.instance.Localize(m_hoverText + "\n[<color=yellow><b>$KEY_Use</b></color>] $hud_ride");
     }
 
-    public string GetHoverName() => Localization.instance.Localize(m_hoverText);
-
     // The owner hands the seat to the asking player when nobody (or that player) sits on it.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_RequestControl(long sender, long playerID)

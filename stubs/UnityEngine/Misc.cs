@@ -17,7 +17,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Write(LogType.Log, message);
         public static void LogWarning(object message) => Write(LogType.Warning, message);
         public static void LogError(object message) => Write(LogType.Error, message);
         public static void LogException(Exception exception)
@@ -30,7 +29,7 @@ namespace UnityEngine
         static void Write(LogType type, object message)
         {
             string text = message?.ToString() ?? "Null";
-            if (type == LogType.Log) Console.WriteLine(text); else Console.Error.WriteLine(text);
+            Console.Error.WriteLine(text);
             Application.Raise(text, "", type);
         }
     }

@@ -31,7 +31,6 @@ namespace UnityEngine
         internal virtual void SetName(string value) => m_name = value ?? "";
         public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => m_instanceID;
-        public override string ToString() => IsNull(this) ? "null" : $"{name} ({GetType().FullName})";
         public override bool Equals(object o) => o is Object other ? this == other : o == null && IsNull(this);
         public override int GetHashCode() => m_instanceID;
 
