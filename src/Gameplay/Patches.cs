@@ -228,7 +228,7 @@ namespace BearRiding.Gameplay
                     return true; // no rider: the bags may open
                 }
                 // The request is refused when the tack has no bags or the bear has a rider.
-                gear.NView.InvokeRPC(uid, "RPC_OpenResponse", false);
+                gear.NView.InvokeRPC(uid, "OpenRespons", false);
                 return false;
             }
         }
@@ -450,6 +450,7 @@ namespace BearRiding.Gameplay
                 }
                 // Normal or weaker becomes resistant; anything stronger stays.
                 if (__result.m_fire == HitData.DamageModifier.Normal
+                    || __result.m_fire == HitData.DamageModifier.SlightlyWeak
                     || __result.m_fire == HitData.DamageModifier.Weak
                     || __result.m_fire == HitData.DamageModifier.VeryWeak)
                 {

@@ -7,7 +7,7 @@ using UnityEngine;
 
 public class HitData
 {
-    public enum DamageModifier { Normal, Resistant, Weak, Immune, VeryWeak }
+    public enum DamageModifier { Normal, Resistant, Weak, Immune, VeryWeak, SlightlyWeak }
 
     [Serializable]
     public struct DamageTypes

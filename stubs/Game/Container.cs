@@ -27,7 +27,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         m_lastRevision = uint.MaxValue;
         if (m_nview == null || !m_nview.IsValid()) return;
         m_nview.Register<long>("RequestOpen", RPC_RequestOpen);
-        m_nview.Register<bool>("RPC_OpenResponse", RPC_OpenResponse);
+        m_nview.Register<bool>("OpenRespons", RPC_OpenResponse);
         Load();
     }
 
@@ -65,12 +65,12 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         if (!m_nview.IsOwner()) return;
         if (IsInUse())
         {
-            m_nview.InvokeRPC(uid, "RPC_OpenResponse", false);
+            m_nview.InvokeRPC(uid, "OpenRespons", false);
             return;
         }
         m_nview.GetZDO().SetOwner(uid);
         SetInUse(true);
-        m_nview.InvokeRPC(uid, "RPC_OpenResponse", true);
+        m_nview.InvokeRPC(uid, "OpenRespons", true);
     }
 
     public void RPC_OpenResponse(long uid, bool granted)
