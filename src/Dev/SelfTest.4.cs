@@ -126,7 +126,7 @@ namespace BearRiding.Dev
                 "bags of quality 3 cannot be bound into a harness");
 
             GiveTack(p, TackKind.Saddlebags, 4);
-            Check(p.HaveRequirements(q4, false, 1, 1), "with ★4 bags the harness can be bound");
+            Check(q4 != null && p.HaveRequirements(q4, false, 1, 1), "with ★4 bags the harness can be bound");
             // The recipe offers a multi-craft amount, but binding takes parts that pile up -
             // so it binds ONE harness, whatever amount multi-crafting asked for. Asked for
             // FIVE here: afterwards the parts are gone, and four harnesses do not exist.

@@ -126,9 +126,10 @@ namespace BearRiding.Dev
                     yield return new WaitForSecondsRealtime(0.5f);
                 }
 
+                Vector3 size = c.transform.localScale;
                 foreach (float s in new[] { 1.25f, 1.5f })
                 {
-                    c.transform.localScale = Vector3.one * s;
+                    c.transform.localScale = size * s;
                     yield return new WaitForSecondsRealtime(0.3f);
                     b = RendererBounds(c.gameObject);
                     _report.Add($"SCALED {tag} {s} bounds {b.size}");
@@ -136,7 +137,7 @@ namespace BearRiding.Dev
                     yield return StartCoroutine(MainShot($"r03_{tag}_scale{s:0.00}_side", Look(c.transform.position + Vector3.up * 1.2f * s, 90f + c.transform.eulerAngles.y, 8f * s, 0.6f)));
                 }
                 // Restores the original size after the scale trials.
-                c.transform.localScale = Vector3.one;
+                c.transform.localScale = size;
             }
 
             Flush();

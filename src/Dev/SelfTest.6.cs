@@ -37,7 +37,7 @@ namespace BearRiding.Dev
             if (t != null && t.m_saddle != null)
             {
                 Sadle s = t.m_saddle;
-                _report.Add($"  SADDLE anim {s.m_attachAnimation} attach {(s.m_attachPoint != null ? BonePath(s.m_attachPoint, go.transform) : "-")} local {go.transform.InverseTransformPoint(s.m_attachPoint.position)} detach {s.m_detachOffset} stamina {s.m_maxStamina} run {s.m_runStaminaDrain} swim {s.m_swimStaminaDrain} regen {s.m_staminaRegen}/{s.m_staminaRegenHungry} hoverOffset {s.m_hoverOffset} range {s.m_maxUseRange} icon {s.m_mountIcon?.name} hover '{s.m_hoverText}'");
+                _report.Add($"  SADDLE anim {s.m_attachAnimation} attach {(s.m_attachPoint != null ? BonePath(s.m_attachPoint, go.transform) : "-")} local {(s.m_attachPoint != null ? go.transform.InverseTransformPoint(s.m_attachPoint.position).ToString() : "-")} detach {s.m_detachOffset} stamina {s.m_maxStamina} run {s.m_runStaminaDrain} swim {s.m_swimStaminaDrain} regen {s.m_staminaRegen}/{s.m_staminaRegenHungry} hoverOffset {s.m_hoverOffset} range {s.m_maxUseRange} icon {s.m_mountIcon?.name} hover '{s.m_hoverText}'");
                 // Passing true includes renderers on inactive children. Texture details are
                 // printed only when the shader exposes _MainTex and a texture is assigned.
                 foreach (Renderer r in s.GetComponentsInChildren<Renderer>(true))

@@ -310,7 +310,7 @@ public partial class SelfTest : MonoBehaviour
             if (pc) pc.enabled = false;
             yield return StartCoroutine(Mount(player, bb));
             Check(player.IsRiding(), $"{c.name} (size {bb.Size:0.00}) can be mounted");
-            if (!player.IsRiding()) { bb.NView.Destroy(); continue; }
+            if (!player.IsRiding()) { if (pc) pc.enabled = true; bb.NView.Destroy(); continue; }
             yield return new WaitForSecondsRealtime(1.5f);
 
             // The seat height is divided by the bear's size so bears of any size compare directly:
