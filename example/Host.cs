@@ -43,9 +43,9 @@ public static class Host
 
         Boot.Start();
         // Jotunn is a plugin too: the one this plugin depends on.
-        Chainloader.PluginInfos[Jotunn.Jotunn.ModGuid] = new PluginInfo
+        Chainloader.PluginInfos[Jotunn.Main.ModGuid] = new PluginInfo
         {
-            Metadata = new BepInPlugin(Jotunn.Jotunn.ModGuid, Jotunn.Jotunn.ModName, "2.0.0"),
+            Metadata = new BepInPlugin(Jotunn.Main.ModGuid, Jotunn.Main.ModName, "2.0.0"),
             Location = typeof(PrefabManager).Assembly.Location,
         };
         Plugin = LoadPlugin(Path.Combine(PluginDir, "BearRiding.dll"));

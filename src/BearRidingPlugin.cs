@@ -13,7 +13,7 @@ namespace BearRiding;
 ///   and applies the Harmony patches. Better Riding and Wolf Riding are soft dependencies.
 /// </summary>
 [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
-[BepInDependency(Jotunn.Jotunn.ModGuid, BepInDependency.DependencyFlags.HardDependency)]
+[BepInDependency(Jotunn.Main.ModGuid, BepInDependency.DependencyFlags.HardDependency)]
 [BepInDependency(BetterRidingGuid, BepInDependency.DependencyFlags.SoftDependency)]
 [BepInDependency(WolfRidingGuid, BepInDependency.DependencyFlags.SoftDependency)]
 [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.Minor)]

@@ -5,7 +5,7 @@ using Jotunn.Managers;
 
 namespace Jotunn
 {
-    public class Jotunn
+    public class Main
     {
         public const string ModGuid = "com.jotunn.jotunn";
         public const string ModName = "Jotunn";
@@ -14,7 +14,7 @@ namespace Jotunn
     /// <summary>Jotunn's log source; the stand-in's managers report through it.</summary>
     public static class Logger
     {
-        static readonly ManualLogSource s_log = BepInEx.Logging.Logger.CreateLogSource(Jotunn.ModName);
+        static readonly ManualLogSource s_log = BepInEx.Logging.Logger.CreateLogSource(Main.ModName);
         public static void LogWarning(object data) => s_log.LogWarning(data);
         public static void LogError(object data) => s_log.LogError(data);
     }
@@ -30,7 +30,7 @@ namespace Jotunn
         internal static void Ensure()
         {
             if (s_harmony != null) return;
-            s_harmony = new Harmony(Jotunn.ModGuid);
+            s_harmony = new Harmony(Main.ModGuid);
             s_harmony.PatchAll(typeof(Hooks).Assembly);
         }
 

@@ -91,7 +91,7 @@ namespace BearRiding.Tests
         public void OnDestroyTakesOffTheOwnPatchesOnly()
         {
             var ours = PatchedBy(BearRidingPlugin.PluginGuid);
-            var jotunn = PatchedBy(Jotunn.Jotunn.ModGuid);
+            var jotunn = PatchedBy(Jotunn.Main.ModGuid);
             // Every attribute patch, and Better Riding's mount attack where that mod is there (the tests bring a double of it).
             Assert.Subset(ours, PatchTargets().ToHashSet());
             Assert.Equal(PatchTargets().Distinct().Count() + (AccessTools.TypeByName("BetterRiding.Behaviour.MountAttackController") != null ? 1 : 0), ours.Count);
@@ -103,7 +103,7 @@ namespace BearRiding.Tests
                 // As when the game shuts the plugin down: its OnDestroy runs.
                 Object.DestroyImmediate(BearRidingPlugin.Instance);
                 Assert.Empty(PatchedBy(BearRidingPlugin.PluginGuid));
-                Assert.Equal(jotunn, PatchedBy(Jotunn.Jotunn.ModGuid));
+                Assert.Equal(jotunn, PatchedBy(Jotunn.Main.ModGuid));
                 Assert.DoesNotContain("Wears:", bear.Tameable.GetHoverText());
             }
             finally
