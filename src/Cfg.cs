@@ -53,7 +53,7 @@ namespace BearRiding
         /// Five slots, one per quality level 1 to 5 at index quality minus one. DefaultStations and
         /// Biomes are read by the same index and must also hold five entries.
         /// </summary>
-        public static readonly ConfigEntry<string>[] Stations = new ConfigEntry<string>[5];
+        public static readonly ConfigEntry<string>[] Stations = new ConfigEntry<string>[TackRules.MaxQuality];
         /// <summary>
         /// Each array holds five entries indexed by quality minus one. The war harness arrays
         /// contain nulls for the qualities they lack.
@@ -183,7 +183,7 @@ namespace BearRiding
 
             // Keys are "Quality1" to "Quality5". Renaming them or the section creates new entries
             // and drops values players already saved.
-            for (var q = 0; q < 5; q++)
+            for (var q = 0; q < TackRules.MaxQuality; q++)
                 Stations[q] = c.Bind("7 - Stations", "Quality" + (q + 1), DefaultStations[q],
                     new ConfigDescription($"Crafting station for quality {q + 1} ({Biomes[q]}), as prefab:level. " +
                         (q == 0 ? "Quality 1 is crafted here." : $"The upgrade to quality {q + 1} is done here.") +
@@ -194,8 +194,8 @@ namespace BearRiding
             foreach (var recipe in DefaultRecipes)
             {
                 // A fresh array per kind, so no two of these kinds share cost entries.
-                var costs = new ConfigEntry<string>[5];
-                for (var q = 0; q < 5; q++)
+                var costs = new ConfigEntry<string>[TackRules.MaxQuality];
+                for (var q = 0; q < TackRules.MaxQuality; q++)
                     costs[q] = c.Bind("8 - Recipes", recipe.Key + "Q" + (q + 1), recipe.Value[q],
                         new ConfigDescription((q == 0 ? "Cost to craft the " : $"Cost to upgrade to quality {q + 1}: the ") + Lang.KindName(recipe.Key) + ", \"Item:amount,Item:amount\".", null, admin));
                 Recipes[recipe.Key] = costs;

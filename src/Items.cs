@@ -96,7 +96,7 @@ public static class Items
 
         // With no graphics, all five slots stay null, and the GetIcon patch then keeps the cloned
         // item's own icon.
-        Sprite[] icons = new Sprite[5];
+        Sprite[] icons = new Sprite[TackRules.MaxQuality];
         bool headless = GUIManager.IsHeadless();
 
         GameObject visual;
@@ -110,7 +110,7 @@ public static class Items
             visual = TackModel.BuildItem(kind, 1);
 
             // One icon per quality, each rendered from the model built for that quality.
-            for (int i = 1; i <= 5; i++)
+            for (int i = 1; i <= TackRules.MaxQuality; i++)
             {
                 // The quality-1 model becomes the item's model, so it is kept. The other four are
                 // only rendered and then destroyed.
@@ -140,7 +140,7 @@ public static class Items
         shared.m_itemType = ItemDrop.ItemData.ItemType.Misc;
         // A stack size of 1 keeps each piece's quality separate.
         shared.m_maxStackSize = 1;
-        shared.m_maxQuality = 5;
+        shared.m_maxQuality = TackRules.MaxQuality;
         shared.m_weight = Weight(kind);
         shared.m_useDurability = false;
         shared.m_canBeReparied = false;
@@ -312,7 +312,7 @@ public static class Items
         sb.Append("\n\n").Append(Lang.T("br_tt_use"));
         // Quality 5 is the top, so no next station is named. A missing station name also drops the
         // line.
-        if (q < 5)
+        if (q < TackRules.MaxQuality)
         {
             string next = Recipes.StationName(q + 1);
             if (!string.IsNullOrEmpty(next)) sb.Append('\n').Append(Lang.T("br_tt_next", Lang.L(next)));

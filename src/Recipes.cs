@@ -93,7 +93,7 @@ namespace BearRiding
             {
                 // Station names are taken for all five qualities first, even for kinds with no
                 // cost row; an empty name marks no station.
-                for (int q = 1; q <= 5; q++)
+                for (int q = 1; q <= Core.TackRules.MaxQuality; q++)
                 {
                     CraftingStation s = StationFor(q, out _);
                     StationNames[q - 1] = s != null ? s.m_name : "";
@@ -101,7 +101,7 @@ namespace BearRiding
                 foreach (Core.TackKind kind in Items.Kinds)
                 {
                     if (!Cfg.Recipes.TryGetValue(kind, out var row)) continue;
-                    for (int q = 1; q <= 5; q++)
+                    for (int q = 1; q <= Core.TackRules.MaxQuality; q++)
                     {
                         // A null entry leaves that quality without a recipe.
                         if (row[q - 1] == null) continue;
@@ -121,8 +121,8 @@ namespace BearRiding
         /// </summary>
         static Recipe Fill(ObjectDB db, Core.TackKind kind, int makes, ConfigEntry<string> costEntry)
         {
-            GameObject pack = Items.Prefab(kind);
-            if (pack == null) return null;
+            GameObject prefab = Items.Prefab(kind);
+            if (prefab == null) return null;
             var info = new Info { Kind = kind, Makes = makes };
 
             var req = new List<Piece.Requirement>();
@@ -157,7 +157,7 @@ namespace BearRiding
                 Pool[(kind, makes)] = r;
             }
             CraftingStation station = StationFor(makes, out int stationLevel);
-            r.m_item = pack.GetComponent<ItemDrop>();
+            r.m_item = prefab.GetComponent<ItemDrop>();
             r.m_amount = 1;
             r.m_enabled = true;
             r.m_craftingStation = station;
@@ -225,12 +225,12 @@ namespace BearRiding
 
         /// <summary>The station name of our recipe made at this quality.</summary>
         public static string StationName(int quality)
-            => quality >= 1 && quality <= 5 ? StationNames[quality - 1] ?? "" : "";
+            => quality >= Core.TackRules.MinQuality && quality <= Core.TackRules.MaxQuality ? StationNames[quality - 1] ?? "" : "";
 
         /// <summary>
         /// Filled by Apply; until then StationName turns the null entries into an empty string.
         /// </summary>
-        static readonly string[] StationNames = new string[5];
+        static readonly string[] StationNames = new string[Core.TackRules.MaxQuality];
 
         static bool IsOurs(Recipe r, out Info info)
         {
@@ -332,12 +332,12 @@ namespace BearRiding
             static bool Prefix(Player __instance, Piece.Requirement[] requirements)
             {
                 // Without part requirements the game consumes as usual.
-                if (_binding <= 0 || requirements == null || !requirements.Any(r => r is FixedRequirement f && f.Part != 0)) return true;
+                if (_binding <= 0 || requirements == null || !requirements.Any(r => r is FixedRequirement f && f.Part != Core.TackKind.None)) return true;
                 Inventory inv = __instance.GetInventory();
                 foreach (Piece.Requirement r in requirements)
                 {
                     if (r.m_resItem == null) continue;
-                    if (r is FixedRequirement f && f.Part != 0)
+                    if (r is FixedRequirement f && f.Part != Core.TackKind.None)
                     {
                         string name = r.m_resItem.m_itemData.m_shared.m_name;
                         List<ItemDrop.ItemData> items = inv.GetAllItems().Where(i => i.m_shared.m_name == name).ToList();

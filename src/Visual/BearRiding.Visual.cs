@@ -252,7 +252,7 @@ namespace BearRiding.Visual
     /// </summary>
     internal static class Mats
     {
-        private static readonly TierMats[] Tiers = new TierMats[5];
+        private static readonly TierMats[] Tiers = new TierMats[TackRules.MaxQuality];
         private static readonly Dictionary<string, Texture2D> Textures = new Dictionary<string, Texture2D>();
 
         private static readonly int MetallicId = Shader.PropertyToID("_Metallic");

@@ -282,22 +282,22 @@ namespace BearRiding.Visual
             Slab(b.On(SeatBone, m.Leather), rows, rowsOut, 2f);
 
             // Pommel roll at the front of the seat
-            var cant = new List<Vector3>();
+            var pommel = new List<Vector3>();
             // Thirteen points from -44 to 43.6; the roll stands .24 above arc at the centre and
             // about .16 at the ends.
             for (float a = -44f; a <= 44.1f; a += 7.3f)
             {
                 var s = Surf(r, -.04f, a, out var nrm);
-                cant.Add(s + nrm * (arc + .12f + .12f * Mathf.Cos(a * Mathf.Deg2Rad * 1.6f)));
+                pommel.Add(s + nrm * (arc + .12f + .12f * Mathf.Cos(a * Mathf.Deg2Rad * 1.6f)));
             }
-            Tube(b.On(SeatBone, m.Leather), cant, .06f, 10);
+            Tube(b.On(SeatBone, m.Leather), pommel, .06f, 10);
             // Index 6 is the point at -0.2°, the top of the roll.
-            var hub = cant[cant.Count / 2];
+            var hub = pommel[pommel.Count / 2];
             MeshKit.Ellipsoid(b.On(SeatBone, m.Metal), hub + Vector3.up * .024f, new Vector3(.07f, .05f, .07f), Quaternion.identity, 12, 7);
 
             // Cantle at the back of the seat, leaning back
-            var pomM = new Vector3[2, 13];
-            var pomO = new Vector3[2, 13];
+            var cantleInner = new Vector3[2, 13];
+            var cantleOuter = new Vector3[2, 13];
             for (int j = 0; j < 13; j++)
             {
                 var th = Mathf.Lerp(-50f, 50f, j / 12f);
@@ -305,12 +305,12 @@ namespace BearRiding.Visual
                 s += nrm * (arc + .06f);
                 // The lip stands .24 at the centre and about .11 at ±50°.
                 var bulge = .06f + .18f * Mathf.Cos(th * Mathf.Deg2Rad * 1.5f);
-                pomM[0, j] = s + Vector3.forward * .024f;
-                pomM[1, j] = (s + (nrm + Vector3.back * .35f).normalized * bulge) + Vector3.forward * .024f;
-                pomO[0, j] = s - Vector3.forward * .024f;
-                pomO[1, j] = (s + (nrm + Vector3.back * .35f).normalized * bulge) - Vector3.forward * .024f;
+                cantleInner[0, j] = s + Vector3.forward * .024f;
+                cantleInner[1, j] = (s + (nrm + Vector3.back * .35f).normalized * bulge) + Vector3.forward * .024f;
+                cantleOuter[0, j] = s - Vector3.forward * .024f;
+                cantleOuter[1, j] = (s + (nrm + Vector3.back * .35f).normalized * bulge) - Vector3.forward * .024f;
             }
-            Slab(b.On(SeatBone, m.Leather), pomM, pomO, 2f);
+            Slab(b.On(SeatBone, m.Leather), cantleInner, cantleOuter, 2f);
 
             // Side flaps, studs and stirrups
             var top = r.TopAt(SeatZ);
@@ -403,18 +403,18 @@ namespace BearRiding.Visual
                 Pillow(pack, c, new Vector3(pr, ph, pz), rot);
 
                 // The flap over the top of the pannier
-                var weight = c + rot * new Vector3(side * .012f, ph * .3f, 0f);
-                MeshKit.Box(pack, weight, new Vector3(pr + .032f, ph * .42f, pz + .04f), rot, 2f);
+                var flap = c + rot * new Vector3(side * .012f, ph * .3f, 0f);
+                MeshKit.Box(pack, flap, new Vector3(pr + .032f, ph * .42f, pz + .04f), rot, 2f);
 
                 // Strap and clasp on the outer face
                 var loop = c + rot * new Vector3(side * (pr * .5f + .024f), ph * .1f, 0f);
                 MeshKit.Box(b.On(BagBone, m.Strap), loop, new Vector3(.012f, ph * .55f, .08f), rot, 4f);
                 MeshKit.Box(b.On(BagBone, m.Metal), loop + rot * new Vector3(side * .008f, -ph * .05f, 0f), new Vector3(.016f, .064f, .1f), rot, 2f);
 
-                var axle = Surf(r, BagZ, side * 70f, out var nrm) + nrm * (hang + .01f);
+                var anchor = Surf(r, BagZ, side * 70f, out var nrm) + nrm * (hang + .01f);
                 foreach (var dz in new[] { -pz * .3f, pz * .3f })
                 {
-                    var to = axle + new Vector3(0f, 0f, dz);
+                    var to = anchor + new Vector3(0f, 0f, dz);
                     var from = new Vector3(c.x - side * pr * .35f, c.y + ph * .45f, BagZ + dz);
                     var seg = to - from;
                     // The box's y axis is laid along the strap and its height set to the strap's
@@ -451,7 +451,7 @@ namespace BearRiding.Visual
             for (var z = 1.02f; z > -1.9f; z -= .21f)
             {
                 if (ride && z > -.98f && z < .04f) continue; // the saddle holds this stretch
-                // Rows within .5 of BagZ (-1.08 through -1.86) spread 60° instead of 80° to clear
+                // Rows within .5 of BagZ (-1.08 through -1.71) spread 60° instead of 80° to clear
                 // the panniers.
                 Lame(b, NearestSpine(r, z), z, .12f, bags && Mathf.Abs(z - BagZ) < .5f ? 60f : 80f, Axis, m);
             }
@@ -547,7 +547,7 @@ namespace BearRiding.Visual
             var rows = new Vector3[2, 29];
             var outer = new Vector3[2, 29];
             // Ring centre halfway down the side
-            var csz = (r.TopAt(z) + 1f) * .5f;
+            var centreY = (r.TopAt(z) + Belly) * .5f;
             for (int i = 0; i < 2; i++)
             {
                 var zi = z + (i == 0 ? -.05f : .05f);
@@ -556,13 +556,13 @@ namespace BearRiding.Visual
                     // Twenty-nine columns over 28 steps; the last repeats the first at 360°,
                     // closing the ring.
                     var th = j * 360f / 28f;
-                    var origin = new Vector3(Mathf.Sin(th * Mathf.Deg2Rad), Mathf.Cos(th * Mathf.Deg2Rad), 0f);
-                    var c = new Vector3(0f, csz, zi);
-                    if (!r.Cast(c + origin * 2.5f, -origin, out var p, out var nrm, 3.5f))
+                    var radial = new Vector3(Mathf.Sin(th * Mathf.Deg2Rad), Mathf.Cos(th * Mathf.Deg2Rad), 0f);
+                    var c = new Vector3(0f, centreY, zi);
+                    if (!r.Cast(c + radial * 2.5f, -radial, out var p, out var nrm, 3.5f))
                     {
                         // A miss falls back to an ellipse of .75 by .65.
-                        p = c + Vector3.Scale(origin, new Vector3(.75f, .65f, 0f));
-                        nrm = origin;
+                        p = c + Vector3.Scale(radial, new Vector3(.75f, .65f, 0f));
+                        nrm = radial;
                     }
                     rows[i, j] = p + nrm * (offset + .008f);
                     outer[i, j] = p + nrm * (offset + .024f);
@@ -594,7 +594,7 @@ namespace BearRiding.Visual
         /// below the body's top. The normal is the cast's, blended with the radial; when nothing is
         /// hit it is the straight radial on an ellipse.
         /// </summary>
-        internal static Vector3 Surf(RestBody r, float z, float thetaDeg, out Vector3 normal, float axisDepth = .62f)
+        internal static Vector3 Surf(RestBody r, float z, float thetaDeg, out Vector3 normal, float axisDepth = Axis)
         {
             var th = thetaDeg * Mathf.Deg2Rad;
             // Zero degrees points straight up; positive angles turn towards +x.
@@ -735,8 +735,8 @@ namespace BearRiding.Visual
                 for (int j = 0; j < seg; j++)
                 {
                     var a = rows[i, j]; var b = rows[i, j + 1]; var c = rows[i + 1, j + 1]; var d = rows[i + 1, j];
-                    var na = mb.Vertices[a]; var nb = mb.Vertices[b]; var nc = mb.Vertices[c];
-                    if (Vector3.Dot(Vector3.Cross(nb - na, nc - na), mb.Normals[a] + mb.Normals[c]) >= 0f)
+                    var pa = mb.Vertices[a]; var pb = mb.Vertices[b]; var pc = mb.Vertices[c];
+                    if (Vector3.Dot(Vector3.Cross(pb - pa, pc - pa), mb.Normals[a] + mb.Normals[c]) >= 0f)
                         mb.Quad(a, b, c, d);
                     else mb.Quad(a, d, c, b);
                 }
@@ -761,8 +761,8 @@ namespace BearRiding.Visual
         private static Mesh MakeShell(RestBody r, Shell s, bool skinned)
         {
             var nv = r.Verts.Length;
-            var any = new bool[nv];
-            for (int v = 0; v < nv; v++) any[v] = s.Include(v);
+            var included = new bool[nv];
+            for (int v = 0; v < nv; v++) included[v] = s.Include(v);
 
             // Vertices sharing a position share a key, so seams don't split the shell
             var key = new int[nv];
@@ -786,11 +786,11 @@ namespace BearRiding.Visual
                 int a = r.Tris[t], b = r.Tris[t + 1], c = r.Tris[t + 2];
                 // A triangle is kept only when all three corners pass Include, so the shell's edge
                 // follows triangle edges rather than cutting through them.
-                if (any[a] && any[b] && any[c]) { keep.Add(a); keep.Add(b); keep.Add(c); }
+                if (included[a] && included[b] && included[c]) { keep.Add(a); keep.Add(b); keep.Add(c); }
             }
             if (keep.Count == 0) return null;
 
-            var nv2 = new List<Vector3>();
+            var shellVerts = new List<Vector3>();
             var nn = new List<Vector3>();
             var uv = new List<Vector2>();
             var bw = new List<BoneWeight>();
@@ -805,21 +805,21 @@ namespace BearRiding.Visual
                 if (push == s.Offset && map.TryGetValue(key2, out var m)) return m;
                 var n = wsum[key[v]].normalized;
                 var p = r.Verts[v] + n * push;
-                nv2.Add(p); nn.Add(n);
+                shellVerts.Add(p); nn.Add(n);
 
                 // u runs along the body, v round it about the axis below the top line
-                var top = r.TopAt(p.z) - Axis;
-                // u runs .25 per metre of z times UvTiles. v is the angle in radians about a line
+                var axisY = r.TopAt(p.z) - Axis;
+                // u runs UvTiles per metre of z. v is the angle in radians about a line
                 // Axis below the top, so a full turn spans about 1.57 × UvTiles.
-                uv.Add(new Vector2(p.z * s.UvTiles, Mathf.Atan2(p.x, p.y - top) * .25f * s.UvTiles));
+                uv.Add(new Vector2(p.z * s.UvTiles, Mathf.Atan2(p.x, p.y - axisY) * .25f * s.UvTiles));
                 // Rests without weights give default weights; they are only used when skinned.
                 bw.Add(r.Weights != null && v < r.Weights.Length ? r.Weights[v] : default);
-                if (push == s.Offset) map[key2] = nv2.Count - 1;
-                return nv2.Count - 1;
+                if (push == s.Offset) map[key2] = shellVerts.Count - 1;
+                return shellVerts.Count - 1;
             }
 
             var outerTris = new List<int>();
-            var pair = new Dictionary<long, int>();
+            var edgeUses = new Dictionary<long, int>();
             for (int t = 0; t < keep.Count; t += 3)
             {
                 outerTris.Add(Vert(keep[t], s.Offset, true));
@@ -830,41 +830,41 @@ namespace BearRiding.Visual
                     // Edges are counted by position key, so seam duplicates count as one edge. An
                     // edge used by exactly one kept triangle lies on the rim and gets a hem below.
                     var e = EdgeKey(key[keep[t + i]], key[keep[t + (i + 1) % 3]]);
-                    pair[e] = (pair.TryGetValue(e, out var n) ? n : 0) + 1;
+                    edgeUses[e] = (edgeUses.TryGetValue(e, out var n) ? n : 0) + 1;
                 }
             }
 
-            var cap = new List<int>();
+            var hemTris = new List<int>();
             for (int t = 0; t < keep.Count; t += 3)
                 for (int i = 0; i < 3; i++)
                 {
                     int a = keep[t + i], b = keep[t + (i + 1) % 3];
-                    if (pair[EdgeKey(key[a], key[b])] != 1) continue;
+                    if (edgeUses[EdgeKey(key[a], key[b])] != 1) continue;
                     var a0 = Vert(a, s.Offset, true); var b0 = Vert(b, s.Offset, true);
                     // The hem hangs HemDepth below the offset. For the coat that is .05 - .06 =
                     // -.01, just under the hide; for a barded pad it is .08 - .05 = .03.
                     var a1 = Vert(a, s.Offset - s.HemDepth, false); var b1 = Vert(b, s.Offset - s.HemDepth, false);
                     // Twelve indices per open edge: the two hem triangles, then the same two with
                     // the winding reversed, so the hem shows from both sides.
-                    cap.AddRange(new[] { a0, b1, b0, a0, a1, b1, a0, b0, b1, a0, b1, a1 });
+                    hemTris.AddRange(new[] { a0, b1, b0, a0, a1, b1, a0, b0, b1, a0, b1, a1 });
                 }
 
             // Rest-space verts go into the mesh's own space for the skinned renderer
             if (skinned)
-                for (int i = 0; i < nv2.Count; i++)
+                for (int i = 0; i < shellVerts.Count; i++)
                 {
-                    nv2[i] = r.RootToMesh.MultiplyPoint3x4(nv2[i]);
+                    shellVerts[i] = r.RootToMesh.MultiplyPoint3x4(shellVerts[i]);
                     nn[i] = r.RootToMesh.MultiplyVector(nn[i]).normalized;
                 }
             var mesh = new Mesh { name = "BearRiding_" + s.Name };
             // 16-bit indices stop at 65535, so larger shells switch to 32-bit.
-            if (nv2.Count > 65000) mesh.indexFormat = IndexFormat.UInt32;
-            mesh.SetVertices(nv2);
+            if (shellVerts.Count > 65000) mesh.indexFormat = IndexFormat.UInt32;
+            mesh.SetVertices(shellVerts);
             mesh.SetNormals(nn);
             mesh.SetUVs(0, uv);
             mesh.subMeshCount = 2;
             mesh.SetTriangles(outerTris, 0);
-            mesh.SetTriangles(cap, 1);
+            mesh.SetTriangles(hemTris, 1);
             if (skinned)
             {
                 // One weight was appended per vertex, so the counts match.
