@@ -173,12 +173,12 @@ public partial class SelfTest : MonoBehaviour
         // With 300 s that is 305 s ago.
         zdo.Set(ZDOVars.s_pregnant, ZNet.instance.GetTime().AddSeconds(-Cfg.PregnancySeconds.Value - 5).Ticks);
         // Snapshot of existing characters. Anything not in it after Procreate is a newborn.
-        var none = new HashSet<Character>(Character.GetAllCharacters());
+        var existing = new HashSet<Character>(Character.GetAllCharacters());
         // Procreate is not public, so it is called through reflection. One frame is then given for
         // the spawn.
         AccessTools.Method(typeof(Procreation), "Procreate").Invoke(procreation, null);
         yield return null;
-        Check(!Character.GetAllCharacters().Any(c => !none.Contains(c)), "with breeding switched off no cub is born");
+        Check(!Character.GetAllCharacters().Any(c => !existing.Contains(c)), "with breeding switched off no cub is born");
 
         Cfg.Breeding.Value = true;
         Character cub = null;
@@ -197,7 +197,7 @@ public partial class SelfTest : MonoBehaviour
             yield break;
         }
         Check(cub.IsTamed(), "the cub is born tame");
-        Check(Mathf.Abs(cub.transform.localScale.x - 0.4f) < 0.01f,
+        Check(Mathf.Abs(cub.transform.localScale.x - Taming.CubScale) < 0.01f,
               $"the cub is a small bear (scale {cub.transform.localScale.x:0.00})");
         Check(cub.GetComponent<ZNetView>().GetZDO().GetInt(Keys.Blood) == 0, "a plain bear's cub has no Bearborn blood");
         yield return new WaitForSecondsRealtime(1.5f);

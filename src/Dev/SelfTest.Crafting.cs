@@ -57,7 +57,7 @@ namespace BearRiding.Dev
             GiveMats(inv, Cfg.Recipes[TackKind.Saddle][0].Value);
             yield return StartCoroutine(UseStation(p, stations["forge"]));
             // ItemData == null picks the craft entry, not an upgrade of an existing saddle.
-            Recipe q1 = Available().FirstOrDefault(x2 => x2.Recipe.name == "Recipe_BearRiding_Saddle_Q1" && x2.ItemData == null).Recipe;
+            Recipe q1 = Available().FirstOrDefault(pair => pair.Recipe.name == "Recipe_BearRiding_Saddle_Q1" && pair.ItemData == null).Recipe;
             Check(q1 != null, "the forge offers the bear saddle");
             // Ends early but still flushes, so the report is written.
             if (q1 == null) { Flush(); yield break; }
@@ -73,7 +73,7 @@ namespace BearRiding.Dev
             GiveMats(inv, Cfg.Recipes[TackKind.Saddle][1].Value);
             yield return StartCoroutine(UseStation(p, stations["forge"]));
             List<InventoryGui.RecipeDataPair> forShown = InventoryGui.instance.m_availableRecipes
-                .Where(x2 => x2.ItemData == saddle).ToList();
+                .Where(pair => pair.ItemData == saddle).ToList();
             Check(forShown.Count == 1 && forShown[0].Recipe.name == "Recipe_BearRiding_Saddle_Q2",
                 "the forge offers exactly the ★2 upgrade (" + string.Join(",", forShown.Select(u => u.Recipe.name)) + ")");
             if (forShown.Count > 0)
@@ -91,13 +91,13 @@ namespace BearRiding.Dev
 
             // ★3 is NOT the forge's.
             yield return StartCoroutine(UseStation(p, stations["forge"]));
-            Check(!InventoryGui.instance.m_availableRecipes.Any(x2 => x2.ItemData == saddle), "the forge does not offer the ★3 upgrade");
+            Check(!InventoryGui.instance.m_availableRecipes.Any(pair => pair.ItemData == saddle), "the forge does not offer the ★3 upgrade");
 
             // Tier 3 - the ARTISAN TABLE's window. One recipe only.
             GiveMats(inv, Cfg.Recipes[TackKind.Saddle][2].Value);
             yield return StartCoroutine(UseStation(p, stations["piece_artisanstation"]));
             List<InventoryGui.RecipeDataPair> artisan = InventoryGui.instance.m_availableRecipes
-                .Where(x2 => x2.ItemData == saddle).ToList();
+                .Where(pair => pair.ItemData == saddle).ToList();
             Check(artisan.Count == 1 && artisan[0].Recipe.name == "Recipe_BearRiding_Saddle_Q3",
                 "the artisan table offers exactly the ★3 upgrade (" + string.Join(",", artisan.Select(u => u.Recipe.name)) + ")");
             if (artisan.Count > 0) DoCraft(artisan[0].Recipe, saddle);
@@ -107,7 +107,7 @@ namespace BearRiding.Dev
             // At ★3 the table offers no further upgrade.
             GiveMats(inv, Cfg.Recipes[TackKind.Saddle][2].Value);
             yield return StartCoroutine(UseStation(p, stations["piece_artisanstation"]));
-            Check(!InventoryGui.instance.m_availableRecipes.Any(x2 => x2.ItemData == saddle), "no second ★3 upgrade for a ★3 saddle");
+            Check(!InventoryGui.instance.m_availableRecipes.Any(pair => pair.ItemData == saddle), "no second ★3 upgrade for a ★3 saddle");
 
             // Tier 4 - binding a harness: from three part stacks, the cheapest four.
             inv.RemoveAll();
@@ -139,10 +139,10 @@ namespace BearRiding.Dev
                 "multi-crafting binds one harness only");
             ItemDrop.ItemData harness = inv.GetAllItems().FirstOrDefault(i => Items.KindOf(i) == TackKind.LightWarHarness);
             Check(harness != null && harness.m_quality == 4, "the harness takes the quality all three reach (must be 4) = " + (harness == null ? "" : harness.m_quality.ToString()));
-            // The CHEAPEST parts that reach four are used: the ★2 barding, the ★3 bags and
-            // only the saddle's top quality - the ★5 saddle stays in the inventory.
+            // The CHEAPEST parts that reach four are used: the ★2 barding, the ★3 bags and the
+            // ★5 saddle stay in the inventory.
             List<string> left = inv.GetAllItems().Where(i => Items.KindOf(i) != TackKind.None && !(Items.KindOf(i) == TackKind.LightWarHarness))
-                .Select(i => Items.KindOf(i).ToString() + "q" + i.m_quality).OrderBy(s2 => s2).ToList();
+                .Select(i => Items.KindOf(i).ToString() + "q" + i.m_quality).OrderBy(s => s).ToList();
             _report.Add("left after binding: " + string.Join(" ", left));
             // Worked example: the harness used the ★4 saddle, the ★5 barding and the ★4 bags. The
             // ★2 barding and ★3 bags cannot reach 4, and the ★5 saddle costs more than the ★4. The
@@ -154,7 +154,7 @@ namespace BearRiding.Dev
             GiveMats(inv, Cfg.Recipes[TackKind.LightWarHarness][4].Value);
             yield return StartCoroutine(UseStation(p, stations["blackforge"]));
             List<InventoryGui.RecipeDataPair> bf = InventoryGui.instance.m_availableRecipes
-                .Where(x2 => x2.ItemData == harness).ToList();
+                .Where(pair => pair.ItemData == harness).ToList();
             Check(bf.Count == 1 && bf[0].Recipe.name == "Recipe_BearRiding_LightWarHarness_Q5",
                 "the black forge offers the ★5 harness upgrade");
             if (bf.Count > 0)

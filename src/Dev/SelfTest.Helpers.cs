@@ -51,9 +51,9 @@ namespace BearRiding.Dev
                 Check(false, $"jitter {what}: only {f.Count} frames");
                 return;
             }
-            var cam = new List<float>(); var rot = new List<float>();
-            var eyed = new List<float>(); var eye = new List<float>(); var piv = new List<float>();
-            var seat = new List<float>(); var bear = new List<float>();
+            var cam = new List<float>(); var camTurn = new List<float>();
+            var eye = new List<float>(); var pivot = new List<float>(); var onBear = new List<float>();
+            var bearTurn = new List<float>(); var bear = new List<float>();
             for(int i = 1; i + 1 < f.Count; i++)
             {
                 float gap0 = f[i].Dt, gap1 = f[i + 1].Dt;
@@ -65,24 +65,23 @@ namespace BearRiding.Dev
                 float g = gap0 / (gap0 + gap1);
                 cam.Add((f[i].Cam - Vector3.Lerp(f[i - 1].Cam, f[i + 1].Cam, g)).magnitude * 1000f);
                 bear.Add((f[i].Bear - Vector3.Lerp(f[i - 1].Bear, f[i + 1].Bear, g)).magnitude * 1000f);
-                eyed.Add((f[i].Eye - Vector3.Lerp(f[i - 1].Eye, f[i + 1].Eye, g)).magnitude * 1000f);
-                // This list holds the pivot positions; the report prints it as "pivot".
-                eye.Add((f[i].Pivot - Vector3.Lerp(f[i - 1].Pivot, f[i + 1].Pivot, g)).magnitude * 1000f);
+                eye.Add((f[i].Eye - Vector3.Lerp(f[i - 1].Eye, f[i + 1].Eye, g)).magnitude * 1000f);
+                pivot.Add((f[i].Pivot - Vector3.Lerp(f[i - 1].Pivot, f[i + 1].Pivot, g)).magnitude * 1000f);
                 // The camera's offset from the bear, which takes away the bear's own motion; the
                 // check below is made on this figure.
-                piv.Add((Rel(i) - Vector3.Lerp(Rel(i - 1), Rel(i + 1), g)).magnitude * 1000f);
-                seat.Add(Quaternion.Angle(f[i].BearRot,
+                onBear.Add((Rel(i) - Vector3.Lerp(Rel(i - 1), Rel(i + 1), g)).magnitude * 1000f);
+                bearTurn.Add(Quaternion.Angle(f[i].BearRot,
                     Quaternion.Slerp(f[i - 1].BearRot, f[i + 1].BearRot, g)));
-                rot.Add(Quaternion.Angle(f[i].CamRot,
+                camTurn.Add(Quaternion.Angle(f[i].CamRot,
                     Quaternion.Slerp(f[i - 1].CamRot, f[i + 1].CamRot, g)));
             }
             // Frames over total time, e.g. 120 frames over 2 s gives 60 fps. The floor of 0.01 s
             // keeps an all-zero run from dividing by zero.
             float rate = f.Count / Mathf.Max(0.01f, f.Sum(x => x.Dt));
             _report.Add($"jitter {what} (size {size:0.00}): {f.Count} frames at {rate:0} fps; " +
-                $"camera jolt rms {Rms(cam):0.0} mm, turn {Rms(rot):0.00}°; " +
-                $"eye {Rms(eyed):0.0} mm; pivot {Rms(eye):0.0} mm; " +
-                $"bear {Rms(bear):0.0} mm, turn {Rms(seat):0.00}°; camera seen from the bear {Rms(piv):0.0} mm");
+                $"camera jolt rms {Rms(cam):0.0} mm, turn {Rms(camTurn):0.00}°; " +
+                $"eye {Rms(eye):0.0} mm; pivot {Rms(pivot):0.0} mm; " +
+                $"bear {Rms(bear):0.0} mm, turn {Rms(bearTurn):0.00}°; camera seen from the bear {Rms(onBear):0.0} mm");
             // Heights are in metres and are printed as centimetres.
             float lo = f.Min(x => x.Hips), hi = f.Max(x => x.Hips);
             float slo = f.Min(x => x.HipsOnSeat), shi = f.Max(x => x.HipsOnSeat);
@@ -97,9 +96,9 @@ namespace BearRiding.Dev
             // Still as the beast moves beneath them: seen from the bear the
             // camera barely jolts, and it turns no more unsteadily than the
             // bear does.
-            Check(Rms(piv) < 1.0f && Rms(rot) < Rms(seat) + 0.1f,
+            Check(Rms(onBear) < 1.0f && Rms(camTurn) < Rms(bearTurn) + 0.1f,
                 $"jitter {what}: the camera rides still on the bear " +
-                $"({Rms(piv):0.0} mm seen from the bear, turn {Rms(rot):0.00}° vs the bear's {Rms(seat):0.00}°; " +
+                $"({Rms(onBear):0.0} mm seen from the bear, turn {Rms(camTurn):0.00}° vs the bear's {Rms(bearTurn):0.00}°; " +
                 $"camera {Rms(cam):0.0} mm, bear {Rms(bear):0.0} mm at {rate:0} fps)");
         }
 

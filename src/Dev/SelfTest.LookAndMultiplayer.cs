@@ -107,7 +107,7 @@ public partial class SelfTest : MonoBehaviour
         // registers.
         Check(recipes == 24, $"recipes registered (must be 24) = {recipes}");
         foreach (var kind in Items.Kinds)
-            for (var q = 1; q <= 5; q++)
+            for (var q = TackRules.MinQuality; q <= TackRules.MaxQuality; q++)
             {
                 var icon = Items.Icon(kind, q);
                 if (icon != null) SavePng(icon.texture, Path.Combine(_out, $"icon_{kind}_{q}.png"));
@@ -128,8 +128,7 @@ public partial class SelfTest : MonoBehaviour
         {
             // x = -17.5 + i * 7 puts the six bears at -17.5, -10.5, -3.5, 3.5, 10.5 and 17.5,
             // centred on _spot and 7 m apart.
-            var bear = TameBear(_spot + new Vector3(-17.5f + i * 7f, 0f, 3f), 90f, false, "Bjorn");
-            bears.Add(bear);
+            bears.Add(TameBear(_spot + new Vector3(-17.5f + i * 7f, 0f, 3f), 90f, false, "Bjorn"));
         }
 
         yield return new WaitForSecondsRealtime(2f);
@@ -138,9 +137,7 @@ public partial class SelfTest : MonoBehaviour
             var bear = bears[i];
             Check(bear != null, $"bear {i} has BearGear");
             if (bear == null) continue;
-            var piece = GiveTack(p, row[i].Item1, row[i].Item2);
-            var put = bear.TryEquip(p, piece);
-            Check(put, $"put {row[i].Item1} q{row[i].Item2} on bear {i}");
+            Check(bear.TryEquip(p, GiveTack(p, row[i].Item1, row[i].Item2)), $"put {row[i].Item1} q{row[i].Item2} on bear {i}");
         }
 
         yield return new WaitForSecondsRealtime(1.5f);
@@ -323,15 +320,14 @@ public partial class SelfTest : MonoBehaviour
         // resources matters.
         Check(recipe == ServerSaddleRecipe, "the server's saddle recipe reached the client (must be Wood:3) = " + recipe);
         var taming = ZNetScene.instance.GetPrefab("Bjorn").GetComponent<Tameable>();
-        Check(taming != null && Mathf.Approximately(taming.m_tamingTime, 2700f),
-            $"the server's taming time reached the client's bear prefab (must be {2700}) = {taming?.m_tamingTime}");
+        Check(taming != null && Mathf.Approximately(taming.m_tamingTime, ServerTamingMinutes * 60f),
+            $"the server's taming time reached the client's bear prefab (must be {ServerTamingMinutes * 60}) = {taming?.m_tamingTime}");
 
         var spot = FlatSpot(p.transform.position);
         yield return StartCoroutine(GoTo(p, spot));
         ClearArea(p.transform.position, 40f);
 
-        var at = p.transform.position + p.transform.forward * 6f;
-        var bear = TameBear(at, 0f);
+        var bear = TameBear(p.transform.position + p.transform.forward * 6f, 0f);
         yield return new WaitForSecondsRealtime(1f);
 
         // Hand the bear to the server and keep it there, so the tack goes on over the network.
@@ -347,16 +343,15 @@ public partial class SelfTest : MonoBehaviour
         bear.NView.GetZDO().SetOwner(server);
         // Sends the ownership change now instead of waiting for the next sync.
         ZDOMan.instance.ForceSendZDO(bear.NView.GetZDO().m_uid);
-        var until0 = Time.realtimeSinceStartup + 10f;
-        while (bear.NView.IsOwner() && Time.realtimeSinceStartup < until0) yield return null;
+        var until = Time.realtimeSinceStartup + 10f;
+        while (bear.NView.IsOwner() && Time.realtimeSinceStartup < until) yield return null;
         yield return new WaitForSecondsRealtime(3f);
         _report.Add($"owner before equip: {(bear.NView.IsOwner() ? "this client" : "another peer")} " +
                     $"({bear.NView.GetZDO().GetOwner()}, server peer {server}, me {ZDOMan.GetSessionID()})");
 
         // The tack is put on with an RPC, to whoever owns the bear at the time.
-        var piece = GiveTack(p, TackKind.HeavyWarHarness, 4);
-        bear.TryEquip(p, piece);
-        var until = Time.realtimeSinceStartup + 10f;
+        bear.TryEquip(p, GiveTack(p, TackKind.HeavyWarHarness, 4));
+        until = Time.realtimeSinceStartup + 10f;
         while (bear.Kind != TackKind.HeavyWarHarness && Time.realtimeSinceStartup < until) yield return null;
         Check(bear.Kind == TackKind.HeavyWarHarness && bear.Quality == 4,
             $"the server put the harness on (kind {bear.Kind}, q {bear.Quality})");
@@ -372,8 +367,7 @@ public partial class SelfTest : MonoBehaviour
         Check(hp > 723.55f, $"the client sees the health bonus = {hp:0}");
 
         // A second piece is refused here too.
-        var bags = GiveTack(p, TackKind.Saddlebags, 1);
-        bear.TryEquip(p, bags);
+        bear.TryEquip(p, GiveTack(p, TackKind.Saddlebags, 1));
         yield return new WaitForSecondsRealtime(1f);
         Check(p.GetInventory().GetAllItems().Any(i => Items.KindOf(i) == TackKind.Saddlebags),
             "a second piece is refused on the client and kept");

@@ -69,11 +69,11 @@ namespace BearRiding.Dev
             List<Character> live = new List<Character>();
             // Creatures are spaced 7 m apart along z, starting at -12 (-12, -5, 2, ...). Lox comes
             // last as the reference mount.
-            float offX = -12f;
+            float offZ = -12f;
             foreach (string k in bears.Concat(new[] { "Lox" }))
             {
-                Character c = SpawnTame(k, spot + new Vector3(0f, 0f, offX));
-                offX += 7f;
+                Character c = SpawnTame(k, spot + new Vector3(0f, 0f, offZ));
+                offZ += 7f;
                 if (c != null) live.Add(c);
             }
             // Gives the spawned creatures time to settle before they are measured.
@@ -82,8 +82,7 @@ namespace BearRiding.Dev
             foreach (Character c in live)
             {
                 if (c == null) continue;
-                GameObject go = c.gameObject;
-                Bounds b = RendererBounds(go);
+                Bounds b = RendererBounds(c.gameObject);
                 Animator a = c.GetComponentInChildren<Animator>();
                 _report.Add($"LIVE {c.name} pos {c.transform.position} bounds size {b.size} min {b.min - c.transform.position} max {b.max - c.transform.position} scale {c.transform.localScale.x:0.00} level {c.GetLevel()} tamed {c.IsTamed()} radius {c.GetRadius():0.00} height {c.GetHeight():0.00}");
                 if (a != null)
@@ -101,12 +100,12 @@ namespace BearRiding.Dev
             foreach (Character c in live.Where(x => x != null && x.name.StartsWith("Bjorn", StringComparison.OrdinalIgnoreCase)).Take(1).Concat(live.Where(x => x != null && x.name.StartsWith("Unbjorn", StringComparison.OrdinalIgnoreCase)).Take(1)))
             {
                 // Falls back to the root when no spine bone is found.
-                Transform ws = FindBone(c.transform, "Spine", 1) ?? c.transform;
-                _report.Add("seat bone " + c.name + " " + ws.name + " at " + (ws.position - c.transform.position));
+                Transform spine = FindBone(c.transform, "Spine", 1) ?? c.transform;
+                _report.Add("seat bone " + c.name + " " + spine.name + " at " + (spine.position - c.transform.position));
                 Transform seat = new GameObject("research_seat").transform;
                 // Parenting to the spine makes the seat follow body motion. The world position is
                 // set on the next lines.
-                seat.SetParent(ws, false);
+                seat.SetParent(spine, false);
                 Bounds b = RendererBounds(c.gameObject);
                 // Seat sits 0.1 m below the top of the rendered mesh, centred over the root.
                 seat.position = new Vector3(c.transform.position.x, b.max.y - 0.1f, c.transform.position.z);
@@ -145,11 +144,11 @@ namespace BearRiding.Dev
 
         Character SpawnTame(string prefab, Vector3 at)
         {
-            GameObject p = ZNetScene.instance.GetPrefab(prefab);
-            if (p == null) { _report.Add("spawn: no " + prefab); return null; }
+            GameObject pf = ZNetScene.instance.GetPrefab(prefab);
+            if (pf == null) { _report.Add("spawn: no " + prefab); return null; }
             // Spawns 0.2 m above the ground so the creature does not start inside the terrain.
             at.y = ZoneSystem.instance.GetGroundHeight(at) + 0.2f;
-            GameObject go = Instantiate(p, at, Quaternion.Euler(0f, 0f, 0f));
+            GameObject go = Instantiate(pf, at, Quaternion.Euler(0f, 0f, 0f));
             Character c = go.GetComponent<Character>();
             Tameable t = go.GetComponent<Tameable>();
             // Tameable.Tame is preferred. SetTamed covers creatures without a Tameable component.

@@ -14,6 +14,9 @@ namespace BearRiding.Dev
         // Character.RPC_Damage; attack triggers and area attacks are logged as well.
         private static void HookDamage()
         {
+            // Harmony patches stack, so hooking twice would record every hit twice. The first
+            // call keeps its instance in a static field, and any later scene reuses those
+            // patches.
             if (_testHarmony != null) return;
             // This id differs from "zap.bearriding". The owner check at the end of the ride scene
             // therefore only finds the mod's own prefix, never these test patches.
@@ -215,8 +218,8 @@ namespace BearRiding.Dev
             _report.Add("strikes: first [" + string.Join(", ", first.Select(h => h.amount.ToString("0.0"))) + "], second [" + string.Join(", ", second.Select(h => h.amount.ToString("0.0"))) + "], slam [" + string.Join(", ", third.Select(h => h.amount.ToString("0.0"))) + "]");
             Check(first.Count + second.Count > 0, "the strikes hit a boar");
             Check(third.Count > 0, "the slam hits");
-            // Hits was last cleared before the slam, so this covers only the slam and the three
-            // seconds after it.
+            // Hits was last cleared before the slam, so this covers only the slam and the half
+            // second after it.
             Check(!Hits.Any(h => h.victim == p), "the bear never strikes its rider");
 
             Vector3 hold = g.transform.position;
@@ -260,9 +263,6 @@ namespace BearRiding.Dev
             while (Time.realtimeSinceStartup < until && onTarget < 10)
             {
                 Camera? cam = Utils.GetMainCamera();
-                // Harmony patches stack, so hooking twice would record every hit twice. The first
-                // call keeps its instance in a static field, and any later scene reuses those
-                // patches.
                 onTarget = cam != null && Vector3.Cross(cam.transform.forward, target() - cam.transform.position).magnitude < 0.02f ? onTarget + 1 : 0;
                 Vector3 eye = cam != null ? cam.transform.position : p.m_eye.position;
                 Vector3 dir = (target() - eye).normalized;
@@ -293,9 +293,9 @@ namespace BearRiding.Dev
             // Raising max health should also raise current health on an unhurt bear.
             Check(Mathf.Abs(g.Character.GetHealth() - heavy1) < 0.5f, $"a healthy bear stays at full health ({g.Character.GetHealth():0}/{heavy1:0})");
             float hp = g.Character.GetHealth();
-            HitData fit = new() { m_point = g.transform.position + Vector3.up };
-            fit.m_damage.m_slash = 100f;
-            g.Character.Damage(fit);
+            HitData hit = new() { m_point = g.transform.position + Vector3.up };
+            hit.m_damage.m_slash = 100f;
+            g.Character.Damage(hit);
             yield return new WaitForSecondsRealtime(0.5f);
             float takenHeavy = hp - g.Character.GetHealth();
             // Armour under half the damage is subtracted straight off, so 100 slash against 16

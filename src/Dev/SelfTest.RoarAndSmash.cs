@@ -46,13 +46,13 @@ namespace BearRiding.Dev
             _report.Add($"appetite: plain {plain.Appetite:0.00}, ★2 {tame.Appetite:0.00}, Bearborn L10 ★2 {born.Appetite:0.00} portions");
             Check(Mathf.Approximately(plain.Appetite, 1f) && Mathf.Abs(tame.Appetite - 1.5f) < 0.01f && born.Appetite > 2.4f,
                 $"a plain bear eats one portion, a ★2 bear 1.5, a ★2 Bearborn of level 10 about 2.5");
-            var AToFed = Fed(plain);
-            var BToFed = Fed(tame);
-            var CToFed = Fed(born);
-            _report.Add($"appetite: fed after {AToFed} (plain), {BToFed} (★2), {CToFed} (Bearborn L10 ★2) items");
+            var plainFed = Fed(plain);
+            var tameFed = Fed(tame);
+            var bornFed = Fed(born);
+            _report.Add($"appetite: fed after {plainFed} (plain), {tameFed} (★2), {bornFed} (Bearborn L10 ★2) items");
             // Items are whole, so the count rounds up: 1 portion takes 1 item, 1.5 takes 2 (half
             // saved over), about 2.5 takes 3.
-            Check(AToFed == 1 && BToFed == 2 && CToFed == 3, $"big bears eat more before they are fed ({AToFed}, {BToFed}, {CToFed} items)");
+            Check(plainFed == 1 && tameFed == 2 && bornFed == 3, $"big bears eat more before they are fed ({plainFed}, {tameFed}, {bornFed} items)");
 
             // The half portion a ★2 bear ate too much was saved up; the next
             // meal takes it and then asks for one item again.
@@ -95,10 +95,10 @@ namespace BearRiding.Dev
             distant.GetComponent<MonsterAI>().enabled = false;
             born.TryEquip(player, GiveTack(player, TackKind.Saddle, 3));
             yield return new WaitForSecondsRealtime(1f);
-            var player2 = player.GetComponent<PlayerController>();
+            var pc = player.GetComponent<PlayerController>();
             // Player input is turned off while mounted so it cannot steer the scene; it is turned
             // back on at the end.
-            if (player2 != null) player2.enabled = false;
+            if (pc != null) pc.enabled = false;
             yield return StartCoroutine(Mount(player, born));
             Check(player.IsRiding(), "riding the Bearborn");
             var stamina = born.Saddle.GetStamina();
@@ -143,7 +143,7 @@ namespace BearRiding.Dev
             yield return new WaitForSecondsRealtime(.5f);
             Check(!nearby.Any(c => c.GetSEMan().HaveStatusEffect(Roar.EffectHash)), "a plain bear cannot roar");
             player.StopDoodadControl();
-            if (player2 != null) player2.enabled = true;
+            if (pc != null) pc.enabled = true;
             Flush();
         }
 
@@ -193,23 +193,23 @@ namespace BearRiding.Dev
                 "tool tier by size: plain 0, ★1 1, ★2 2, biggest Bearborn 3");
 
             (string Name, int Stars, int Lvl)[] bears = { ("plain ★0", 0, 0), ("★2", 2, 0) };
-            foreach (var cfg in bears)
+            foreach (var c in bears)
             {
                 // Cleared each round so stumps or rocks from the previous bear cannot skew this
                 // one.
                 ClearArea(_spot, 60);
                 Stand(player, _spot + new Vector3(4, 0, -26));
                 yield return new WaitForSecondsRealtime(1f);
-                var bear = SizedBear(_spot + new Vector3(0, 0, -18), cfg.Stars, cfg.Lvl);
+                var bear = SizedBear(_spot + new Vector3(0, 0, -18), c.Stars, c.Lvl);
                 // With no rotation the bear faces world +z, which is where the soft tree is put.
                 bear.transform.rotation = Quaternion.identity;
                 yield return new WaitForSecondsRealtime(1.5f);
                 bear.TryEquip(player, GiveTack(player, TackKind.Saddle, 3));
                 yield return new WaitForSecondsRealtime(1f);
-                var player2 = player.GetComponent<PlayerController>();
-                if (player2 != null) player2.enabled = false;
+                var pc = player.GetComponent<PlayerController>();
+                if (pc != null) pc.enabled = false;
                 yield return StartCoroutine(Mount(player, bear));
-                Check(player.IsRiding(), $"smash {cfg.Name}: mounted (size {bear.Size:0.00})");
+                Check(player.IsRiding(), $"smash {c.Name}: mounted (size {bear.Size:0.00})");
 
                 // 6 m plus two sizes ahead: 8 m for a plain bear, 9 m for ★2, so the 3 s run
                 // reaches it.
@@ -220,11 +220,11 @@ namespace BearRiding.Dev
                 yield return new WaitForSecondsRealtime(.5f);
                 var after = TreeHealth(tree);
                 // Unity's == reports a destroyed tree as null; that is read as felled.
-                _report.Add($"smash {cfg.Name}: run into {soft.name}: health {before:0} → {(tree == null ? "felled" : after.ToString("0"))}");
-                if (cfg.Stars == 0)
-                    Check(tree != null && Mathf.Approximately(after, before), $"smash {cfg.Name}: a plain bear leaves the tree standing ({after:0}/{before:0})");
+                _report.Add($"smash {c.Name}: run into {soft.name}: health {before:0} → {(tree == null ? "felled" : after.ToString("0"))}");
+                if (c.Stars == 0)
+                    Check(tree != null && Mathf.Approximately(after, before), $"smash {c.Name}: a plain bear leaves the tree standing ({after:0}/{before:0})");
                 else
-                    Check(tree == null || after < before - 1f, $"smash {cfg.Name}: running into the tree chops it ({(tree == null ? "felled" : after.ToString("0"))}/{before:0})");
+                    Check(tree == null || after < before - 1f, $"smash {c.Name}: running into the tree chops it ({(tree == null ? "felled" : after.ToString("0"))}/{before:0})");
                 if (tree != null) ZNetScene.instance.Destroy(tree);
                 yield return StartCoroutine(StopRide(player, 1f));
 
@@ -238,11 +238,11 @@ namespace BearRiding.Dev
                 bear.Strike(false, bear.transform.forward);
                 yield return new WaitForSecondsRealtime(2.5f);
                 after = TreeHealth(tree);
-                _report.Add($"smash {cfg.Name}: claws at {oak.name}: health {before:0} → {(tree == null ? "felled" : after.ToString("0"))}");
-                if (cfg.Stars == 0)
-                    Check(tree != null && Mathf.Approximately(after, before), $"smash {cfg.Name}: a plain bear's claws leave the oak ({after:0}/{before:0})");
+                _report.Add($"smash {c.Name}: claws at {oak.name}: health {before:0} → {(tree == null ? "felled" : after.ToString("0"))}");
+                if (c.Stars == 0)
+                    Check(tree != null && Mathf.Approximately(after, before), $"smash {c.Name}: a plain bear's claws leave the oak ({after:0}/{before:0})");
                 else
-                    Check(tree == null || after < before - 1f, $"smash {cfg.Name}: claws chop the oak ({(tree == null ? "felled" : after.ToString("0"))}/{before:0})");
+                    Check(tree == null || after < before - 1f, $"smash {c.Name}: claws chop the oak ({(tree == null ? "felled" : after.ToString("0"))}/{before:0})");
                 if (tree != null) ZNetScene.instance.Destroy(tree);
 
                 var rockObject = Place(rock, bear.transform.position + bear.transform.forward * (2.5f * bear.Size));
@@ -253,110 +253,21 @@ namespace BearRiding.Dev
                 bear.Strike(true, bear.transform.forward);
                 yield return new WaitForSecondsRealtime(3f);
                 var afterRock = RockHealth(rockObject);
-                _report.Add($"smash {cfg.Name}: slam at {rock.name}: health {beforeRock:0} → {afterRock:0}");
-                yield return StartCoroutine(MainShot($"smash_{cfg.Name.Replace(' ', '_').Replace("★", "s")}",
+                _report.Add($"smash {c.Name}: slam at {rock.name}: health {beforeRock:0} → {afterRock:0}");
+                yield return StartCoroutine(MainShot($"smash_{c.Name.Replace(' ', '_').Replace("★", "s")}",
                     Look(bear.transform.position + Vector3.up * 1.5f * bear.Size, 120, 9 * bear.Size, 2 * bear.Size)));
-                if (cfg.Stars == 0)
-                    Check(Mathf.Approximately(afterRock, beforeRock), $"smash {cfg.Name}: a plain bear's slam leaves the rock ({afterRock:0}/{beforeRock:0})");
+                if (c.Stars == 0)
+                    Check(Mathf.Approximately(afterRock, beforeRock), $"smash {c.Name}: a plain bear's slam leaves the rock ({afterRock:0}/{beforeRock:0})");
                 else
-                    Check(afterRock < beforeRock - 1f, $"smash {cfg.Name}: the slam breaks the rock ({afterRock:0}/{beforeRock:0})");
+                    Check(afterRock < beforeRock - 1f, $"smash {c.Name}: the slam breaks the rock ({afterRock:0}/{beforeRock:0})");
                 if (rockObject != null) ZNetScene.instance.Destroy(rockObject);
 
                 player.StopDoodadControl();
-                if (player2 != null) player2.enabled = true;
+                if (pc != null) pc.enabled = true;
                 yield return new WaitForSecondsRealtime(.5f);
                 bear.NView.Destroy();
             }
             Flush();
         }
-    }
-}
-
-namespace BearRiding.Core
-{
-    // Born bears: how they are made and how they grow.
-    public sealed class BornTuning
-    {
-        public float XpPerStride = 2f;   // the walking stats
-        public float StrideMeters = 25f;
-        public float XpPerKill = 15f;
-        public float XpScale = 1f;
-        public float HealthPerLevel = 0.1f;
-        public float DamagePerLevel = 0.05f;
-        public float MaxGrowth = 0.3f;
-        public float BornHealth = 0.25f;
-    }
-
-    // What levels and growth mean, as numbers.
-    public static class BornRules
-    {
-        public const int MaxLevel = 10;
-
-        // Total XP needed to stand at a level, quadratic so the first levels
-        // come fast and the last are a journey.
-        public static float XpFor(int level)
-        {
-            // Level is clamped to 1..10. Total XP is 25·(L−1)·L: level 1 is 0, 2 is 50, 3 is 150,
-            // 10 is 2250.
-            level = Math.Max(1, Math.Min(MaxLevel, level));
-            return 25f * (level - 1) * level;
-        }
-
-        public static int LevelFor(float xp)
-        {
-            var level = 1;
-            while (level < MaxLevel && xp >= XpFor(level + 1)) level++;
-            return level;
-        }
-
-        // How far through the current level.
-        public static float Progress(float xp)
-        {
-            var level = LevelFor(xp);
-            // At the top level there is nothing left to fill, so progress is full.
-            if (level >= MaxLevel) return 1f;
-            var from = XpFor(level);
-            var to = XpFor(level + 1);
-            // XP 100 at level 2 (50 to 150) gives 0.5; the result is clamped to 0..1.
-            return Math.Max(0f, Math.Min(1f, (xp - from) / (to - from)));
-        }
-
-        // Growth and the stats that climb with it.
-        public static float Scale(int level, BornTuning t)
-        {
-            level = Math.Max(1, Math.Min(MaxLevel, level));
-            // Linear from 1.0 at level 1 to 1 + MaxGrowth at level 10; with 0.3 that is 1.3.
-            return 1f + t.MaxGrowth * (level - 1) / (MaxLevel - 1);
-        }
-
-        public static float HealthFactor(int level, BornTuning t)
-        {
-            level = Math.Max(1, Math.Min(MaxLevel, level));
-            // The born bonus applies from level 1: defaults give 1.25 at level 1 and 2.15 at level
-            // 10.
-            return 1f + t.BornHealth + t.HealthPerLevel * (level - 1);
-        }
-
-        public static float DamageFactor(int level, BornTuning t)
-        {
-            level = Math.Max(1, Math.Min(MaxLevel, level));
-            // Defaults give 1.0 at level 1 and 1.45 at level 10.
-            return 1f + t.DamagePerLevel * (level - 1);
-        }
-
-        // Walking is XP: each full stride earns XP, the rest carries over.
-        public static float XpForWalk(float metres, BornTuning t, out float rest)
-        {
-            // No distance or no stride length earns nothing; a negative distance carries over as
-            // 0.
-            if (metres <= 0f || t.StrideMeters <= 0f) { rest = Math.Max(0f, metres); return 0f; }
-            var strides = (int)Math.Floor(metres / t.StrideMeters);
-            // 60 m with 25 m strides is 2 strides, 4 XP, and 10 m left to add to the next walk.
-            rest = metres - strides * t.StrideMeters;
-            return strides * t.XpPerStride * t.XpScale;
-        }
-
-        // A roll under the chance makes a born bear.
-        public static bool IsBorn(double roll, float chance) { return chance > 0f && roll < chance; }
     }
 }

@@ -17,7 +17,7 @@ public partial class SelfTest : MonoBehaviour
     {
         // Shot numbers count up with each photo, so the file names sort in the order they were
         // taken.
-        var miss = 1;
+        var shot = 1;
         var player = Player.m_localPlayer;
         yield return StartCoroutine(Scene(player));
         EnvMan.instance.m_debugTime = 0.36f;
@@ -30,11 +30,11 @@ public partial class SelfTest : MonoBehaviour
             if (item != null) player.EquipItem(item, false);
         }
 
-        foreach (var kk in new[] { TackKind.Saddle, TackKind.LightBarding, TackKind.HeavyBarding, TackKind.Saddlebags })
+        foreach (var kind in new[] { TackKind.Saddle, TackKind.LightBarding, TackKind.HeavyBarding, TackKind.Saddlebags })
         {
             // five bears, one for each tier of the piece
             var bears = new List<BearGear>();
-            for (var i = 1; i <= 5; i++)
+            for (var i = 1; i <= TackRules.MaxQuality; i++)
             {
                 // Five bears 7 m apart, from x −14 to 14 around the spot.
                 var bb = TameBear(_spot + new Vector3(-14f + (i - 1) * 7f, 0f, 0f), 90f);
@@ -43,38 +43,38 @@ public partial class SelfTest : MonoBehaviour
             }
             yield return new WaitForSecondsRealtime(1f);
             // Bear i gets tier i of the piece.
-            for (var i = 1; i <= 5; i++) bears[i - 1].TryEquip(player, GiveTack(player, kk, i));
+            for (var i = 1; i <= TackRules.MaxQuality; i++) bears[i - 1].TryEquip(player, GiveTack(player, kind, i));
             yield return new WaitForSecondsRealtime(2f);
-            yield return StartCoroutine(MainShot($"{miss++:00}_{kk}_q1-5", Look(
+            yield return StartCoroutine(MainShot($"{shot++:00}_{kind}_q1-5", Look(
                 new Vector3(_spot.x, ZoneSystem.instance.GetGroundHeight(_spot) + 1.6f, _spot.z), 180f, 23f, 2.2f)));
             foreach (var bb in bears) bb.NView.Destroy();
             yield return new WaitForSecondsRealtime(0.5f);
         }
-        foreach (var kk in new[] { TackKind.LightWarHarness, TackKind.HeavyWarHarness })
+        foreach (var kind in new[] { TackKind.LightWarHarness, TackKind.HeavyWarHarness })
         {
-            var bearRider = TameBear(_spot, 60f);
+            var bear = TameBear(_spot, 60f);
             yield return new WaitForSecondsRealtime(1f);
             // The heavy harness is shown at tier 5, the light one at tier 4.
-            bearRider.TryEquip(player, GiveTack(player, kk,
-                kk == TackKind.HeavyWarHarness ? 5 : 4));
+            bear.TryEquip(player, GiveTack(player, kind,
+                kind == TackKind.HeavyWarHarness ? 5 : 4));
             yield return new WaitForSecondsRealtime(2f);
-            var c = bearRider.transform.position + Vector3.up * 1.7f;
-            yield return StartCoroutine(MainShot($"{miss++:00}_{kk}", Look(c,
-                bearRider.transform.eulerAngles.y + 120f, 7.5f, 1.6f)));
-            if (kk == TackKind.HeavyWarHarness)
+            var center = bear.transform.position + Vector3.up * 1.7f;
+            yield return StartCoroutine(MainShot($"{shot++:00}_{kind}", Look(center,
+                bear.transform.eulerAngles.y + 120f, 7.5f, 1.6f)));
+            if (kind == TackKind.HeavyWarHarness)
             {
-                yield return StartCoroutine(Mount(player, bearRider));
+                yield return StartCoroutine(Mount(player, bear));
                 yield return new WaitForSecondsRealtime(1.5f);
-                c = bearRider.transform.position + Vector3.up * 2.3f;
-                yield return StartCoroutine(MainShot($"{miss++:00}_rider", Look(c,
-                    bearRider.transform.eulerAngles.y + 110f, 8f, 0.8f)));
-                yield return StartCoroutine(MainShot("icon_source", Look(c + Vector3.up * 0.2f,
-                    bearRider.transform.eulerAngles.y + 70f, 5.5f, 0.2f)));
+                center = bear.transform.position + Vector3.up * 2.3f;
+                yield return StartCoroutine(MainShot($"{shot++:00}_rider", Look(center,
+                    bear.transform.eulerAngles.y + 110f, 8f, 0.8f)));
+                yield return StartCoroutine(MainShot("icon_source", Look(center + Vector3.up * 0.2f,
+                    bear.transform.eulerAngles.y + 70f, 5.5f, 0.2f)));
                 // The rider gets off before the bear is destroyed.
                 player.StopDoodadControl();
                 yield return new WaitForSecondsRealtime(0.5f);
             }
-            bearRider.NView.Destroy();
+            bear.NView.Destroy();
             yield return new WaitForSecondsRealtime(0.5f);
         }
         Flush();
@@ -181,13 +181,13 @@ public partial class SelfTest : MonoBehaviour
 
         var bears = new List<(BearGear bear, int stars, int born)>();
         for (var stars = 0; stars < 3; stars++)
-            for (var bornLevel = 0; bornLevel < 3; bornLevel++)
+            for (var bornIndex = 0; bornIndex < 3; bornIndex++)
             {
                 // Born levels 0, 1 and 10 stand for plain, a fresh Bearborn and a level 10 one.
-                var born = new[] { 0, 1, 10 }[bornLevel];
+                var born = new[] { 0, 1, 10 }[bornIndex];
                 // Columns at x −16, 0 and 16 by stars, rows at z −6, 3 and 12 by born level; the
                 // cubs stand at z −13 in front.
-                bears.Add((SizedBear(_spot + new Vector3(-16f + stars * 16f, 0f, -6f + bornLevel * 9f),
+                bears.Add((SizedBear(_spot + new Vector3(-16f + stars * 16f, 0f, -6f + bornIndex * 9f),
                     stars, born), stars, born));
             }
         var cubs = new List<(Character cub, int stars)>();
@@ -240,7 +240,7 @@ public partial class SelfTest : MonoBehaviour
                 $"{tag} cub ★{rec.stars} stays smaller than a grown bear without stars ({size:0.00} < {bears[0].bear.Size:0.00})");
         }
 
-        // gear on the biggest bear, the smallest and a plain ★1 Bearborn
+        // gear on the biggest bear, the smallest and a ★1 Bearborn of level 10
         var big = bears[8].bear;
         var small = bears[0].bear;
         big.TryEquip(player, GiveTack(player, TackKind.HeavyBarding, 5));

@@ -31,7 +31,7 @@ namespace BearRiding.Dev
         private static bool _holdOwners;
         private static Harmony _testHarmony;
 
-        // --- scene -------------------------------------------------------------
+        // --- bears -------------------------------------------------------------
 
         private Character WildBear(Vector3 at, float yaw, bool born = false)
         {
@@ -149,9 +149,8 @@ namespace BearRiding.Dev
             Check(ai.GetFollowTarget() == p.gameObject, "a tame bear follows on command");
 
             // Walk off and see it follow.
-            var sat   = bear.transform.position;
             // 14 m away is well past the 6 m the bear must close within the 40 s limit.
-            Stand(p, sat + new Vector3(14f, 0f, 0f));
+            Stand(p, bear.transform.position + new Vector3(14f, 0f, 0f));
             until = Time.realtimeSinceStartup + 40f;
             while (Utils.DistanceXZ(bear.transform.position, p.transform.position) > 6f
                     && Time.realtimeSinceStartup < until) yield return null;
@@ -229,8 +228,7 @@ namespace BearRiding.Dev
             }
 
             // 9 m in front of the player, inside the cleared scene.
-            var bspot = p.transform.position + p.transform.forward * 9f;
-            var bear  = SpawnTame(which, bspot);
+            var bear  = SpawnTame(which, p.transform.position + p.transform.forward * 9f);
             yield return new WaitForSecondsRealtime(3f);
 
             // from the side and from above, with its AI off so it holds still
@@ -255,12 +253,12 @@ namespace BearRiding.Dev
             var dir = Environment.GetEnvironmentVariable("BEARRIDING_SELFTEST");
             if (string.IsNullOrEmpty(dir)) return;
 
+            // Keeps the test running when the window loses focus.
+            Application.runInBackground = true;
             // the save folder is taken from the command line, so the test never works in the
             // real one
-            Application.runInBackground = true;
-            // Keeps the test running when the window loses focus.
             var args = Environment.GetCommandLineArgs();
-            var blessed = false;
+            var saveDirSet = false;
             // The bound leaves room for the value after each flag. Every -savedir found is
             // applied, so the last one wins.
             for (var i = 0; i < args.Length - 1; i++)
@@ -268,9 +266,9 @@ namespace BearRiding.Dev
                 {
                     Directory.CreateDirectory(args[i + 1]);
                     Utils.SetSaveDataPath(args[i + 1]);
-                    blessed = true;
+                    saveDirSet = true;
                 }
-            if (!blessed)
+            if (!saveDirSet)
             {
                 BearRidingPlugin.Log.LogError("Self test needs -savedir <scratch folder>; not starting it.");
                 return;
@@ -411,7 +409,7 @@ namespace BearRiding.Dev
             if (Flag("ROAR"))     yield return StartCoroutine(Safe(RoarScene()));
         }
 
-        // --- bears ---------------------------------------------------------------
+        // --- scene ---------------------------------------------------------------
 
         private static void Stand(Player p, Vector3 at)
         {
