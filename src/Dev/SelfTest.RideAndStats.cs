@@ -305,7 +305,7 @@ namespace BearRiding.Dev
             g.Character.GetSEMan().ApplyStatusEffectSpeedMods(ref speedHeavy, Vector3.forward);
             // The speed modifiers scale 10 to 8.5, which is 15 % slower.
             Check(Mathf.Abs(speedHeavy - 8.5f) < 0.01f, $"heavy q1 slows by 15 % (10 → {speedHeavy:0.00})");
-            SkinnedMeshRenderer? fur = g.GetComponentsInChildren<SkinnedMeshRenderer>(true).FirstOrDefault(r => r.name == "Plane");
+            SkinnedMeshRenderer? fur = g.GetComponentsInChildren<SkinnedMeshRenderer>(true).FirstOrDefault(r => r.name == Visual.FurCut.FurRenderer);
             Check(fur != null && fur.sharedMesh.name.Contains("_BearRiding_"), "the fur under the barding is trimmed (" + fur?.sharedMesh.name + ")");
             // Below quality 5 the barding adds no fire resistance.
             Check(g.Character.GetDamageModifiers(null).m_fire != HitData.DamageModifier.Resistant,

@@ -257,7 +257,7 @@ public partial class SelfTest : MonoBehaviour
                 $"{tag} size {bb.Size:0.00}", 4.5f * bb.Size, 3f * bb.Size);
             Check(stretched == 0, $"{tag}: tack and pelt stay on the body at size {bb.Size:0.00} ({stretched} stretched)");
             var face = bb.GetComponentsInChildren<SkinnedMeshRenderer>(true)
-                .FirstOrDefault(r => r.name == "Plane");
+                .FirstOrDefault(r => r.name == Visual.FurCut.FurRenderer);
             // The saddlebags bear needs no trimmed fur; the other two fail when no renderer named
             // "Plane" is found.
             Check(bb.Kind == TackKind.Saddlebags || (face && face.sharedMesh.name.Contains("_BearRiding_")),

@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace BearRiding.Gameplay
 {
-	// Marks a cub whose mother carries the bloodline
+	// Marks a bear cub; one born to a Bearborn mother carries the bloodline
 	public class BearCub : MonoBehaviour
 	{
 		/// <summary>

@@ -76,14 +76,14 @@ namespace BearRiding.Gameplay
                                          * Mathf.Clamp01(0.35f + speed / (6f * RideSize.Speed(Size)));
             Character.m_jumpForce        = Cfg.LeapUp.Value * scale;
 
-            Vector3 between = Character.GetVelocity();
+            Vector3 velocityBefore = Character.GetVelocity();
             Character.Jump(true);
             Character.m_jumpForceForward = forwardWas;
             Character.m_jumpForce        = upWas;
 
             // Jump can decline to launch. A rise in upward speed of more than 0.5 over the
             // velocity taken just before is the sign that it went off.
-            bool went = Character.GetVelocity().y > between.y + 0.5f;
+            bool went = Character.GetVelocity().y > velocityBefore.y + 0.5f;
             if (went)
             {
                 Saddle.UseStamina(stamina);
@@ -101,13 +101,13 @@ namespace BearRiding.Gameplay
                           Lang.T("br_msg_tired", Tameable.GetHoverName()));
             }
         }
-        public BearRiding.Core.TackKind Kind
+        public TackKind Kind
         {
             get
             {
-                if (NView == null || !NView.IsValid()) return BearRiding.Core.TackKind.None;
+                if (NView == null || !NView.IsValid()) return TackKind.None;
                 // An unset key reads as 0, the same value Clear and OnDeath write for no tack.
-                return (BearRiding.Core.TackKind)NView.GetZDO().GetInt(Keys.Kind);
+                return (TackKind)NView.GetZDO().GetInt(Keys.Kind);
             }
         }
 
@@ -118,11 +118,11 @@ namespace BearRiding.Gameplay
             {
                 // Defaults to 1, the value Clear writes.
                 if (NView == null || !NView.IsValid()) return 1;
-                return BearRiding.Core.TackRules.ClampQuality(NView.GetZDO().GetInt(Keys.Quality, 1));
+                return TackRules.ClampQuality(NView.GetZDO().GetInt(Keys.Quality, 1));
             }
         }
 
-        public TackStats Stats { get { return BearRiding.Core.TackRules.For(Kind, Quality, Cfg.Current); } }
+        public TackStats Stats { get { return TackRules.For(Kind, Quality, Cfg.Current); } }
 
         public bool IsRidden
         {
@@ -144,7 +144,7 @@ namespace BearRiding.Gameplay
             {
                 var bear = GetComponent<Bearborn>();
                 return bear != null && bear.IsBorn
-                    ? Size / BearRiding.Core.BornRules.Scale(bear.Level, Cfg.Born)
+                    ? Size / BornRules.Scale(bear.Level, Cfg.Born)
                     : Size;
             }
         }
@@ -270,7 +270,7 @@ namespace BearRiding.Gameplay
             // Include inactive children so the fur is found on the bear's very first frame.
             foreach (SkinnedMeshRenderer skin in GetComponentsInChildren<SkinnedMeshRenderer>(true))
             {
-                if (skin.name == "Plane") _fur = skin;
+                if (skin.name == FurCut.FurRenderer) _fur = skin;
             }
             if (_fur != null) _furFull = _fur.sharedMesh;
 
@@ -279,7 +279,7 @@ namespace BearRiding.Gameplay
 
             // The tameable treats the bear's own saddle as its mount saddle.
             t.m_saddle = Saddle;
-            GameObject sadItem = Items.Prefab(BearRiding.Core.TackKind.Saddle);
+            GameObject sadItem = Items.Prefab(TackKind.Saddle);
             if (sadItem != null) t.m_saddleItem = sadItem.GetComponent<ItemDrop>();
             t.m_dropSaddleOnDeath = false;  // our tack, not the real lox saddle
 
@@ -287,12 +287,12 @@ namespace BearRiding.Gameplay
 
             // Registered on every copy of the bear, so whichever peer owns it can answer these
             // calls.
-            NView.Register<ZPackage>("BR_Equip", RPC_Equip);
-            NView.Register<Vector3>("BR_Unequip", RPC_Unequip);
-            NView.Register<ZPackage>("BR_Return", RPC_Return);
-            NView.Register<string>("BR_Message", RPC_Message);
+            NView.Register<ZPackage>(Keys.RpcEquip, RPC_Equip);
+            NView.Register<Vector3>(Keys.RpcUnequip, RPC_Unequip);
+            NView.Register<ZPackage>(Keys.RpcReturn, RPC_Return);
+            NView.Register<string>(Keys.RpcMessage, RPC_Message);
 
-            NView.Register("BR_Roar", _ => Roar.Play(this));
+            NView.Register(Keys.RpcRoar, _ => Roar.Play(this));
 
             All.Add(this);
         }
@@ -321,7 +321,7 @@ namespace BearRiding.Gameplay
             // Where the rider is put down on dismounting.
             s.m_detachOffset = new Vector3(-1.7f, -1.4f, 0f);
             s.m_maxUseRange = 5f;
-            s.m_hoverText = "$" + Lang.Token(BearRiding.Core.TackKind.Saddle);
+            s.m_hoverText = "$" + Lang.Token(TackKind.Saddle);
             // These are starting values only. Show overwrites stamina, regen and run drain from
             // the tack stats as soon as the kind is read.
             s.m_maxStamina = 140f;
@@ -365,7 +365,7 @@ namespace BearRiding.Gameplay
             // Points the container at the bear's own view so the bags are stored on the bear's
             // ZDO.
             chest.m_rootObjectOverride = NView;
-            chest.m_name = "$" + Lang.Token(BearRiding.Core.TackKind.Saddlebags);
+            chest.m_name = "$" + Lang.Token(TackKind.Saddlebags);
             chest.m_width = 6;
             chest.m_height = 4;
 
@@ -434,7 +434,7 @@ namespace BearRiding.Gameplay
         /// Only the owner may hold the bags open: anywhere else lets go of them and closes the
         /// window. The window is also closed once the bear no longer wears bags.
         /// </summary>
-        void GuardBags(BearRiding.Core.TackKind kind)
+        void GuardBags(TackKind kind)
         {
             bool open = InventoryGui.instance != null && InventoryGui.IsVisible() &&
                 InventoryGui.instance.m_currentContainer == Bags;
@@ -465,7 +465,7 @@ namespace BearRiding.Gameplay
             return Saddle.HaveValidUser();
         }
 
-        void Show(BearRiding.Core.TackKind kind, int quality)
+        void Show(TackKind kind, int quality)
         {
             ShownKind = kind;
             ShownQuality = quality;
@@ -479,7 +479,7 @@ namespace BearRiding.Gameplay
                 Saddle.m_staminaRegen = stats.MountStaminaRegen;
                 Saddle.m_staminaRegenHungry = stats.MountStaminaRegen * 0.5f;
                 Saddle.m_runStaminaDrain = Cfg.RunStaminaDrain.Value;
-                Saddle.m_hoverText = "$" + Lang.Token(kind == BearRiding.Core.TackKind.None ? BearRiding.Core.TackKind.Saddle : kind);
+                Saddle.m_hoverText = "$" + Lang.Token(kind == TackKind.None ? TackKind.Saddle : kind);
             }
             // The size changes only for tack with bag slots. Without bags the last dimensions stay
             // as they were.
@@ -514,7 +514,7 @@ namespace BearRiding.Gameplay
 
         Mesh _furFull;
 
-        void BuildLook(BearRiding.Core.TackKind kind, int quality)
+        void BuildLook(TackKind kind, int quality)
         {
             // Everything shown for the previous kind is removed first, so switching tack never
             // leaves old parts or hover boxes behind.
@@ -527,7 +527,7 @@ namespace BearRiding.Gameplay
 
             // Fur is trimmed before the None check, so taking tack off restores the full coat.
             if (!GUIManagerHeadless()) TrimFur(kind);
-            if (kind == BearRiding.Core.TackKind.None) return;
+            if (kind == TackKind.None) return;
 
             if (!GUIManagerHeadless())
             {
@@ -576,7 +576,7 @@ namespace BearRiding.Gameplay
                     new Bounds(new Vector3(0f, chest - 0.45f, 0.85f),
                                new Vector3(1.5f, 1f, 0.8f))));
             }
-            else if (!TackRules.IsRideable(kind) && kind == BearRiding.Core.TackKind.Saddlebags)
+            else if (!TackRules.IsRideable(kind) && kind == TackKind.Saddlebags)
             {
                 Boxes.Add(new HoverBox(_bagsPart.gameObject, Rig.Frame("Hip", "BearRiding_Rump"),
                     new Bounds(new Vector3(0f, rump + 0.05f, -1.42f),
@@ -590,10 +590,10 @@ namespace BearRiding.Gameplay
         /// Fit the bear's own coat to whatever it is carrying: the parts of the fur covered by
         /// the tack are cut away, and a bareback bear gets its full coat back.
         /// </summary>
-        void TrimFur(BearRiding.Core.TackKind kind)
+        void TrimFur(TackKind kind)
         {
             if (_fur == null || _furFull == null) return;
-            Mesh trimmed = kind == BearRiding.Core.TackKind.None ? _furFull : FurCut.For(_furFull, transform, kind);
+            Mesh trimmed = kind == TackKind.None ? _furFull : FurCut.For(_furFull, transform, kind);
             // Null only if the cut failed outright; the bear then keeps its full coat.
             if (_fur.sharedMesh != (trimmed ?? _furFull)) _fur.sharedMesh = trimmed ?? _furFull;
         }
@@ -640,7 +640,7 @@ namespace BearRiding.Gameplay
             // The piece leaves the inventory before the call. If the owner refuses it, BR_Return
             // gives it back.
             user.GetInventory().RemoveItem(item, 1);
-            NView.InvokeRPC("BR_Equip", pkg);
+            NView.InvokeRPC(Keys.RpcEquip, pkg);
             user.Message(MessageHud.MessageType.Center,
                          Lang.T("br_msg_on", Tameable.GetHoverName(), Lang.Name(kind, item.m_quality)));
             return true;
@@ -652,7 +652,7 @@ namespace BearRiding.Gameplay
             {
                 // A peer that is not the owner sends the package straight back, so the piece is
                 // never lost.
-                NView.InvokeRPC(sender, "BR_Return", pkg);
+                NView.InvokeRPC(sender, Keys.RpcReturn, pkg);
                 return;
             }
 
@@ -667,7 +667,7 @@ namespace BearRiding.Gameplay
                 // Rewinds the package so it is sent back exactly as received, in the order
                 // RPC_Return reads it.
                 pkg.SetPos(0);
-                NView.InvokeRPC(sender, "BR_Return", pkg);
+                NView.InvokeRPC(sender, Keys.RpcReturn, pkg);
                 return;
             }
 
@@ -729,7 +729,7 @@ namespace BearRiding.Gameplay
                 return;
             }
 
-            NView.InvokeRPC("BR_Unequip", user.transform.position);
+            NView.InvokeRPC(Keys.RpcUnequip, user.transform.position);
         }
 
         void RPC_Unequip(long sender, Vector3 userPoint)
@@ -741,7 +741,7 @@ namespace BearRiding.Gameplay
 
             if (BagsOpen)
             {
-                NView.InvokeRPC(sender, "BR_Message", "br_msg_bags_open");
+                NView.InvokeRPC(sender, Keys.RpcMessage, "br_msg_bags_open");
                 return;
             }
 
@@ -749,12 +749,12 @@ namespace BearRiding.Gameplay
             ReloadBags();
             if (TackRules.HasBags(kind) && Bags != null && Bags.GetInventory().NrOfItems() > 0)
             {
-                NView.InvokeRPC(sender, "BR_Message", "br_msg_bags_full");
+                NView.InvokeRPC(sender, Keys.RpcMessage, "br_msg_bags_full");
                 return;
             }
             if (HasRider())
             {
-                NView.InvokeRPC(sender, "BR_Message", "br_msg_ridden");
+                NView.InvokeRPC(sender, Keys.RpcMessage, "br_msg_ridden");
                 return;
             }
 
@@ -767,7 +767,7 @@ namespace BearRiding.Gameplay
             DropPiece(kind, quality, crafter, crafterId,
                       transform.TransformPoint(Tameable.m_dropSaddleOffset), userPoint - transform.position);
             // Uses the "key|token" form that RPC_Message splits.
-            NView.InvokeRPC(sender, "BR_Message", "br_msg_off|" + Lang.Token(kind));
+            NView.InvokeRPC(sender, Keys.RpcMessage, "br_msg_off|" + Lang.Token(kind));
         }
 
         void RPC_Message(long sender, string text)
@@ -795,7 +795,7 @@ namespace BearRiding.Gameplay
             Show(TackKind.None, 1);
         }
 
-        internal static ItemDrop DropPiece(BearRiding.Core.TackKind kind, int quality, string crafter,
+        internal static ItemDrop DropPiece(TackKind kind, int quality, string crafter,
                                            long crafterId, Vector3 at, Vector3 toward)
         {
             GameObject prefab = Items.Prefab(kind);

@@ -81,8 +81,8 @@ namespace BearRiding.Gameplay
                     n.StartsWith("Cube", StringComparison.Ordinal) || n == "Sphere") continue;
                 _fur.Add(r);
             }
-            NView.Register<float>("BR_Xp", RPC_Xp);
-            NView.Register<string, int>("BR_News", RPC_News);
+            NView.Register<float>(Keys.RpcXp, RPC_Xp);
+            NView.Register<string, int>(Keys.RpcNews, RPC_News);
             // GrowingBlood is non-zero only during a cub's GrowUpdate, so this branch covers the
             // adult spawned by growing up. Blood -1 forces normal; blood 1 rolls with the inherit
             // chance. Only the owner writes, and only while undecided.
@@ -114,14 +114,14 @@ namespace BearRiding.Gameplay
             if (NView == null || !NView.IsValid()) return;
 
             // Undecided bears roll here; a tame one is never made born this way.
-            int borgn = BornState;
-            if (borgn == 0 && NView.IsOwner())
+            int bornState = BornState;
+            if (bornState == 0 && NView.IsOwner())
             {
                 // An undecided bear that is already tame is recorded as normal.
                 Decide(!Character.IsTamed() && BornRules.IsBorn(UnityEngine.Random.value, Cfg.BearbornChance.Value));
-                borgn = BornState;
+                bornState = BornState;
             }
-            if (borgn != 1) return;
+            if (bornState != 1) return;
 
             if (!_lookDone) ApplyLook();
             Tint();
@@ -316,7 +316,7 @@ namespace BearRiding.Gameplay
             if (now == before) return;
             // Keep the same share of health under the new maximum.
             Character.SetHealth(TackRules.ScaleHealth(Character.GetHealth(), oldMax, Character.GetMaxHealth()));
-            NView.InvokeRPC(ZNetView.Everybody, "BR_News", "br_msg_levelup", now);
+            NView.InvokeRPC(ZNetView.Everybody, Keys.RpcNews, "br_msg_levelup", now);
         }
 
         void RPC_News(long sender, string token, int level)
@@ -376,7 +376,7 @@ namespace BearRiding.Gameplay
                 if (sadle != null && sadle == gear.Saddle) Player.m_localPlayer.StopDoodadControl();
             }
             if (AI != null) AI.Sleep();
-            NView.InvokeRPC(ZNetView.Everybody, "BR_News", "br_msg_hibernate", Level);
+            NView.InvokeRPC(ZNetView.Everybody, Keys.RpcNews, "br_msg_hibernate", Level);
             return true;
         }
 
@@ -415,7 +415,7 @@ namespace BearRiding.Gameplay
             // Wakes at 30% of maximum health. Example: 400 gives 120.
             Character.SetHealth(Character.GetMaxHealth() * 0.30f);
             if (AI != null) AI.Wakeup();
-            NView.InvokeRPC(ZNetView.Everybody, "BR_News", "br_msg_wakes", Level);
+            NView.InvokeRPC(ZNetView.Everybody, Keys.RpcNews, "br_msg_wakes", Level);
         }
 
         // ------------------------------------------------------------------
@@ -567,7 +567,7 @@ namespace BearRiding.Gameplay
                     BornTuning c = Cfg.Born;
                     // Sent to the bear's owner, who applies it in RPC_Xp. Example: 10 per kill
                     // with scale 1.5 gives 15.
-                    b.NView.InvokeRPC("BR_Xp", c.XpPerKill * c.XpScale);
+                    b.NView.InvokeRPC(Keys.RpcXp, c.XpPerKill * c.XpScale);
                 }
                 catch (Exception ex) { BearRidingPlugin.Log.LogWarning("Kill experience: " + ex.Message); }
             }
@@ -594,7 +594,7 @@ namespace BearRiding.Gameplay
                 {
                     int level = b.Level;
                     // At the cap no next threshold is shown.
-                    string next = level >= 10 ? Lang.T("br_born_max")
+                    string next = level >= BornRules.MaxLevel ? Lang.T("br_born_max")
                         : Lang.T("br_born_xp", Mathf.FloorToInt(b.Xp), Mathf.RoundToInt(BornRules.XpFor(level + 1)));
                     extra = Lang.T("br_born_line", level, next);
                 }

@@ -252,11 +252,11 @@ namespace BearRiding.Gameplay
 
 		private static EffectList Without(EffectList list, string contains)
 		{
-			// Entries without a prefab are kept.
 			if (list == null) return new EffectList();
 
 			return new EffectList
 			{
+				// Entries without a prefab are kept.
 				m_effectPrefabs = list.m_effectPrefabs
 					.Where(e => e.m_prefab == null || e.m_prefab.name.IndexOf(contains, StringComparison.OrdinalIgnoreCase) < 0)
 					.ToArray()

@@ -197,12 +197,12 @@ namespace BearRiding.Gameplay
                 {
                     return true;
                 }
-                bool resting = gear.BagsOpen;
+                bool bagsOpen = gear.BagsOpen;
                 var born = gear.GetComponent<Bearborn>();
-                if (!resting && TackRules.IsRideable(gear.Kind)
+                if (!bagsOpen && TackRules.IsRideable(gear.Kind)
                     && (born == null || !born.Sleeping))
                 {
-                    return true; // a ridable that is neither resting nor sleeping is open for asking
+                    return true; // a ridable whose bags are shut and that is not sleeping is open for asking
                 }
                 __instance.m_nview.InvokeRPC(sender, "RequestRespons", false);
                 return false;
@@ -667,7 +667,7 @@ namespace BearRiding.Gameplay
                 // Forward speed along the rider's facing is clamped to [-1, 1]. Sideways is
                 // zeroed, and onGround is forced true so a leap does not break the seated pose.
                 float forward = Vector3.Dot(player.m_body.linearVelocity, player.transform.forward);
-                zanim.SetFloat(ForwardSpeed, Mathf.Clamp(forward, -1f, 1f));
+                zanim.SetFloat(ForwardSpeed, Mathf.Clamp(forward, -PosePace, PosePace));
                 zanim.SetFloat(SidewaySpeed, 0f);
                 zanim.SetBool(OnGround, true);
             }

@@ -106,7 +106,7 @@ namespace BearRiding.Gameplay
             }
             Near.Clear();
             // Every peer is told to play the roar.
-            g.NView.InvokeRPC(ZNetView.Everybody, "BR_Roar");
+            g.NView.InvokeRPC(ZNetView.Everybody, Keys.RpcRoar);
             p.Message(MessageHud.MessageType.Center, Lang.T("br_msg_roar", name, hit));
         }
 
