@@ -166,7 +166,7 @@ namespace BearRiding
                 new ConfigDescription("How long a roar shakes the foes (takes effect after a restart).", new AcceptableValueRange<float>(1f, 60f), admin));
             RoarWeaken = c.Bind("5 - Riding", "RoarWeaken", 0.3f,
                 new ConfigDescription("How much more damage a shaken foe takes (0.3 = 30 %).", new AcceptableValueRange<float>(0f, 2f), admin));
-            // Worked example: a bear of size 4 roars 10 × √4 = 20 m with the default radius.
+            // Worked example: a bear of size 2 roars 10 × √2 = 14.1 m with the default radius.
             RoarRadius = c.Bind("5 - Riding", "RoarRadius", 10f,
                 new ConfigDescription("Reach of the roar in m for a bear of plain size; a bigger bear is heard further (× square root of its size).", new AcceptableValueRange<float>(1f, 50f), admin));
 
